@@ -2,17 +2,13 @@ using System;
 using Android.Hardware;
 using Android.Media;
 using Android.OS;
-using Java.Util;
 
-using PelteRo.SIP.Sip;
-using Org.Webrtc;
 using Android.Views;
 using Java.Lang;
 using Android.Content;
 using TallaLio.Android.Interfaces;
 using Android.Webkit;
 using Exception = System.Exception;
-using Android.Bluetooth;
 using Xamarin.Essentials;
 using Android.App;
 using Android.Net;

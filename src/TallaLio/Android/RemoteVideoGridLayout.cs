@@ -10,7 +10,6 @@ using System.Timers;
 using Android.Content.PM;
 using Android.App;
 using Xamarin.Essentials;
-using Android.Opengl;
 using Android.Graphics.Drawables;
 
 namespace TallaLio.Android
@@ -99,7 +98,7 @@ namespace TallaLio.Android
             // visibility.
             textView.Text = "";
 
-            textView.AddTextChangedListener(new TextWatcher(labelContainer, textView));
+            textView.AddTextChangedListener(new NameLabelTextWatcher(labelContainer, textView));
             textView.SetTextColor(textColor);
             textView.SetMaxLines(1);
             textView.SetHorizontallyScrolling(true);
@@ -370,12 +369,12 @@ namespace TallaLio.Android
     /// <summary>
     /// Shows the container while the text is not empty and hides it when the text is cleared.
     /// </summary>
-    public class TextWatcher : Java.Lang.Object, global::Android.Text.ITextWatcher
+    public class NameLabelTextWatcher : Java.Lang.Object, global::Android.Text.ITextWatcher
     {
         View container;
         TextView textView;
 
-        public TextWatcher(View container, TextView text)
+        public NameLabelTextWatcher(View container, TextView text)
         {
             this.container = container;
             this.textView = text;

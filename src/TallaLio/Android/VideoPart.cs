@@ -1,11 +1,8 @@
 using System;
 using Android.Widget;
 using Android.Views;
-using static Android.Webkit.WebView;
-using static Android.Bluetooth.BluetoothClass;
 using Android.OS;
 using Xam.WebRtc.Android;
-using static Android.Views.ViewGroup;
 
 namespace TallaLio.Android
 {

@@ -6,11 +6,7 @@ using Android.Views;
 using Android.Graphics;
 using System.Threading;
 using TallaLio.Android.Interfaces;
-using static Java.Util.Concurrent.Atomic.AtomicMarkableReference;
-using static Java.Util.Jar.Attributes;
-using Java.Util;
 using Java.Lang;
-using static Android.Views.ViewGroup;
 
 namespace TallaLio.Android
 {

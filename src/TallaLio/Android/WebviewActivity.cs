@@ -12,8 +12,6 @@ using Android.Widget;
 using Android.OS;
 using Android.Webkit;
 using Android.Provider;
-using static WX_Common.Utility;
-using AndroidX.Core.Content;
 using AndroidX.Core.App;
 using Newtonsoft.Json;
 using Android;
@@ -21,7 +19,6 @@ using Java.Interop;
 using Object = Java.Lang.Object;
 using PelteRo.Common;
 using PelteRo.Common.SIP.ConfBridge;
-using Environment = Android.OS.Environment;
 using Xam.WebRtc.Android;
 using Android.Text;
 using Xamarin.Essentials;
@@ -70,7 +67,7 @@ namespace TallaLio.Android
         private CallHandler callHandler;
         private bool registerOnLoad = false;
 
-        private string uuidFile = WebviewActivity.home + @"/uuid";
+        private static string uuidFile = WebviewActivity.home + @"/uuid";
 
         public JsSIPHandler(WebviewActivity activity, DeviceHandler deviceHandler, CallHandler callHandler) : base(activity, deviceHandler)
         {
@@ -84,6 +81,7 @@ namespace TallaLio.Android
             SipClientHandler.CallActive = new Action<Action<bool>>((Action<bool> cb) => activity.RunOnUiThread(() => jsSIPjsinterface.CallActive(cb)));
             SipClientHandler.Registered = new Action<Action<bool>>((Action<bool> cb) => activity.RunOnUiThread(() => jsSIPjsinterface.Registered(cb)));
             SipClientHandler.GetPlatform = new Func<string>(() => "android");
+            SipClientHandler.GetUUID = new Func<string>(JsSIPGetUUID);
             this.callHandler = callHandler;
             this.jsSIPjsinterface = activity.jsSIPjsinterface;
 
@@ -136,7 +134,7 @@ namespace TallaLio.Android
 
         }
 
-        private void SetUUID(string uuid)
+        private static void SetUUID(string uuid)
         {
             if (string.IsNullOrEmpty(uuid))
             {
@@ -151,7 +149,7 @@ namespace TallaLio.Android
         /// Returns the stored id or creates and saves a new one. On an I/O error it returns
         /// whatever was read so far, which may be null or an unsaved GUID.
         /// </summary>
-        private string JsSIPGetUUID()
+        internal static string JsSIPGetUUID()
         {
             string uuid = null;
 

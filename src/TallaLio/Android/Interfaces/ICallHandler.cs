@@ -1,6 +1,6 @@
 namespace TallaLio.Android.Interfaces
 {
-    public interface ICallHandler
+    public partial interface ICallHandler
     {
         /// <summary>
         /// Answer and ToggleMicrophone act on a given call, while Hangup takes no call.

@@ -12,10 +12,8 @@ using PelteRo.Common.SIP;
 
 namespace TallaLio.Android.Interfaces
 {
-     interface ICallHandler
+     partial interface ICallHandler
      {
-        void Answer(SoftphoneCall call);
-        void Hangup();
         void Init(SipAccount account);
         SoftphoneCallState GetCurrentCallState();
     }
@@ -28,7 +26,7 @@ namespace TallaLio.Android
         public static int NotificationSoftphoneCall = 3000;
         public static int NotificationSoftphoneMessage = 3001;
         public static int IncomingCallServiceNotificationId = 333333;
-        public static List<object> IncomingCallServices = null;
+        public static List<IncomingCallService> IncomingCallServices = null;
 
         private WebviewActivity activity;
         private DeviceHandler deviceHandler;

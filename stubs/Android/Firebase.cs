@@ -1,0 +1,178 @@
+// Stand-in for Firebase Messaging and Instance ID, Play services (Android.Gms.Common, Tasks and
+// Extensions) and Microsoft.AppCenter: services are available, the install's token is made once
+// and kept in the data folder, and the host delivers FCM messages and new tokens.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Android.OS;
+using Stubs;
+
+namespace Firebase.Messaging
+{
+    public class FirebaseMessaging
+    {
+        public static FirebaseMessaging Instance { get; } = new FirebaseMessaging();
+
+        public Android.Gms.Tasks.Task GetToken()
+        {
+            return new Android.Gms.Tasks.Task(Task.FromResult<Java.Lang.Object>(new Java.Lang.String(Firebase.Iid.FirebaseInstanceId.Instance.Token)));
+        }
+    }
+
+    public class RemoteMessage : Java.Lang.Object
+    {
+        public RemoteMessage(IDictionary<string, string> data)
+        {
+            Data = data;
+        }
+
+        public IDictionary<string, string> Data { get; }
+    }
+
+    public class FirebaseMessagingService : Service
+    {
+        public virtual void OnNewToken(string token)
+        {
+        }
+
+        public virtual void OnMessageReceived(RemoteMessage message)
+        {
+        }
+
+        public override IBinder OnBind(Intent intent)
+        {
+            return null;
+        }
+    }
+}
+
+namespace Firebase.Iid
+{
+    public class FirebaseInstanceId
+    {
+        public static FirebaseInstanceId Instance { get; } = new FirebaseInstanceId();
+
+        /// <summary>
+        /// This install's token: made on first use and kept across starts.
+        /// </summary>
+        public string Token
+        {
+            get
+            {
+                var store = Host.Store("firebase");
+                lock (store)
+                {
+                    if (!store.TryGetValue("token", out var token))
+                    {
+                        token = Guid.NewGuid().ToString("N");
+                        store["token"] = token;
+                        Host.Save("firebase");
+                    }
+                    return token;
+                }
+            }
+        }
+    }
+
+    public class FirebaseInstanceIdService : Service
+    {
+        public virtual void OnTokenRefresh()
+        {
+        }
+
+        public override IBinder OnBind(Intent intent)
+        {
+            return null;
+        }
+    }
+}
+
+namespace Android.Gms.Tasks
+{
+    public class Task : Java.Lang.Object
+    {
+        internal Task(Task<Java.Lang.Object> inner)
+        {
+            Inner = inner;
+        }
+
+        internal Task<Java.Lang.Object> Inner { get; }
+    }
+}
+
+namespace Android.Gms.Extensions
+{
+    public static class TasksExtensions
+    {
+        public static TaskAwaiter<Java.Lang.Object> GetAwaiter(this Android.Gms.Tasks.Task task)
+        {
+            return task.Inner.GetAwaiter();
+        }
+    }
+}
+
+namespace Android.Gms.Common
+{
+    public static class ConnectionResult
+    {
+        public const int Success = 0;
+        public const int ServiceMissing = 1;
+    }
+
+    public class GoogleApiAvailability
+    {
+        public static GoogleApiAvailability Instance { get; } = new GoogleApiAvailability();
+
+        /// <summary>
+        /// Play services on this device: ConnectionResult.Success unless the host says otherwise.
+        /// </summary>
+        public int Status { get; set; } = ConnectionResult.Success;
+
+        public int IsGooglePlayServicesAvailable(Context context)
+        {
+            return Status;
+        }
+
+        public bool IsUserResolvableError(int errorCode)
+        {
+            return errorCode == ConnectionResult.ServiceMissing;
+        }
+
+        public string GetErrorString(int errorCode)
+        {
+            return errorCode == ConnectionResult.ServiceMissing ? "SERVICE_MISSING" : "UNKNOWN_ERROR_CODE(" + errorCode + ")";
+        }
+    }
+}
+
+namespace Microsoft.AppCenter
+{
+    public static class AppCenter
+    {
+        public static string AppSecret { get; private set; }
+        public static Type[] Services { get; private set; }
+
+        public static void Start(string appSecret, params Type[] services)
+        {
+            AppSecret = appSecret;
+            Services = services;
+        }
+    }
+}
+
+namespace Microsoft.AppCenter.Analytics
+{
+    public class Analytics
+    {
+    }
+}
+
+namespace Microsoft.AppCenter.Crashes
+{
+    public class Crashes
+    {
+    }
+}

@@ -1,0 +1,263 @@
+// The stand-in host: what Android itself does around an app (main looper, activity and service
+// lifecycle, permission prompts, the data folder, the app's manifest, resources and assets).
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+using System.Threading;
+using System.Xml.Linq;
+using Android.App;
+using Android.Content;
+using Android.Content.PM;
+
+namespace Android.OS
+{
+    public sealed class Looper
+    {
+        private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+        private int threadId;
+
+        public static Looper MainLooper { get; private set; }
+
+        public static void PrepareMainLooper()
+        {
+            MainLooper = new Looper { threadId = Environment.CurrentManagedThreadId };
+        }
+
+        public bool IsCurrentThread
+        {
+            get { return Environment.CurrentManagedThreadId == threadId; }
+        }
+
+        public void Post(Action action)
+        {
+            queue.Add(action);
+        }
+
+        // Runs posted work on the calling thread, which becomes the main thread, until the token
+        // is cancelled or, with a timeout, until the queue has stayed empty that long.
+        public void Loop(CancellationToken token, int idleMillis = Timeout.Infinite)
+        {
+            threadId = Environment.CurrentManagedThreadId;
+            try
+            {
+                while (queue.TryTake(out var action, idleMillis, token))
+                {
+                    try
+                    {
+                        action();
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Uncaught on main thread: " + e);
+                    }
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
+    }
+}
+
+namespace Stubs
+{
+    /// <summary>
+    /// The device the app runs on: the launcher's part of Android.
+    /// </summary>
+    public static class Host
+    {
+        public static string AppDir { get; private set; }
+        public static string DataDir { get; private set; }
+        public static Assembly App { get; private set; }
+        public static Type LauncherActivity { get; private set; }
+        public static readonly Dictionary<Type, Activity> Activities = new Dictionary<Type, Activity>();
+        public static readonly Dictionary<Type, Service> Services = new Dictionary<Type, Service>();
+        public static readonly List<Intent> OtherApps = new List<Intent>();
+        public static readonly List<(Intent Intent, int RequestCode)> ActivityResultRequests = new List<(Intent, int)>();
+        public static readonly HashSet<string> Granted = new HashSet<string>();
+        public static readonly HashSet<string> DeniedBefore = new HashSet<string>();
+        public static (Activity Activity, string[] Permissions, int RequestCode)? PendingPrompt;
+        public static readonly Dictionary<int, string> Strings = new Dictionary<int, string>();
+        public static readonly Dictionary<int, string> ResourceNames = new Dictionary<int, string>();
+        public static readonly Dictionary<string, int> Ids = new Dictionary<string, int>();
+
+        /// <summary>
+        /// Installs the app: reads its manifest, resource ids and strings, and keeps its data in
+        /// dataDir across starts.
+        /// </summary>
+        public static void Install(Assembly app, string appDir, string dataDir)
+        {
+            App = app;
+            AppDir = appDir;
+            DataDir = dataDir;
+            Directory.CreateDirectory(dataDir);
+            Directory.CreateDirectory(Path.Combine(dataDir, "files"));
+            Environment.SetEnvironmentVariable("HOME", Path.Combine(dataDir, "files"));
+            XNamespace a = "http://schemas.android.com/apk/res/android";
+            var manifest = XDocument.Load(Path.Combine(appDir, "Properties", "AndroidManifest.xml")).Root;
+            foreach (var type in app.GetTypes())
+            {
+                if (type.Name == "Resource" || type.DeclaringType?.Name != "Resource")
+                    continue;
+                foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Static))
+                {
+                    int id = (int)field.GetValue(null);
+                    ResourceNames[id] = type.Name.ToLowerInvariant() + "/" + field.Name;
+                    if (type.Name == "Id")
+                        Ids[field.Name] = id;
+                }
+            }
+            foreach (var s in XDocument.Load(Path.Combine(appDir, "Resources", "values", "strings.xml")).Root.Elements("string"))
+            {
+                int id = ResourceId("string/" + (string)s.Attribute("name"));
+                Strings[id] = s.Value;
+            }
+            var application = manifest.Element("application");
+            PackageManager.Current = new PackageManager(
+                (string)manifest.Attribute("package"),
+                (int)manifest.Attribute(a + "versionCode"),
+                (string)manifest.Attribute(a + "versionName"),
+                Resolve((string)application.Attribute(a + "label")),
+                ResourceId(((string)application.Attribute(a + "icon")).TrimStart('@')));
+            LauncherActivity = app.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+        }
+
+        public static int ResourceId(string typeAndName)
+        {
+            return ResourceNames.FirstOrDefault(e => e.Value == typeAndName.Replace('.', '_')).Key;
+        }
+
+        private static string Resolve(string value)
+        {
+            return value != null && value.StartsWith("@string/") ? Strings[ResourceId(value.Substring(1))] : value;
+        }
+
+        public static void RunOnMain(Action action)
+        {
+            var looper = Android.OS.Looper.MainLooper;
+            if (looper == null || looper.IsCurrentThread)
+                action();
+            else
+                looper.Post(action);
+        }
+
+        /// <summary>
+        /// Starts an activity of this app by its type, or hands the intent to another app.
+        /// A running activity gets the intent through OnNewIntent (single task).
+        /// </summary>
+        public static void StartActivity(Intent intent)
+        {
+            if (intent.Component == null || !typeof(Activity).IsAssignableFrom(intent.Component))
+            {
+                lock (OtherApps)
+                    OtherApps.Add(intent);
+                return;
+            }
+            RunOnMain(() =>
+            {
+                if (Activities.TryGetValue(intent.Component, out var running))
+                {
+                    running.Intent = intent;
+                    running.OnNewIntent(intent);
+                    running.OnResume();
+                    return;
+                }
+                var activity = (Activity)Activator.CreateInstance(intent.Component);
+                activity.Intent = intent;
+                Activities[intent.Component] = activity;
+                activity.OnCreate(null);
+                activity.OnResume();
+            });
+        }
+
+        public static void StartService(Intent intent)
+        {
+            RunOnMain(() =>
+            {
+                if (!Services.TryGetValue(intent.Component, out var service))
+                {
+                    service = (Service)Activator.CreateInstance(intent.Component);
+                    Services[intent.Component] = service;
+                    service.OnCreate();
+                }
+                service.OnStartCommand(intent, 0, 1);
+            });
+        }
+
+        /// <summary>
+        /// The launcher icon: starts the activity marked MainLauncher.
+        /// </summary>
+        public static void Launch()
+        {
+            var intent = new Intent(Intent.ActionMain);
+            intent.Component = LauncherActivity;
+            intent.AddCategory(Intent.CategoryLauncher);
+            StartActivity(intent);
+        }
+
+        /// <summary>
+        /// The user leaves the app (home button): the activity pauses and stops.
+        /// </summary>
+        public static void Background(Activity activity)
+        {
+            RunOnMain(() =>
+            {
+                activity.OnPause();
+                activity.OnStop();
+            });
+        }
+
+        /// <summary>
+        /// The user answers the pending permission prompt.
+        /// </summary>
+        public static bool AnswerPrompt(bool grant)
+        {
+            if (PendingPrompt == null)
+                return false;
+            var (activity, permissions, code) = PendingPrompt.Value;
+            PendingPrompt = null;
+            var results = permissions.Select(p =>
+            {
+                if (grant)
+                    Granted.Add(p);
+                else
+                    DeniedBefore.Add(p);
+                return Granted.Contains(p) ? Permission.Granted : Permission.Denied;
+            }).ToArray();
+            RunOnMain(() => activity.OnRequestPermissionsResult(code, permissions, results));
+            return true;
+        }
+
+        private static readonly Dictionary<string, Dictionary<string, string>> stores = new Dictionary<string, Dictionary<string, string>>();
+
+        /// <summary>
+        /// A key/value store kept as a JSON file in the data folder.
+        /// </summary>
+        public static Dictionary<string, string> Store(string name)
+        {
+            lock (stores)
+            {
+                if (!stores.TryGetValue(name, out var store))
+                {
+                    string file = DataDir == null ? null : Path.Combine(DataDir, name + ".json");
+                    store = file != null && File.Exists(file) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file)) : new Dictionary<string, string>();
+                    stores[name] = store;
+                }
+                return store;
+            }
+        }
+
+        public static void Save(string name)
+        {
+            lock (stores)
+            {
+                if (DataDir != null)
+                    File.WriteAllText(Path.Combine(DataDir, name + ".json"), JsonSerializer.Serialize(stores[name]));
+            }
+        }
+    }
+}
