@@ -176,3 +176,43 @@ namespace Microsoft.AppCenter.Crashes
     {
     }
 }
+
+namespace Stubs
+{
+    public static class Push
+    {
+        /// <summary>
+        /// Firebase delivers an FCM message (its data map) to the app's messaging service, on a
+        /// thread of its own as on a device.
+        /// </summary>
+        public static System.Threading.Tasks.Task Deliver(IDictionary<string, string> data)
+        {
+            var service = Service<Firebase.Messaging.FirebaseMessagingService>();
+            return System.Threading.Tasks.Task.Run(() => service.OnMessageReceived(new Firebase.Messaging.RemoteMessage(data)));
+        }
+
+        /// <summary>
+        /// Firebase hands the app a new token.
+        /// </summary>
+        public static System.Threading.Tasks.Task NewToken(string token)
+        {
+            var service = Service<Firebase.Messaging.FirebaseMessagingService>();
+            return System.Threading.Tasks.Task.Run(() => service.OnNewToken(token));
+        }
+
+        private static T Service<T>() where T : Service
+        {
+            var type = System.Linq.Enumerable.First(Host.App.GetTypes(), t => typeof(T).IsAssignableFrom(t));
+            lock (Host.Services)
+            {
+                if (!Host.Services.TryGetValue(type, out var service))
+                {
+                    service = (Service)Activator.CreateInstance(type);
+                    Host.Services[type] = service;
+                    service.OnCreate();
+                }
+                return (T)service;
+            }
+        }
+    }
+}

@@ -6,12 +6,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Xml.Linq;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
+using Android.Views;
+using Android.Widget;
 
 namespace Android.OS
 {
@@ -230,6 +233,76 @@ namespace Stubs
             }).ToArray();
             RunOnMain(() => activity.OnRequestPermissionsResult(code, permissions, results));
             return true;
+        }
+
+        /// <summary>
+        /// What the screen shows: the activity's view tree (id name, type, text, visibility), the
+        /// dialogs, the pending prompt and the notification tray.
+        /// </summary>
+        public static string Screen(Activity activity)
+        {
+            var text = new StringBuilder();
+            void Describe(View view, int depth)
+            {
+                text.Append(' ', depth * 2).Append(view.GetType().Name);
+                string id = Ids.FirstOrDefault(e => e.Value == view.Id && view.Id != 0).Key;
+                if (id != null)
+                    text.Append(" #").Append(id);
+                if (view.Visibility != ViewStates.Visible)
+                    text.Append(" (").Append(view.Visibility.ToString().ToLowerInvariant()).Append(')');
+                if (view is TextView textView && textView.Text != "")
+                    text.Append(" \"").Append(textView.Text).Append('"');
+                if (view is Android.Webkit.WebView web)
+                    text.Append(" ").Append(web.Url ?? "(not loaded)");
+                text.Append('\n');
+                if (view is ViewGroup group)
+                {
+                    for (int i = 0; i < group.ChildCount; i++)
+                        Describe(group.GetChildAt(i), depth + 1);
+                }
+            }
+            RunOnMainAndWait(() =>
+            {
+                foreach (var view in new[] { activity.ContentView }.Concat(activity.AddedContent).Where(v => v != null))
+                    Describe(view, 0);
+            });
+            lock (AlertDialog.Shown)
+            {
+                foreach (var dialog in AlertDialog.Shown.Where(d => d.Showing))
+                    text.Append("dialog: ").Append(dialog.Title).Append(": ").Append(dialog.Message).Append(" [").Append(string.Join("] [", dialog.Buttons.Keys)).Append("]\n");
+            }
+            if (PendingPrompt != null)
+                text.Append("permission prompt: ").Append(string.Join(", ", PendingPrompt.Value.Permissions)).Append('\n');
+            var tray = (NotificationManager)activity.GetSystemService(Context.NotificationService);
+            lock (tray.Posted)
+            {
+                foreach (var n in tray.Posted)
+                    text.Append("notification ").Append(n.Key.Tag).Append(':').Append(n.Key.Id).Append(' ').Append(n.Value).Append('\n');
+            }
+            return text.ToString();
+        }
+
+        public static void RunOnMainAndWait(Action action)
+        {
+            using (var done = new ManualResetEventSlim())
+            {
+                Exception error = null;
+                RunOnMain(() =>
+                {
+                    try
+                    {
+                        action();
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                    done.Set();
+                });
+                done.Wait();
+                if (error != null)
+                    throw error;
+            }
         }
 
         private static readonly Dictionary<string, Dictionary<string, string>> stores = new Dictionary<string, Dictionary<string, string>>();

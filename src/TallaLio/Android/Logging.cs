@@ -13,7 +13,7 @@ namespace TallaLio.Android
 {
     class Logging
     {
-        private static readonly string SentryProject = "https://SENTRY_PUBLIC_KEY@sentry.io/SENTRY_PROJECT_ID";
+        private static readonly string SentryProject = Environment.GetEnvironmentVariable("TALLALIO_SENTRY_DSN") ?? "https://SENTRY_PUBLIC_KEY@sentry.io/SENTRY_PROJECT_ID";
         private static Sentry.Protocol.User SentryUser = null;
         private static string AppName = null;
         private static int AppVersion = 0;

@@ -66,7 +66,7 @@ namespace TallaLio.Common
             // this flag.
             Running = true;
 
-            string url = "https://provisioning.example/ma/ca_provisioning.php";
+            string url = Environment.GetEnvironmentVariable("TALLALIO_PROVISIONING_URL") ?? "https://provisioning.example/ma/ca_provisioning.php";
             url += "?appidentifier=" + appidentifer + "&apikey=" + apikey + "&devel=" + (devel ? "yes" : "no");
             if (chosensystem != null)
             {

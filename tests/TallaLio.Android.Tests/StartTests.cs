@@ -1,0 +1,83 @@
+using System.IO;
+using System.Linq;
+using TallaLio.Common;
+using Xunit;
+
+namespace TallaLio.Android.Tests
+{
+    [Collection("app")]
+    public class StartTests
+    {
+        private readonly AppFixture app;
+
+        public StartTests(AppFixture app)
+        {
+            this.app = app;
+        }
+
+        [Fact]
+        public void LauncherProvisionsAndShowsTheWebAppWithItsScripts()
+        {
+            var activity = app.Activity;
+            Assert.Same(activity.BaseView, activity.ContentView);
+            Assert.Equal(Resource.Id.webviewwrapper, activity.BaseView.Id);
+            Assert.Same(activity.webview, activity.FindViewById<global::Android.Widget.LinearLayout>(Resource.Id.inside_webviewwrapper).GetChildAt(0));
+            Assert.Equal(app.Servers.BaseUrl + "/webapp/?app=tallalio", activity.webview.Url);
+            Assert.Contains("Signed in as webuser", activity.webview.Content);
+
+            string uuid = File.ReadAllText(WebviewActivity.home + "/uuid");
+            string token = Firebase.Iid.FirebaseInstanceId.Instance.Token;
+            string[] expected =
+            {
+                "clientapp.GetWebVersion(typeof webVersion !== 'undefined' ? webVersion : \"undefined\")",
+                "naSetApiKey(\"YOUR_API_KEY\")",
+                "naSetPushToken(\"" + token + "\")",
+                "naSetUUID(\"" + uuid + "\")",
+                "naSetAppInfo(\"com.brilanor.tallalio\",\"1\",\"android\",\"False\",\"13\")"
+            };
+            AppFixture.Eventually(() => expected.All(s => activity.webview.Scripts.Contains(s)));
+        }
+
+        [Fact]
+        public void UnknownAppidentifierGetsTheServersErrorAndNoLoad()
+        {
+            string message = null;
+            var provisioning = new Provisioning();
+            provisioning.ProvisioningDone += m => message = m;
+            provisioning.GetProvis("unknown.app", "YOUR_API_KEY", false);
+            AppFixture.Eventually(() => message != null);
+            Assert.Equal("Unknown appidentifier or apikey", message);
+            Assert.Equal("", provisioning.Url);
+
+            var activity = app.Activity;
+            string loaded = activity.webview.Url;
+            string known = activity.appidentifier;
+            try
+            {
+                activity.appidentifier = "unknown.app";
+                activity.NewProvisioning();
+                Assert.True(activity.webviewloadtimer.Enabled);
+                // The empty URL stops the no-load timer and loads nothing.
+                AppFixture.Eventually(() => !activity.webviewloadtimer.Enabled);
+                Assert.Equal("", WebviewActivity.GetProvisUrl());
+                Assert.Equal(loaded, activity.webview.Url);
+            }
+            finally
+            {
+                activity.appidentifier = known;
+            }
+        }
+
+        [Fact]
+        public void LoggedErrorReachesTheSentryStore()
+        {
+            // RelaySdp before any call has no WebRTC client: the exception goes to Logging.Error.
+            app.Activity.jsSIPjsinterface.RelaySdp("offer", "v=0");
+            AppFixture.Eventually(() =>
+            {
+                lock (app.Servers.SentryEvents)
+                    return app.Servers.SentryEvents.Any(e => e.Contains("Exception in RelaySdp") && e.Contains("\"level\":\"error\""));
+            });
+        }
+    }
+}
