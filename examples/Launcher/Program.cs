@@ -150,12 +150,20 @@ namespace Launcher
                 string value = null;
                 if (bytes[i] == '"' || bytes[i] == '{' || bytes[i] == '[')
                 {
-                    var reader = new Utf8JsonReader(bytes.AsSpan(i));
-                    reader.Read();
-                    if (reader.TokenType == JsonTokenType.String)
-                        value = reader.GetString();
-                    reader.Skip();
-                    i += (int)reader.BytesConsumed;
+                    try
+                    {
+                        var reader = new Utf8JsonReader(bytes.AsSpan(i));
+                        reader.Read();
+                        if (reader.TokenType == JsonTokenType.String)
+                            value = reader.GetString();
+                        reader.Skip();
+                        i += (int)reader.BytesConsumed;
+                    }
+                    catch (JsonException)
+                    {
+                        // Not JSON: the rest of the line is one argument.
+                        i = bytes.Length;
+                    }
                 }
                 else
                 {

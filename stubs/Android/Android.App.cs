@@ -44,7 +44,7 @@ namespace Android.App
         public Android.Media.Stream VolumeControlStream { get; set; }
         public bool ShowWhenLocked { get; private set; }
         public bool TurnScreenOn { get; private set; }
-        public bool IsFinishing { get; private set; }
+        public bool IsFinishing { get; internal set; }
         public View ContentView { get; private set; }
         public List<View> AddedContent { get; } = new List<View>();
 
@@ -156,7 +156,7 @@ namespace Android.App
         /// </summary>
         public void RequestPermissions(string[] permissions, int requestCode)
         {
-            Host.PendingPrompt = (this, permissions, requestCode);
+            Host.RequestPermissions(this, permissions, requestCode);
         }
 
         /// <summary>
@@ -166,7 +166,7 @@ namespace Android.App
         public void StartActivityForResult(Intent intent, int requestCode)
         {
             lock (Host.ActivityResultRequests)
-                Host.ActivityResultRequests.Add((intent, requestCode));
+                Host.ActivityResultRequests.Add((this, intent, requestCode));
         }
     }
 

@@ -201,6 +201,8 @@ namespace Android.Webkit
     public class WebView : View
     {
         private static readonly HttpClient http = new HttpClient();
+        // Credentials that a server accepted, sent again to it without a new challenge.
+        private static readonly Dictionary<string, string> authCache = new Dictionary<string, string>();
 
         /// <summary>
         /// The host's page part: answers a script evaluated in a page (null: the page answers null).
@@ -282,6 +284,12 @@ namespace Android.Webkit
                     Console.WriteLine("WebView: no asset " + file);
                 return;
             }
+            string origin = new System.Uri(url).GetLeftPart(UriPartial.Authority);
+            lock (authCache)
+            {
+                if (credentials == null)
+                    authCache.TryGetValue(origin, out credentials);
+            }
             try
             {
                 using (var request = new HttpRequestMessage(HttpMethod.Get, url))
@@ -297,6 +305,11 @@ namespace Android.Webkit
                             var handler = new HttpAuthHandler(this, url);
                             Host.RunOnMain(() => Client?.OnReceivedHttpAuthRequest(this, handler, new System.Uri(url).Host, realm));
                             return;
+                        }
+                        if (credentials != null)
+                        {
+                            lock (authCache)
+                                authCache[origin] = credentials;
                         }
                         Loaded(url, response.Content.ReadAsStringAsync().Result);
                     }
@@ -361,7 +374,34 @@ namespace Android.Webkit
 
         public void RequestFocusNodeHref(Message hrefMsg)
         {
-            hrefMsg.Data.PutString("url", LastHit.Extra);
+            hrefMsg.Data.PutString("url", LastHit.Href);
+        }
+
+        /// <summary>
+        /// The page's file input asks for files; the callback gets the chosen ones.
+        /// </summary>
+        public bool ShowFileChooser(IValueCallback filePathCallback)
+        {
+            return ChromeClient != null && ChromeClient.OnShowFileChooser(this, filePathCallback, new WebChromeClient.FileChooserParams());
+        }
+
+        /// <summary>
+        /// The user opens a link in a new window (target="_blank").
+        /// </summary>
+        public bool OpenWindow(HitTestResult hit)
+        {
+            LastHit = hit;
+            return ChromeClient != null && ChromeClient.OnCreateWindow(this, false, true, new Message());
+        }
+
+        /// <summary>
+        /// The page asks for media capture (getUserMedia).
+        /// </summary>
+        public PermissionRequest RequestPermission(params string[] resources)
+        {
+            var request = new PermissionRequest(resources);
+            Host.RunOnMain(() => (ChromeClient ?? new WebChromeClient()).OnPermissionRequest(request));
+            return request;
         }
 
         /// <summary>
@@ -389,6 +429,7 @@ namespace Android.Webkit
         public class HitTestResult : Java.Lang.Object
         {
             public string Extra { get; set; }
+            public string Href { get; set; }
             public global::Android.Webkit.HitTestResult Type { get; set; }
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for AndroidX.Core (NotificationCompat, NotificationManagerCompat, ActivityCompat):
 // notifications are built as plain Notification objects for the stand-in tray.
+using System.Collections.Generic;
 using System.Linq;
 using Android.App;
 using Android.Content;
@@ -116,11 +117,12 @@ namespace AndroidX.Core.App
     public static class ActivityCompat
     {
         /// <summary>
-        /// True once the user has denied the permission, as on a device before "don't ask again".
+        /// True after the user's first denial, as on a device; after the second it is denied for
+        /// good and no rationale is shown.
         /// </summary>
         public static bool ShouldShowRequestPermissionRationale(Activity activity, string permission)
         {
-            return Host.DeniedBefore.Contains(permission) && !Host.Granted.Contains(permission);
+            return !Host.Granted.Contains(permission) && Host.Denials.GetValueOrDefault(permission) == 1;
         }
     }
 }

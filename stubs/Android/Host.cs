@@ -80,9 +80,13 @@ namespace Stubs
         public static readonly Dictionary<Type, Activity> Activities = new Dictionary<Type, Activity>();
         public static readonly Dictionary<Type, Service> Services = new Dictionary<Type, Service>();
         public static readonly List<Intent> OtherApps = new List<Intent>();
-        public static readonly List<(Intent Intent, int RequestCode)> ActivityResultRequests = new List<(Intent, int)>();
+        public static readonly List<(Activity Activity, Intent Intent, int RequestCode)> ActivityResultRequests = new List<(Activity, Intent, int)>();
         public static readonly HashSet<string> Granted = new HashSet<string>();
-        public static readonly HashSet<string> DeniedBefore = new HashSet<string>();
+        /// <summary>
+        /// How often the user denied each permission; from the second denial on it stays denied
+        /// without a prompt ("don't ask again").
+        /// </summary>
+        public static readonly Dictionary<string, int> Denials = new Dictionary<string, int>();
         public static (Activity Activity, string[] Permissions, int RequestCode)? PendingPrompt;
         public static readonly Dictionary<int, string> Strings = new Dictionary<int, string>();
         public static readonly Dictionary<int, string> ResourceNames = new Dictionary<int, string>();
@@ -154,6 +158,9 @@ namespace Stubs
         /// </summary>
         public static void StartActivity(Intent intent)
         {
+            string scheme = intent.Component == null && intent.Action == Intent.ActionView ? intent.Data?.ToString().Split(':')[0] : null;
+            if (scheme != null)
+                intent.Component = App.GetTypes().FirstOrDefault(t => t.GetCustomAttributes<IntentFilterAttribute>().Any(f => Resolve(f.DataScheme) == scheme));
             if (intent.Component == null || !typeof(Activity).IsAssignableFrom(intent.Component))
             {
                 lock (OtherApps)
@@ -165,6 +172,7 @@ namespace Stubs
                 if (Activities.TryGetValue(intent.Component, out var running))
                 {
                     running.Intent = intent;
+                    running.IsFinishing = false;
                     running.OnNewIntent(intent);
                     running.OnResume();
                     return;
@@ -223,15 +231,49 @@ namespace Stubs
                 return false;
             var (activity, permissions, code) = PendingPrompt.Value;
             PendingPrompt = null;
-            var results = permissions.Select(p =>
+            foreach (var p in permissions)
             {
                 if (grant)
                     Granted.Add(p);
-                else
-                    DeniedBefore.Add(p);
-                return Granted.Contains(p) ? Permission.Granted : Permission.Denied;
-            }).ToArray();
+                else if (!Granted.Contains(p))
+                    Denials[p] = Denials.GetValueOrDefault(p) + 1;
+            }
+            Answer(activity, permissions, code);
+            return true;
+        }
+
+        /// <summary>
+        /// An app's permission request: a prompt for the user, or at once when every permission
+        /// is granted or denied for good.
+        /// </summary>
+        public static void RequestPermissions(Activity activity, string[] permissions, int code)
+        {
+            if (permissions.All(p => Granted.Contains(p) || Denials.GetValueOrDefault(p) >= 2))
+                Answer(activity, permissions, code);
+            else
+                PendingPrompt = (activity, permissions, code);
+        }
+
+        private static void Answer(Activity activity, string[] permissions, int code)
+        {
+            var results = permissions.Select(p => Granted.Contains(p) ? Permission.Granted : Permission.Denied).ToArray();
             RunOnMain(() => activity.OnRequestPermissionsResult(code, permissions, results));
+        }
+
+        /// <summary>
+        /// The other app that StartActivityForResult opened (the file chooser) returns its result.
+        /// </summary>
+        public static bool AnswerActivityResult(Result result, Intent data)
+        {
+            (Activity Activity, Intent Intent, int RequestCode) request;
+            lock (ActivityResultRequests)
+            {
+                if (ActivityResultRequests.Count == 0)
+                    return false;
+                request = ActivityResultRequests[0];
+                ActivityResultRequests.RemoveAt(0);
+            }
+            RunOnMain(() => request.Activity.OnActivityResult(request.RequestCode, result, data));
             return true;
         }
 

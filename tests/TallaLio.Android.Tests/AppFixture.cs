@@ -27,8 +27,47 @@ namespace TallaLio.Android.Tests
             Servers = new StubServers(port, Path.Combine(AppContext.BaseDirectory, "servers.json"));
             Environment.SetEnvironmentVariable("TALLALIO_PROVISIONING_URL", Servers.BaseUrl + "/ma/ca_provisioning.php");
             Environment.SetEnvironmentVariable("TALLALIO_SENTRY_DSN", "http://publickey@127.0.0.1:" + port + "/1");
+            // A first launch from the install referrer's link: the clipboard holds its parameters.
+            var clipboard = (global::Android.Content.ClipboardManager)global::Android.App.Application.Context.GetSystemService(global::Android.Content.Context.ClipboardService);
+            clipboard.PrimaryClip = global::Android.Content.ClipData.NewPlainText("referrer", "install_referrer=sys1&invite_h=firstlaunch");
             Launcher.Program.Start(Path.Combine(Path.GetTempPath(), "tallalio-tests-" + Guid.NewGuid().ToString("N")));
             Eventually(() => Activity.webviewloaded);
+            StartUrl = Activity.webview.Url;
+        }
+
+        public string StartUrl { get; }
+
+        public string AccountJson
+        {
+            get { return "{\"sip_user\":\"100\",\"sip_password\":\"pw\",\"sip_domain\":\"pbx.example\",\"wss_port\":\"8089\",\"push_url\":\"" + Servers.BaseUrl + "/push\"}"; }
+        }
+
+        /// <summary>
+        /// The web app page calls clientapp, as the launcher's "page" command.
+        /// </summary>
+        public string Page(string call)
+        {
+            return Launcher.Program.Execute("page " + call);
+        }
+
+        /// <summary>
+        /// The page's softphone set-up: the SIP client runs with the test account.
+        /// </summary>
+        public void ConfigureSoftphone()
+        {
+            if (Activity.sipClientHandler == null)
+            {
+                Page("SetPreferredSoftphoneType webrtc");
+                Eventually(() => Activity.sipClientHandler != null && Activity.webRtcClient != null);
+                Assert.Equal("True", Page("ConfigureNative " + AccountJson));
+            }
+            Eventually(() => Activity.sipClientHandler.sipAccountUser == "100");
+        }
+
+        public bool PageGot(string script)
+        {
+            lock (Activity.webview.Scripts)
+                return Activity.webview.Scripts.Contains(script);
         }
 
         public WebviewActivity Activity

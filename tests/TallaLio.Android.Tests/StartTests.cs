@@ -22,7 +22,8 @@ namespace TallaLio.Android.Tests
             Assert.Same(activity.BaseView, activity.ContentView);
             Assert.Equal(Resource.Id.webviewwrapper, activity.BaseView.Id);
             Assert.Same(activity.webview, activity.FindViewById<global::Android.Widget.LinearLayout>(Resource.Id.inside_webviewwrapper).GetChildAt(0));
-            Assert.Equal(app.Servers.BaseUrl + "/webapp/?app=tallalio", activity.webview.Url);
+            // The first launch's clipboard gave the invite hash.
+            Assert.Equal(app.Servers.BaseUrl + "/webapp/?app=tallalio&ih=firstlaunch", app.StartUrl);
             Assert.Contains("Signed in as webuser", activity.webview.Content);
 
             string uuid = File.ReadAllText(WebviewActivity.home + "/uuid");
@@ -35,7 +36,7 @@ namespace TallaLio.Android.Tests
                 "naSetUUID(\"" + uuid + "\")",
                 "naSetAppInfo(\"com.brilanor.tallalio\",\"1\",\"android\",\"False\",\"13\")"
             };
-            AppFixture.Eventually(() => expected.All(s => activity.webview.Scripts.Contains(s)));
+            AppFixture.Eventually(() => expected.All(app.PageGot));
         }
 
         [Fact]
@@ -71,12 +72,12 @@ namespace TallaLio.Android.Tests
         [Fact]
         public void LoggedErrorReachesTheSentryStore()
         {
-            // RelaySdp before any call has no WebRTC client: the exception goes to Logging.Error.
-            app.Activity.jsSIPjsinterface.RelaySdp("offer", "v=0");
+            // Bridge info that is not JSON: the exception goes to Logging.Error.
+            app.Activity.jsSIPjsinterface.RelayConfBridgeInfo("{bad", "[]");
             AppFixture.Eventually(() =>
             {
                 lock (app.Servers.SentryEvents)
-                    return app.Servers.SentryEvents.Any(e => e.Contains("Exception in RelaySdp") && e.Contains("\"level\":\"error\""));
+                    return app.Servers.SentryEvents.Any(e => e.Contains("Exception in RelayConfBridgeInfo") && e.Contains("\"level\":\"error\""));
             });
         }
     }

@@ -115,7 +115,7 @@ namespace TallaLio.Android
                         {
                             if (grantResults[i] == Permission.Granted)
                             {
-                                permissionArrGranted.Add(permissions[i]);
+                                permissionArrGranted.Add(permissions[i] == global::Android.Manifest.Permission.Camera ? "android.webkit.resource.VIDEO_CAPTURE" : "android.webkit.resource.AUDIO_CAPTURE");
                             }
                         }
 
