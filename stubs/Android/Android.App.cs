@@ -45,6 +45,7 @@ namespace Android.App
         public bool ShowWhenLocked { get; private set; }
         public bool TurnScreenOn { get; private set; }
         public bool IsFinishing { get; internal set; }
+        public bool IsResumed { get; internal set; }
         public View ContentView { get; private set; }
         public List<View> AddedContent { get; } = new List<View>();
 

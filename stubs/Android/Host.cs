@@ -174,6 +174,7 @@ namespace Stubs
                     running.Intent = intent;
                     running.IsFinishing = false;
                     running.OnNewIntent(intent);
+                    running.IsResumed = true;
                     running.OnResume();
                     return;
                 }
@@ -181,6 +182,7 @@ namespace Stubs
                 activity.Intent = intent;
                 Activities[intent.Component] = activity;
                 activity.OnCreate(null);
+                activity.IsResumed = true;
                 activity.OnResume();
             });
         }
@@ -217,6 +219,7 @@ namespace Stubs
         {
             RunOnMain(() =>
             {
+                activity.IsResumed = false;
                 activity.OnPause();
                 activity.OnStop();
             });

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -62,6 +63,40 @@ namespace TallaLio.Android.Tests
                 Assert.Equal("True", Page("ConfigureNative " + AccountJson));
             }
             Eventually(() => Activity.sipClientHandler.sipAccountUser == "100");
+        }
+
+        /// <summary>
+        /// The JsSIP page calls its clientapp, as the launcher's "sip" command.
+        /// </summary>
+        public string Sip(string call)
+        {
+            return Launcher.Program.Execute("sip " + call);
+        }
+
+        /// <summary>
+        /// The softphone is set up and its JsSIP page has loaded; no call is up.
+        /// </summary>
+        public void ReadyForCalls()
+        {
+            ConfigureSoftphone();
+            Eventually(() => Activity.jsSIPjsinterface.webViewLoaded);
+            Launcher.Program.Execute("js CallActive() false");
+            Launcher.Program.Execute("js CallHasVideo() false");
+            if (Activity.callScreen.Call != null && !Activity.callScreen.Call.Ended.HasValue)
+                Sip("JsSIPEventCall closed");
+            Eventually(() => Activity.callHandler.GetCurrentCallState() == SoftphoneCallState.Terminated);
+        }
+
+        public bool SipPageGot(string script)
+        {
+            lock (Activity.jsSIPwebview.Scripts)
+                return Activity.jsSIPwebview.Scripts.Contains(script);
+        }
+
+        public int SipPageCount(string script)
+        {
+            lock (Activity.jsSIPwebview.Scripts)
+                return Activity.jsSIPwebview.Scripts.Count(s => s == script);
         }
 
         public bool PageGot(string script)
