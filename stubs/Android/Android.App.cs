@@ -47,7 +47,16 @@ namespace Android.App
         public bool IsFinishing { get; internal set; }
         public bool IsResumed { get; internal set; }
         public View ContentView { get; private set; }
-        public List<View> AddedContent { get; } = new List<View>();
+
+        /// <summary>
+        /// The window's content frame: the content view and the views added over it.
+        /// </summary>
+        public ViewGroup ContentFrame { get; }
+
+        public Activity()
+        {
+            ContentFrame = new Android.Widget.FrameLayout(this);
+        }
 
         public Java.Lang.Class Class
         {
@@ -126,25 +135,20 @@ namespace Android.App
 
         public void SetContentView(View view)
         {
+            ContentFrame.RemoveAllViews();
+            ContentFrame.AddView(view);
             ContentView = view;
-            AddedContent.Clear();
         }
 
         public void AddContentView(View view, ViewGroup.LayoutParams @params)
         {
             view.LayoutParameters = @params;
-            AddedContent.Add(view);
+            ContentFrame.AddView(view);
         }
 
         public View FindViewById(int id)
         {
-            foreach (var root in new[] { ContentView }.Concat(AddedContent))
-            {
-                var found = root?.FindViewById(id);
-                if (found != null)
-                    return found;
-            }
-            return null;
+            return ContentFrame.FindViewById(id);
         }
 
         public T FindViewById<T>(int id) where T : View

@@ -241,7 +241,12 @@ namespace Android.Views
             if (oldW != Width || oldH != Height)
                 OnSizeChanged(Width, Height, oldW, oldH);
             LayoutChange?.Invoke(this, new LayoutChangeEventArgs(left, top, right, bottom, 0, 0, oldW, oldH));
+            LayoutChildren();
             Draw();
+        }
+
+        internal virtual void LayoutChildren()
+        {
         }
 
         public void Draw()
@@ -305,46 +310,83 @@ namespace Android.Views
         {
         }
 
+        // Locked so that the host can look at the tree while the main thread changes it.
+        private List<View> Children
+        {
+            get
+            {
+                lock (children)
+                    return children.ToList();
+            }
+        }
+
         public int ChildCount
         {
-            get { return children.Count; }
+            get { return Children.Count; }
         }
 
         public View GetChildAt(int index)
         {
-            return index >= 0 && index < children.Count ? children[index] : null;
+            var list = Children;
+            return index >= 0 && index < list.Count ? list[index] : null;
         }
 
         public virtual void AddView(View child)
         {
             if (child.Parent != null)
                 throw new InvalidOperationException("The specified child already has a parent. You must call removeView() on the child's parent first.");
-            children.Add(child);
+            lock (children)
+                children.Add(child);
             child.Parent = this;
         }
 
         public void RemoveView(View view)
         {
-            if (children.Remove(view))
+            bool removed;
+            lock (children)
+                removed = children.Remove(view);
+            if (removed)
                 view.Parent = null;
         }
 
         public void RemoveAllViews()
         {
-            foreach (var child in children)
-                child.Parent = null;
-            children.Clear();
+            foreach (var child in Children)
+                RemoveView(child);
         }
 
         public void BringChildToFront(View child)
         {
-            if (children.Remove(child))
-                children.Add(child);
+            lock (children)
+            {
+                if (children.Remove(child))
+                    children.Add(child);
+            }
         }
 
         public override View FindViewById(int id)
         {
-            return base.FindViewById(id) ?? children.Select(c => c.FindViewById(id)).FirstOrDefault(v => v != null);
+            return base.FindViewById(id) ?? Children.Select(c => c.FindViewById(id)).FirstOrDefault(v => v != null);
+        }
+
+        /// <summary>
+        /// Each child gets its layout size: the parent's for MatchParent, its own measured size
+        /// (at most the parent's) for WrapContent, else the size given.
+        /// </summary>
+        internal override void LayoutChildren()
+        {
+            foreach (var child in Children)
+            {
+                var lp = child.LayoutParameters;
+                child.Layout(0, 0, Size(lp?.Width, Width, child.MeasuredWidth), Size(lp?.Height, Height, child.MeasuredHeight));
+            }
+        }
+
+        private static int Size(int? spec, int parent, int measured)
+        {
+            if (spec == null || spec == LayoutParams.MatchParent)
+                return parent;
+            return spec == LayoutParams.WrapContent ? Math.Min(measured, parent) : spec.Value;
         }
 
         public class LayoutParams

@@ -331,7 +331,7 @@ namespace Android.Webkit
                 Url = url;
                 Content = content;
             }
-            Host.RunOnMain(() => Client?.OnPageFinished(this, url));
+            Host.Post(() => Client?.OnPageFinished(this, url));
         }
 
         /// <summary>
@@ -344,7 +344,7 @@ namespace Android.Webkit
                 Scripts.Add(script);
             string answer = PageAnswerer?.Invoke(this, script) ?? "null";
             if (resultCallback != null)
-                Host.RunOnMain(() => resultCallback.OnReceiveValue(new Java.Lang.String(answer)));
+                Host.Post(() => resultCallback.OnReceiveValue(new Java.Lang.String(answer)));
         }
 
         public bool CanGoBack()
@@ -364,7 +364,7 @@ namespace Android.Webkit
                 url = history[current];
                 Url = url;
             }
-            Host.RunOnMain(() => Client?.OnPageFinished(this, url));
+            Host.Post(() => Client?.OnPageFinished(this, url));
         }
 
         public HitTestResult GetHitTestResult()

@@ -143,6 +143,18 @@ namespace Stubs
             return value != null && value.StartsWith("@string/") ? Strings[ResourceId(value.Substring(1))] : value;
         }
 
+        /// <summary>
+        /// Queues work for the main thread, even when called on it.
+        /// </summary>
+        public static void Post(Action action)
+        {
+            var looper = Android.OS.Looper.MainLooper;
+            if (looper == null)
+                action();
+            else
+                looper.Post(action);
+        }
+
         public static void RunOnMain(Action action)
         {
             var looper = Android.OS.Looper.MainLooper;
@@ -308,8 +320,8 @@ namespace Stubs
             }
             RunOnMainAndWait(() =>
             {
-                foreach (var view in new[] { activity.ContentView }.Concat(activity.AddedContent).Where(v => v != null))
-                    Describe(view, 0);
+                for (int i = 0; i < activity.ContentFrame.ChildCount; i++)
+                    Describe(activity.ContentFrame.GetChildAt(i), 0);
             });
             lock (AlertDialog.Shown)
             {

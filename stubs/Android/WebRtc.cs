@@ -649,8 +649,21 @@ namespace Xam.WebRtc.Android
             return sender;
         }
 
+        private bool Closed(Action<string> fail)
+        {
+            lock (sync)
+            {
+                if (iceState != IceConnectionState.Closed)
+                    return false;
+            }
+            Signal(() => fail("InvalidStateError: the peer connection is closed"));
+            return true;
+        }
+
         public void CreateOffer(ISdpObserver sdpObserver, MediaConstraints constraints)
         {
+            if (Closed(sdpObserver.OnCreateFailure))
+                return;
             var kinds = Senders.Select(s => s.Track().Kind()).Distinct().Select((k, i) => (k, i.ToString()));
             string sdp = BuildSdp(kinds);
             Signal(() => sdpObserver.OnCreateSuccess(new SessionDescription(SessionDescription.SdpType.Offer, sdp)));
@@ -662,6 +675,8 @@ namespace Xam.WebRtc.Android
         /// </summary>
         public void CreateAnswer(ISdpObserver sdpObserver, MediaConstraints constraints)
         {
+            if (Closed(sdpObserver.OnCreateFailure))
+                return;
             var offer = RemoteDescription;
             if (offer == null || offer.Type != SessionDescription.SdpType.Offer)
             {
@@ -714,6 +729,8 @@ namespace Xam.WebRtc.Android
 
         public void SetLocalDescription(ISdpObserver sdpObserver, SessionDescription sdp)
         {
+            if (Closed(sdpObserver.OnSetFailure))
+                return;
             lock (sync)
                 LocalDescription = sdp;
             Signal(() =>
@@ -732,6 +749,8 @@ namespace Xam.WebRtc.Android
         /// </summary>
         public void SetRemoteDescription(ISdpObserver sdpObserver, SessionDescription sdp)
         {
+            if (Closed(sdpObserver.OnSetFailure))
+                return;
             lock (sync)
                 RemoteDescription = sdp;
             Signal(() =>

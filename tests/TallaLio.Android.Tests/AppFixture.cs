@@ -85,6 +85,14 @@ namespace TallaLio.Android.Tests
             if (Activity.callScreen.Call != null && !Activity.callScreen.Call.Ended.HasValue)
                 Sip("JsSIPEventCall closed");
             Eventually(() => Activity.callHandler.GetCurrentCallState() == SoftphoneCallState.Terminated);
+            // The last call's peer connection is gone before the next call's offer.
+            Activity.webRtcClient.Disconnect();
+            Eventually(() =>
+            {
+                string stats = null;
+                Activity.webRtcClient.GetStats(s => stats = s);
+                return stats == "";
+            });
         }
 
         public bool SipPageGot(string script)

@@ -154,7 +154,9 @@ namespace TallaLio.Android.Tests
         {
             Audio.SpeakerphoneOn = true;
             Established();
-            AppFixture.Eventually(() => View<TextView>(Resource.Id.duration).Text == "00:01" && View<TextView>(Resource.Id.callTime).Text == "00:01");
+            string shown = null;
+            AppFixture.Eventually(() => (shown = View<TextView>(Resource.Id.duration).Text).StartsWith("00:0") && shown != "00:00" && View<TextView>(Resource.Id.callTime).Text == shown);
+            AppFixture.Eventually(() => View<TextView>(Resource.Id.duration).Text != shown);
             Assert.Equal("Pågående samtal", CallNotification().Title);
             Assert.Equal(new[] { "Avsluta" }, CallNotification().Actions.Select(a => a.Title));
 
