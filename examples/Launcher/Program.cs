@@ -47,6 +47,9 @@ namespace Launcher
 
         public static void Start(string dataDir)
         {
+            // The app blocks pool threads (ringer, stats and provisioning waits); enough of them
+            // keep the rest of its work on time.
+            ThreadPool.SetMinThreads(32, 32);
             Host.Install(typeof(MainActivity).Assembly, AppContext.BaseDirectory, dataDir);
             WebView.PageAnswerer = (view, script) =>
             {

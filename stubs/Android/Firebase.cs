@@ -26,10 +26,26 @@ namespace Firebase.Messaging
     {
         public RemoteMessage(IDictionary<string, string> data)
         {
-            Data = data;
+            Data = new JavaMap(data);
         }
 
         public IDictionary<string, string> Data { get; }
+
+        /// <summary>
+        /// The data map as a Java map: a missing key reads as null.
+        /// </summary>
+        private sealed class JavaMap : Dictionary<string, string>, IDictionary<string, string>
+        {
+            public JavaMap(IDictionary<string, string> data) : base(data)
+            {
+            }
+
+            string IDictionary<string, string>.this[string key]
+            {
+                get { return TryGetValue(key, out var value) ? value : null; }
+                set { this[key] = value; }
+            }
+        }
     }
 
     public class FirebaseMessagingService : Service
@@ -60,6 +76,13 @@ namespace Firebase.Iid
         /// </summary>
         public string Token
         {
+            set
+            {
+                var store = Host.Store("firebase");
+                lock (store)
+                    store["token"] = value;
+                Host.Save("firebase");
+            }
             get
             {
                 var store = Host.Store("firebase");
@@ -192,12 +215,23 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Firebase hands the app a new token.
+        /// Firebase gives this install a new token and tells the app's messaging service.
         /// </summary>
         public static System.Threading.Tasks.Task NewToken(string token)
         {
+            Firebase.Iid.FirebaseInstanceId.Instance.Token = token;
             var service = Service<Firebase.Messaging.FirebaseMessagingService>();
             return System.Threading.Tasks.Task.Run(() => service.OnNewToken(token));
+        }
+
+        /// <summary>
+        /// Firebase gives this install a new token and tells the app's instance ID service.
+        /// </summary>
+        public static System.Threading.Tasks.Task RefreshToken(string token)
+        {
+            Firebase.Iid.FirebaseInstanceId.Instance.Token = token;
+            var service = Service<Firebase.Iid.FirebaseInstanceIdService>();
+            return System.Threading.Tasks.Task.Run(() => service.OnTokenRefresh());
         }
 
         private static T Service<T>() where T : Service

@@ -833,22 +833,26 @@ namespace Xam.WebRtc.Android
             Signal(() => callback.OnStatsDelivered(new RTCStatsReport(map)));
         }
 
+        /// <summary>
+        /// Blocks until the callbacks already queued have run, then reports the closed states on
+        /// the calling thread, before it returns.
+        /// </summary>
         public void Close()
         {
             bool wasOpen;
+            Task pending;
             lock (sync)
             {
                 wasOpen = iceState != IceConnectionState.Closed;
                 iceState = IceConnectionState.Closed;
+                pending = signalling;
             }
+            pending.Wait();
             if (wasOpen)
             {
-                Signal(() =>
-                {
-                    observer.OnIceConnectionChange(IceConnectionState.Closed);
-                    observer.OnConnectionChange(PeerConnectionState.Closed);
-                    observer.OnSignalingChange(SignalingState.Closed);
-                });
+                observer.OnIceConnectionChange(IceConnectionState.Closed);
+                observer.OnConnectionChange(PeerConnectionState.Closed);
+                observer.OnSignalingChange(SignalingState.Closed);
             }
         }
     }

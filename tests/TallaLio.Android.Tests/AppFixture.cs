@@ -93,6 +93,7 @@ namespace TallaLio.Android.Tests
                 Activity.webRtcClient.GetStats(s => stats = s);
                 return stats == "";
             });
+            Thread.Sleep(100);
         }
 
         public bool SipPageGot(string script)
@@ -105,6 +106,15 @@ namespace TallaLio.Android.Tests
         {
             lock (Activity.jsSIPwebview.Scripts)
                 return Activity.jsSIPwebview.Scripts.Count(s => s == script);
+        }
+
+        /// <summary>
+        /// The scripts a page got so far (the main thread adds to them meanwhile).
+        /// </summary>
+        public static System.Collections.Generic.List<string> Scripts(global::Android.Webkit.WebView view)
+        {
+            lock (view.Scripts)
+                return view.Scripts.ToList();
         }
 
         public bool PageGot(string script)

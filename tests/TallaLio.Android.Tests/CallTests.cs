@@ -143,10 +143,10 @@ namespace TallaLio.Android.Tests
             AppFixture.Eventually(() => View<TextView>(Resource.Id.callStatus).Text == "Startar samtal..." && View<LinearLayout>(Resource.Id.CallBar).Visibility == ViewStates.Visible);
             Assert.Equal(ViewStates.Gone, View<LinearLayout>(Resource.Id.callScreen).Visibility);
 
-            int calls = activity.jsSIPwebview.Scripts.Count(s => s.StartsWith("StartCall("));
+            int calls = AppFixture.Scripts(activity.jsSIPwebview).Count(s => s.StartsWith("StartCall("));
             app.Page("Dial 0707654321");
             AppFixture.Eventually(() => View<LinearLayout>(Resource.Id.callScreen).Visibility == ViewStates.Visible);
-            Assert.Equal(calls, activity.jsSIPwebview.Scripts.Count(s => s.StartsWith("StartCall(")));
+            Assert.Equal(calls, AppFixture.Scripts(activity.jsSIPwebview).Count(s => s.StartsWith("StartCall(")));
         }
 
         [Fact]

@@ -82,16 +82,17 @@ namespace TallaLio.Android.Tests
         [Fact]
         public void OfferIsAnsweredAfterGatheringAndTheConnectionStateReachesThePage()
         {
-            int up = activity.webview.Scripts.Count(s => s == "naCallStateChanged(true)");
+            int up = AppFixture.Scripts(activity.webview).Count(s => s == "naCallStateChanged(true)");
+            int answers = AppFixture.Scripts(activity.jsSIPwebview).Count(s => s.StartsWith("naSendSessionDescription(\"Answer\""));
             app.Sip("RelaySdp offer " + JsonConvert.SerializeObject(CallTests.Offer));
-            AppFixture.Eventually(() => activity.jsSIPwebview.Scripts.Any(s => s.StartsWith("naSendSessionDescription(\"Answer\"")));
-            var scripts = activity.jsSIPwebview.Scripts.ToList();
+            AppFixture.Eventually(() => AppFixture.Scripts(activity.jsSIPwebview).Count(s => s.StartsWith("naSendSessionDescription(\"Answer\"")) > answers);
+            var scripts = AppFixture.Scripts(activity.jsSIPwebview).ToList();
             string answer = scripts.Last(s => s.StartsWith("naSendSessionDescription(\"Answer\""));
             Assert.Contains(@"m=audio\ 9", answer);
             Assert.Contains(@"a=msid:", answer);
             Assert.True(scripts.LastIndexOf("naIceGatheringStateChange(\"gathering\")") < scripts.LastIndexOf("naIceGatheringStateChange(\"complete\")"));
             Assert.True(scripts.LastIndexOf("naIceGatheringStateChange(\"complete\")") < scripts.LastIndexOf(answer));
-            AppFixture.Eventually(() => activity.webview.Scripts.Count(s => s == "naCallStateChanged(true)") > up);
+            AppFixture.Eventually(() => AppFixture.Scripts(activity.webview).Count(s => s == "naCallStateChanged(true)") > up);
 
             string stats = null;
             activity.webRtcClient.GetStats(s => stats = s);
@@ -100,19 +101,20 @@ namespace TallaLio.Android.Tests
             Assert.Contains("RTCInboundRTPVideoStream", stats);
             Assert.DoesNotContain("AudioStream", stats);
 
-            int down = activity.webview.Scripts.Count(s => s == "naCallStateChanged(false)");
+            int down = AppFixture.Scripts(activity.webview).Count(s => s == "naCallStateChanged(false)");
             activity.webRtcClient.Disconnect();
-            AppFixture.Eventually(() => activity.webview.Scripts.Count(s => s == "naCallStateChanged(false)") > down);
+            AppFixture.Eventually(() => AppFixture.Scripts(activity.webview).Count(s => s == "naCallStateChanged(false)") > down);
             stats = null;
             activity.webRtcClient.GetStats(s => stats = s);
             Assert.Equal("", stats);
 
             // An offer of our own, then the remote answer.
+            int offers = AppFixture.Scripts(activity.jsSIPwebview).Count(s => s.StartsWith("naSendSessionDescription(\"Offer\""));
             app.Sip("MakeOffer");
-            AppFixture.Eventually(() => activity.jsSIPwebview.Scripts.Any(s => s.StartsWith("naSendSessionDescription(\"Offer\"")));
-            up = activity.webview.Scripts.Count(s => s == "naCallStateChanged(true)");
+            AppFixture.Eventually(() => AppFixture.Scripts(activity.jsSIPwebview).Count(s => s.StartsWith("naSendSessionDescription(\"Offer\"")) > offers);
+            up = AppFixture.Scripts(activity.webview).Count(s => s == "naCallStateChanged(true)");
             app.Sip("RelaySdp answer " + JsonConvert.SerializeObject(CallTests.Offer));
-            AppFixture.Eventually(() => activity.webview.Scripts.Count(s => s == "naCallStateChanged(true)") > up);
+            AppFixture.Eventually(() => AppFixture.Scripts(activity.webview).Count(s => s == "naCallStateChanged(true)") > up);
             activity.webRtcClient.Disconnect();
         }
 
@@ -229,9 +231,9 @@ namespace TallaLio.Android.Tests
             AppFixture.Eventually(() => activity.webRtcClient.MicrophoneIsEnabled());
 
             Execute("tap mute_microphone");
-            AppFixture.Eventually(() => activity.webview.Scripts.Any(s => s.StartsWith("naSendConfbridgeCommand(\"conf1\",\"ConfbridgeMute\",") && s.Contains("PJSIP/100-01")));
+            AppFixture.Eventually(() => AppFixture.Scripts(activity.webview).Any(s => s.StartsWith("naSendConfbridgeCommand(\"conf1\",\"ConfbridgeMute\",") && s.Contains("PJSIP/100-01")));
             Execute("tap mute_microphone");
-            AppFixture.Eventually(() => activity.webview.Scripts.Any(s => s.StartsWith("naSendConfbridgeCommand(\"conf1\",\"ConfbridgeUnmute\",")));
+            AppFixture.Eventually(() => AppFixture.Scripts(activity.webview).Any(s => s.StartsWith("naSendConfbridgeCommand(\"conf1\",\"ConfbridgeUnmute\",")));
             Execute("tap toggle_camera");
             Assert.True(app.SipPageGot("naSendVideoMutedMessage(\"true\",\"c0\")"));
             Execute("tap toggle_camera");

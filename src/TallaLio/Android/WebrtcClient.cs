@@ -1288,6 +1288,7 @@ namespace TallaLio.Android
         // Keep only one instance of peerconnection in your app.
         private PeerConnection SetupPeerConnection()
         {
+            _currentIceGatheringState = PeerConnection.IceGatheringState.New;
 
             // The connection uses Unified Plan, pre-gathers 2 ICE candidates, and disables IPv6
             // and TCP candidates. It gathers only UDP over IPv4.
