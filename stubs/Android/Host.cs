@@ -41,13 +41,13 @@ namespace Android.OS
         }
 
         // Runs posted work on the calling thread, which becomes the main thread, until the token
-        // is cancelled or, with a timeout, until the queue has stayed empty that long.
-        public void Loop(CancellationToken token, int idleMillis = Timeout.Infinite)
+        // is cancelled.
+        public void Loop(CancellationToken token)
         {
             threadId = Environment.CurrentManagedThreadId;
             try
             {
-                while (queue.TryTake(out var action, idleMillis, token))
+                while (queue.TryTake(out var action, Timeout.Infinite, token))
                 {
                     try
                     {

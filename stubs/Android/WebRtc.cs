@@ -598,15 +598,6 @@ namespace Xam.WebRtc.Android
             }
         }
 
-        public IList<IceCandidate> RemoteCandidates
-        {
-            get
-            {
-                lock (sync)
-                    return remoteCandidates.ToList();
-            }
-        }
-
         private void Signal(Action action)
         {
             lock (sync)

@@ -112,6 +112,17 @@ namespace TallaLio.Android.Tests
             Assert.Equal(new[] { "Svara", "Avvisa" }, CallNotification().Actions.Select(a => a.Title));
             AppFixture.Eventually(() => View<LinearLayout>(Resource.Id.answerWrapper).Visibility == ViewStates.Visible);
 
+            // Closed, the call screen comes back from the top bar and from the notification.
+            var callScreen = View<LinearLayout>(Resource.Id.callScreen);
+            Launcher.Program.Execute("tap closeButton");
+            AppFixture.Eventually(() => callScreen.Visibility == ViewStates.Gone);
+            Launcher.Program.Execute("tap CallBar");
+            AppFixture.Eventually(() => callScreen.Visibility == ViewStates.Visible);
+            Launcher.Program.Execute("tap closeButton");
+            AppFixture.Eventually(() => callScreen.Visibility == ViewStates.Gone);
+            Launcher.Program.Execute("tap :" + CallHandler.NotificationSoftphoneCall);
+            AppFixture.Eventually(() => callScreen.Visibility == ViewStates.Visible);
+
             Launcher.Program.Execute("tap answerButton");
             AppFixture.Eventually(() => app.SipPageGot("AnswerCall()"));
             Assert.Null(Ringtone.Playing);
