@@ -65,6 +65,20 @@ namespace TallaLio.Android.Tests
             Eventually(() => Activity.sipClientHandler.sipAccountUser == "100");
         }
 
+        public global::Android.App.NotificationManager Tray
+        {
+            get { return (global::Android.App.NotificationManager)Activity.GetSystemService(global::Android.Content.Context.NotificationService); }
+        }
+
+        /// <summary>
+        /// The notification in the tray under that tag and id, or null.
+        /// </summary>
+        public global::Android.App.Notification Posted(string tag, int id)
+        {
+            lock (Tray.Posted)
+                return Tray.Posted.TryGetValue((tag, id), out var n) ? n : null;
+        }
+
         /// <summary>
         /// The JsSIP page calls its clientapp, as the launcher's "sip" command.
         /// </summary>

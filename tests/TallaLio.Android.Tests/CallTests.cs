@@ -31,11 +31,6 @@ namespace TallaLio.Android.Tests
             return activity.BaseView.FindViewById<T>(id);
         }
 
-        private NotificationManager Tray
-        {
-            get { return (NotificationManager)activity.GetSystemService(Context.NotificationService); }
-        }
-
         private AudioManager Audio
         {
             get { return (AudioManager)activity.GetSystemService(Context.AudioService); }
@@ -43,8 +38,7 @@ namespace TallaLio.Android.Tests
 
         private Notification CallNotification()
         {
-            lock (Tray.Posted)
-                return Tray.Posted.TryGetValue((null, CallHandler.NotificationSoftphoneCall), out var n) ? n : null;
+            return app.Posted(null, CallHandler.NotificationSoftphoneCall);
         }
 
         private void Established()
@@ -84,12 +78,12 @@ namespace TallaLio.Android.Tests
                 Launcher.Program.Execute("js CallHasVideo() false");
             }
 
-            Tray.Notify(7, new Notification());
+            app.Tray.Notify(7, new Notification());
             int registers = app.SipPageCount("Register()");
             Host.Launch();
             AppFixture.Eventually(() => app.SipPageCount("Register()") > registers && !partial.IsHeld);
-            lock (Tray.Posted)
-                Assert.Empty(Tray.Posted);
+            lock (app.Tray.Posted)
+                Assert.Empty(app.Tray.Posted);
         }
 
         [Fact]

@@ -21,17 +21,6 @@ namespace TallaLio.Android.Tests
             activity = app.Activity;
         }
 
-        private NotificationManager Tray
-        {
-            get { return (NotificationManager)activity.GetSystemService(Context.NotificationService); }
-        }
-
-        private Notification Posted(string tag, int id)
-        {
-            lock (Tray.Posted)
-                return Tray.Posted.TryGetValue((tag, id), out var n) ? n : null;
-        }
-
         private string Uuid
         {
             get { return System.IO.File.ReadAllText(WebviewActivity.home + "/uuid"); }
@@ -81,12 +70,12 @@ namespace TallaLio.Android.Tests
             try
             {
                 Launcher.Program.Execute("push action=register");
-                AppFixture.Eventually(() => Posted(null, CallHandler.IncomingCallServiceNotificationId) != null);
-                Assert.Equal(new[] { "Svara" }, Posted(null, CallHandler.IncomingCallServiceNotificationId).Actions.Select(a => a.Title));
+                AppFixture.Eventually(() => app.Posted(null, CallHandler.IncomingCallServiceNotificationId) != null);
+                Assert.Equal(new[] { "Svara" }, app.Posted(null, CallHandler.IncomingCallServiceNotificationId).Actions.Select(a => a.Title));
 
                 Launcher.Program.Execute("tap :" + CallHandler.IncomingCallServiceNotificationId);
                 AppFixture.Eventually(() => WebviewActivity.pushWakeup && full.IsHeld);
-                AppFixture.Eventually(() => Posted(null, CallHandler.IncomingCallServiceNotificationId) == null);
+                AppFixture.Eventually(() => app.Posted(null, CallHandler.IncomingCallServiceNotificationId) == null);
 
                 // Woken by push, the app keeps its registration when it goes to the background.
                 Launcher.Program.Execute("js Registered() true");
@@ -97,7 +86,7 @@ namespace TallaLio.Android.Tests
                 Launcher.Program.Execute("js Registered() false");
 
                 Launcher.Program.Execute("push action=register");
-                AppFixture.Eventually(() => Posted(null, CallHandler.IncomingCallServiceNotificationId) != null);
+                AppFixture.Eventually(() => app.Posted(null, CallHandler.IncomingCallServiceNotificationId) != null);
                 Launcher.Program.Execute("tap :" + CallHandler.IncomingCallServiceNotificationId + ":Svara");
                 AppFixture.Eventually(() => activity.callHandler.PendingAutoAnswer);
                 int answers = app.SipPageCount("AnswerCall()");
@@ -123,24 +112,24 @@ namespace TallaLio.Android.Tests
         public void MessagesPostNotificationsThatOpenTheMessagesPage()
         {
             Launcher.Program.Execute("push c-alert-type=new_message c-alert-body=Hej c-alert-title=Anna c-alert-tag=t1 c-alert-channelid=chat c-alert-channelname=Chatt c-alert-channeldescription=Samtal");
-            var message = Posted("t1", 2222);
+            var message = app.Posted("t1", 2222);
             Assert.Equal(("chat", "Anna", "Hej"), (message.ChannelId, message.Title, message.Text));
-            Assert.Equal(("Chatt", "Samtal"), (Tray.Channels["chat"].Name, Tray.Channels["chat"].Description));
+            Assert.Equal(("Chatt", "Samtal"), (app.Tray.Channels["chat"].Name, app.Tray.Channels["chat"].Description));
 
             Launcher.Program.Execute("push c-alert-type=new_message c-alert-body=Igen c-alert-tag=t1 c-alert-channelid=chat");
-            Assert.Equal("Igen", Posted("t1", 2222).Text);
+            Assert.Equal("Igen", app.Posted("t1", 2222).Text);
             Launcher.Program.Execute("push c-alert-type=new_message c-alert-body=Hallå");
-            var defaults = Posted("tag", 2222);
+            var defaults = app.Posted("tag", 2222);
             Assert.Equal(("Meddelanden", "Meddelande"), (defaults.ChannelId, defaults.Title));
-            Assert.Equal("Meddelanden", Tray.Channels["Meddelanden"].Name);
-            Assert.NotNull(Posted("t1", 2222));
+            Assert.Equal("Meddelanden", app.Tray.Channels["Meddelanden"].Name);
+            Assert.NotNull(app.Posted("t1", 2222));
 
             Launcher.Program.Execute("push c-alert-type=new_message c-alert-tag=t2");
-            Assert.Null(Posted("t2", 2222));
+            Assert.Null(app.Posted("t2", 2222));
 
             Launcher.Program.Execute("tap t1:2222");
             AppFixture.Eventually(() => activity.Intent.Action == "OPEN_PAGE_Messages" && activity.IsResumed);
-            Assert.Null(Posted("t1", 2222));
+            Assert.Null(app.Posted("t1", 2222));
         }
     }
 }
