@@ -578,6 +578,8 @@ namespace Xam.WebRtc.Android
         private Task signalling = Task.CompletedTask;
         private IceConnectionState iceState = IceConnectionState.New;
         private long sessionVersion;
+        private bool gathered;
+        private const string Candidate = "candidate:1 1 udp 2122260223 127.0.0.1 9 typ host";
 
         internal PeerConnection(RTCConfiguration configuration, IObserver observer)
         {
@@ -655,14 +657,14 @@ namespace Xam.WebRtc.Android
         {
             if (Closed(sdpObserver.OnCreateFailure))
                 return;
-            var kinds = Senders.Select(s => s.Track().Kind()).Distinct().Select((k, i) => (k, i.ToString()));
+            var kinds = Senders.Select(s => s.Track().Kind()).Distinct().Select((k, i) => (k, i.ToString(), (List<string>)null));
             string sdp = BuildSdp(kinds);
             Signal(() => sdpObserver.OnCreateSuccess(new SessionDescription(SessionDescription.SdpType.Offer, sdp)));
         }
 
         /// <summary>
-        /// Answers each media section of the remote offer, with a local track of its kind where
-        /// one is added.
+        /// Answers each media section of the remote offer with its payload types, in the direction
+        /// that answers the offered one, sending a local track of its kind where one is added.
         /// </summary>
         public void CreateAnswer(ISdpObserver sdpObserver, MediaConstraints constraints)
         {
@@ -674,39 +676,70 @@ namespace Xam.WebRtc.Android
                 Signal(() => sdpObserver.OnCreateFailure("CreateAnswer called without a remote offer"));
                 return;
             }
-            var sections = Sections(offer.Description).Select(s => (s.Kind, s.Mid));
-            string sdp = BuildSdp(sections);
+            string sdp = BuildSdp(Sections(offer.Description));
             Signal(() => sdpObserver.OnCreateSuccess(new SessionDescription(SessionDescription.SdpType.Answer, sdp)));
         }
 
-        private string BuildSdp(IEnumerable<(string Kind, string Mid)> sections)
+        private string BuildSdp(IEnumerable<(string Kind, string Mid, List<string> Offered)> sections)
         {
             var list = sections.ToList();
             var unused = Senders.ToList();
             var sdp = new StringBuilder();
             sdp.Append("v=0\r\no=- ").Append(GetHashCode()).Append(' ').Append(++sessionVersion).Append(" IN IP4 127.0.0.1\r\ns=-\r\nt=0 0\r\n");
             sdp.Append("a=group:BUNDLE ").Append(string.Join(" ", list.Select(s => s.Mid))).Append("\r\n");
-            foreach (var (kind, mid) in list)
+            foreach (var (kind, mid, offered) in list)
             {
                 var sender = unused.FirstOrDefault(s => s.Track().Kind() == kind);
-                unused.Remove(sender);
-                sdp.Append("m=").Append(kind).Append(kind == "audio" ? " 9 UDP/TLS/RTP/SAVPF 111\r\n" : " 9 UDP/TLS/RTP/SAVPF 96\r\n");
+                string direction = Direction(offered, sender != null);
+                if (direction.StartsWith("send"))
+                    unused.Remove(sender);
+                else
+                    sender = null;
+                string[] formats = offered == null ? new[] { kind == "audio" ? "111" : "96" } : offered[0].Split(' ').Skip(3).ToArray();
+                sdp.Append("m=").Append(kind).Append(" 9 UDP/TLS/RTP/SAVPF ").Append(string.Join(" ", formats)).Append("\r\n");
                 sdp.Append("c=IN IP4 0.0.0.0\r\na=mid:").Append(mid).Append("\r\n");
-                sdp.Append(sender != null ? "a=sendrecv\r\n" : "a=recvonly\r\n");
+                sdp.Append("a=").Append(direction).Append("\r\n");
                 if (sender != null)
                     sdp.Append("a=msid:").Append(sender.StreamIds.FirstOrDefault() ?? "-").Append(' ').Append(sender.Track().Id()).Append("\r\n");
-                sdp.Append(kind == "audio" ? "a=rtpmap:111 opus/48000/2\r\n" : "a=rtpmap:96 VP8/90000\r\n");
+                if (offered == null)
+                    sdp.Append(kind == "audio" ? "a=rtpmap:111 opus/48000/2\r\n" : "a=rtpmap:96 VP8/90000\r\n");
+                else
+                    foreach (var line in offered.Where(l => formats.Any(f => l.StartsWith("a=rtpmap:" + f + " ") || l.StartsWith("a=fmtp:" + f + " "))))
+                        sdp.Append(line).Append("\r\n");
             }
             return sdp.ToString();
         }
 
+        /// <summary>
+        /// Our direction for a section: sendrecv in an offer; in an answer, what answers the
+        /// offered direction (sendrecv when none is given), sending only with a local track.
+        /// </summary>
+        private static string Direction(List<string> offered, bool hasTrack)
+        {
+            string direction = offered?.FirstOrDefault(l => l == "a=sendrecv" || l == "a=sendonly" || l == "a=recvonly" || l == "a=inactive")?.Substring(2);
+            switch (direction)
+            {
+                case "sendonly":
+                    return "recvonly";
+                case "recvonly":
+                    return hasTrack ? "sendonly" : "inactive";
+                case "inactive":
+                    return "inactive";
+                default:
+                    return hasTrack ? "sendrecv" : "recvonly";
+            }
+        }
+
+        /// <summary>
+        /// Each media section: its kind, its mid (else its index) and its lines, the m-line first.
+        /// </summary>
         private static List<(string Kind, string Mid, List<string> Lines)> Sections(string sdp)
         {
             var sections = new List<(string, string, List<string>)>();
             foreach (var line in sdp.Split('\n').Select(l => l.TrimEnd('\r')))
             {
                 if (line.StartsWith("m="))
-                    sections.Add((line.Substring(2).Split(' ')[0], sections.Count.ToString(), new List<string>()));
+                    sections.Add((line.Substring(2).Split(' ')[0], sections.Count.ToString(), new List<string> { line }));
                 else if (sections.Count > 0)
                 {
                     var last = sections[sections.Count - 1];
@@ -718,18 +751,50 @@ namespace Xam.WebRtc.Android
             return sections;
         }
 
+        /// <summary>
+        /// The description with the gathered candidate under each media section, as a device's
+        /// local description holds them once gathering is complete.
+        /// </summary>
+        private static SessionDescription WithCandidates(SessionDescription description)
+        {
+            string sdp = description.Description;
+            var text = new StringBuilder(sdp.Substring(0, sdp.IndexOf("\r\nm=") + 2));
+            foreach (var section in Sections(sdp))
+                text.Append(string.Join("\r\n", section.Lines.Where(l => l != ""))).Append("\r\na=").Append(Candidate).Append("\r\n");
+            return new SessionDescription(description.Type, text.ToString());
+        }
+
+        /// <summary>
+        /// The first local description starts ICE gathering: a host candidate for each media
+        /// section, then Complete. A connection gathers once; later descriptions carry the
+        /// candidates already gathered.
+        /// </summary>
         public void SetLocalDescription(ISdpObserver sdpObserver, SessionDescription sdp)
         {
             if (Closed(sdpObserver.OnSetFailure))
                 return;
+            bool gather;
             lock (sync)
-                LocalDescription = sdp;
+            {
+                gather = !gathered;
+                gathered = true;
+                LocalDescription = gather ? sdp : WithCandidates(sdp);
+            }
             Signal(() =>
             {
                 sdpObserver.OnSetSuccess();
                 observer.OnSignalingChange(sdp.Type == SessionDescription.SdpType.Offer ? SignalingState.HaveLocalOffer : SignalingState.Stable);
+                if (!gather)
+                    return;
                 observer.OnIceGatheringChange(IceGatheringState.Gathering);
-                observer.OnIceCandidate(new IceCandidate("0", 0, "candidate:1 1 udp 2122260223 127.0.0.1 9 typ host"));
+                var sections = Sections(sdp.Description);
+                for (int i = 0; i < sections.Count; i++)
+                    observer.OnIceCandidate(new IceCandidate(sections[i].Mid, i, Candidate));
+                lock (sync)
+                {
+                    if (LocalDescription == sdp)
+                        LocalDescription = WithCandidates(sdp);
+                }
                 observer.OnIceGatheringChange(IceGatheringState.Complete);
             });
             Signal(ConnectWhenReady);
@@ -737,11 +802,17 @@ namespace Xam.WebRtc.Android
 
         /// <summary>
         /// The remote streams are those its msid lines name; streams no longer named are removed.
+        /// Text without a v= line or a media section is refused.
         /// </summary>
         public void SetRemoteDescription(ISdpObserver sdpObserver, SessionDescription sdp)
         {
             if (Closed(sdpObserver.OnSetFailure))
                 return;
+            if (!sdp.Description.Split('\n').Any(l => l.StartsWith("v=")) || Sections(sdp.Description).Count == 0)
+            {
+                Signal(() => sdpObserver.OnSetFailure("SessionDescription is invalid: no v= line or no media section"));
+                return;
+            }
             lock (sync)
                 RemoteDescription = sdp;
             Signal(() =>

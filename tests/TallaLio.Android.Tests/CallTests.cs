@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Android.App;
@@ -160,8 +162,19 @@ namespace TallaLio.Android.Tests
             Audio.SpeakerphoneOn = true;
             Established();
             string shown = null;
-            AppFixture.Eventually(() => (shown = View<TextView>(Resource.Id.duration).Text).StartsWith("00:0") && shown != "00:00" && View<TextView>(Resource.Id.callTime).Text == shown);
-            AppFixture.Eventually(() => View<TextView>(Resource.Id.duration).Text != shown);
+            AppFixture.Eventually(() => (shown = View<TextView>(Resource.Id.duration).Text).StartsWith("00:0") && View<TextView>(Resource.Id.callTime).Text == shown);
+            // Read ten times a second, the duration shows each second once, in order.
+            var seen = new List<string> { shown };
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 3500)
+            {
+                if (View<TextView>(Resource.Id.duration).Text != seen.Last())
+                    seen.Add(View<TextView>(Resource.Id.duration).Text);
+                Thread.Sleep(100);
+            }
+            int[] seconds = seen.Select(t => int.Parse(t.Substring(0, 2)) * 60 + int.Parse(t.Substring(3))).ToArray();
+            Assert.True(seconds.Length >= 3, string.Join(" ", seen));
+            Assert.Equal(Enumerable.Range(seconds[0], seconds.Length), seconds);
             Assert.Equal("Pågående samtal", CallNotification().Title);
             Assert.Equal(new[] { "Avsluta" }, CallNotification().Actions.Select(a => a.Title));
 

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using Android.Content.Res;
 using Orientation = Android.Widget.Orientation;
 using Android.Views;
@@ -90,9 +91,16 @@ namespace TallaLio.Android.Tests
             string answer = scripts.Last(s => s.StartsWith("naSendSessionDescription(\"Answer\""));
             Assert.Contains(@"m=audio\ 9", answer);
             Assert.Contains(@"a=msid:", answer);
+            Assert.Contains(@"a=candidate:", answer);
             Assert.True(scripts.LastIndexOf("naIceGatheringStateChange(\"gathering\")") < scripts.LastIndexOf("naIceGatheringStateChange(\"complete\")"));
             Assert.True(scripts.LastIndexOf("naIceGatheringStateChange(\"complete\")") < scripts.LastIndexOf(answer));
             AppFixture.Eventually(() => AppFixture.Scripts(activity.webview).Count(s => s == "naCallStateChanged(true)") > up);
+
+            // A re-offer on the gathered connection is answered once, at once.
+            app.Sip("RelaySdp offer " + JsonConvert.SerializeObject(CallTests.Offer));
+            AppFixture.Eventually(() => AppFixture.Scripts(activity.jsSIPwebview).Count(s => s.StartsWith("naSendSessionDescription(\"Answer\"")) == answers + 2);
+            Thread.Sleep(300);
+            Assert.Equal(answers + 2, AppFixture.Scripts(activity.jsSIPwebview).Count(s => s.StartsWith("naSendSessionDescription(\"Answer\"")));
 
             string stats = null;
             activity.webRtcClient.GetStats(s => stats = s);
@@ -116,6 +124,15 @@ namespace TallaLio.Android.Tests
             app.Sip("RelaySdp answer " + JsonConvert.SerializeObject(CallTests.Offer));
             AppFixture.Eventually(() => AppFixture.Scripts(activity.webview).Count(s => s == "naCallStateChanged(true)") > up);
             activity.webRtcClient.Disconnect();
+
+            // Text that is no session description is refused: no answer, and the call stays down.
+            Thread.Sleep(100);
+            up = AppFixture.Scripts(activity.webview).Count(s => s == "naCallStateChanged(true)");
+            answers = AppFixture.Scripts(activity.jsSIPwebview).Count(s => s.StartsWith("naSendSessionDescription("));
+            app.Sip("RelaySdp offer \"hello, no sdp here\"");
+            Thread.Sleep(500);
+            Assert.Equal(answers, AppFixture.Scripts(activity.jsSIPwebview).Count(s => s.StartsWith("naSendSessionDescription(")));
+            Assert.Equal(up, AppFixture.Scripts(activity.webview).Count(s => s == "naCallStateChanged(true)"));
         }
 
         [Fact]

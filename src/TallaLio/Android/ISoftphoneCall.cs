@@ -27,11 +27,12 @@ namespace TallaLio.Android
 
     /// <summary>
     /// One call as the call screen, top bar and notification show it. Times are in UTC; while
-    /// answered, a one-second tick raises a "time" update.
+    /// answered, a one-second tick raises a "time" update, half-way through each second of the
+    /// call so that each second shows once, in order.
     /// </summary>
     public class SoftphoneCall
     {
-        private System.Timers.Timer tick;
+        private System.Threading.Timer tick;
 
         public SoftphoneCall(object call, string displayName, string otherPart)
         {
@@ -67,16 +68,14 @@ namespace TallaLio.Android
         public void SetAnswered()
         {
             Answered = DateTime.UtcNow;
-            tick = new System.Timers.Timer(1000);
-            tick.Elapsed += (sender, e) => InvalidateEvent?.Invoke(new CallInvalidateEventArgs { TypeOfUpdate = "time" });
-            tick.Start();
+            tick = new System.Threading.Timer(state => InvalidateEvent?.Invoke(new CallInvalidateEventArgs { TypeOfUpdate = "time" }), null, 1500, 1000);
             Invalidate();
         }
 
         public void SetEnded()
         {
             Ended = DateTime.UtcNow;
-            tick?.Stop();
+            tick?.Dispose();
             tick = null;
             Invalidate();
         }
