@@ -104,6 +104,8 @@ namespace Stubs
             Directory.CreateDirectory(dataDir);
             Directory.CreateDirectory(Path.Combine(dataDir, "files"));
             Environment.SetEnvironmentVariable("HOME", Path.Combine(dataDir, "files"));
+            // The app's Personal folder is its files folder, as on a device.
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.GetFullPath(Path.Combine(dataDir, "files")));
             XNamespace a = "http://schemas.android.com/apk/res/android";
             var manifest = XDocument.Load(Path.Combine(appDir, "Properties", "AndroidManifest.xml")).Root;
             foreach (var type in app.GetTypes())

@@ -1,5 +1,9 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Stubs;
 using TallaLio.Common;
 using Xunit;
 
@@ -26,7 +30,8 @@ namespace TallaLio.Android.Tests
             Assert.Equal(app.Servers.BaseUrl + "/webapp/?app=tallalio&ih=firstlaunch", app.StartUrl);
             Assert.Contains("Signed in as webuser", activity.webview.Content);
 
-            string uuid = File.ReadAllText(WebviewActivity.home + "/uuid");
+            // The app's files stay in its data folder.
+            string uuid = File.ReadAllText(Path.Combine(Host.DataDir, "files", "baresip", "uuid"));
             string token = Firebase.Iid.FirebaseInstanceId.Instance.Token;
             string[] expected =
             {
@@ -66,6 +71,48 @@ namespace TallaLio.Android.Tests
             finally
             {
                 activity.appidentifier = known;
+            }
+        }
+
+        [Fact]
+        public void AfterARestartErrorReportsNameTheStoredAccount()
+        {
+            app.ConfigureSoftphone();
+            // The launcher starts the app again on a copy of its data folder.
+            string data = Path.Combine(Path.GetTempPath(), "tallalio-tests-" + Guid.NewGuid().ToString("N"));
+            foreach (string file in Directory.GetFiles(Host.DataDir, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(data, Path.GetRelativePath(Host.DataDir, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Launcher.dll"), data }) { RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var launcher = Process.Start(start))
+            {
+                int errors = 0;
+                launcher.OutputDataReceived += (sender, e) =>
+                {
+                    if (e.Data?.StartsWith("error:") == true)
+                        Interlocked.Increment(ref errors);
+                };
+                launcher.BeginOutputReadLine();
+                // Again until the web app page has loaded and takes the call.
+                AppFixture.Eventually(() =>
+                {
+                    int before = errors;
+                    launcher.StandardInput.WriteLine("page SetPreferredSoftphoneType webrtc");
+                    Thread.Sleep(300);
+                    return errors == before;
+                });
+                AppFixture.Eventually(() =>
+                {
+                    launcher.StandardInput.WriteLine("sip RelayConfBridgeInfo \"{bad\" []");
+                    Thread.Sleep(300);
+                    lock (app.Servers.SentryEvents)
+                        return app.Servers.SentryEvents.Any(e => e.Contains("Exception in RelayConfBridgeInfo") && e.Contains("\"100@pbx.example:8089 (WebRTC)\""));
+                });
+                launcher.StandardInput.WriteLine("quit");
+                Assert.True(launcher.WaitForExit(10000));
             }
         }
 

@@ -54,8 +54,8 @@ namespace TallaLio.Android
                         String tmpUsername = "";
 
                         map.TryGetValue("sip_user", out string val0);
-                        map.TryGetValue("hostname", out string val1);
-                        map.TryGetValue("wss_port", out string val2);
+                        map.TryGetValue("extension", out string val1);
+                        map.TryGetValue("port", out string val2);
 
                         tmpUsername += !String.IsNullOrEmpty(val0) ? val0 : "";
                         tmpUsername += !String.IsNullOrEmpty(val1) && !String.IsNullOrEmpty(val2) ? "@" + val1 + ":" + val2 : ":unknownhost";
