@@ -1,8 +1,7 @@
-// The host's part: boots the stand-in host with the app, starts the activity marked
-// MainLauncher, runs the main looper, and takes the host's input from stdin, one command a line:
-// tap <view id name | dialog button | menu item | tag:id[:action] of a notification>, back,
-// grant, deny, page <method> [args], sip <method> [args], js <script> <answer>,
-// push key=value ..., screen, quit.
+// The host's part: boots the stand-in host with the app, runs the commands given after the data
+// folder (clip, link for a cold start), starts the activity marked MainLauncher unless a link did,
+// runs the main looper, and takes the host's input from stdin, one command a line (README.md), and
+// prints the scripts the app runs in its pages.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,7 +10,12 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using Android.App;
+using Android.Content;
+using Android.Content.Res;
+using Android.Hardware;
+using Android.Media;
 using Android.OS;
+using Android.Views;
 using Android.Webkit;
 using Android.Widget;
 using Stubs;
@@ -22,6 +26,7 @@ namespace Launcher
     public static class Program
     {
         private static readonly Dictionary<string, string> answers = new Dictionary<string, string>();
+        private static bool landscape;
 
         public static WebviewActivity Activity
         {
@@ -30,22 +35,27 @@ namespace Launcher
 
         public static void Main(string[] args)
         {
-            Start(args.Length > 0 ? args[0] : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".tallalio"));
+            Start(args.Length > 0 ? args[0] : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".tallalio"), args.Skip(1).ToArray());
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+                Run(line);
+            // The app's own threads (the video view's touch thread) end with the launcher.
+            Environment.Exit(0);
+        }
+
+        private static void Run(string line)
+        {
+            try
             {
-                try
-                {
-                    Console.WriteLine(Execute(line));
-                }
-                catch (Exception e)
-                {
-                    Console.WriteLine("error: " + e.Message);
-                }
+                Console.WriteLine(Execute(line));
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("error: " + e.Message);
             }
         }
 
-        public static void Start(string dataDir)
+        public static void Start(string dataDir, params string[] before)
         {
             // The app blocks pool threads (ringer, stats and provisioning waits); enough of them
             // keep the rest of its work on time.
@@ -53,6 +63,7 @@ namespace Launcher
             Host.Install(typeof(MainActivity).Assembly, AppContext.BaseDirectory, dataDir);
             WebView.PageAnswerer = (view, script) =>
             {
+                Console.WriteLine((view == Activity.jsSIPwebview ? "sip" : "page") + " runs: " + script);
                 lock (answers)
                     return answers.FirstOrDefault(a => script.StartsWith(a.Key)).Value;
             };
@@ -64,7 +75,11 @@ namespace Launcher
                 Looper.MainLooper.Loop(CancellationToken.None);
             }) { IsBackground = true, Name = "main" }.Start();
             ready.Wait();
-            Host.Launch();
+            foreach (string command in before)
+                Run(command);
+            Host.RunOnMainAndWait(() => { });
+            if (!Host.Activities.ContainsKey(Host.LauncherActivity))
+                Host.Launch();
             Host.RunOnMainAndWait(() => { });
         }
 
@@ -97,6 +112,93 @@ namespace Launcher
                     return "ok";
                 case "screen":
                     return Host.Screen(Activity);
+                case "type":
+                    AlertDialog shown;
+                    lock (AlertDialog.Shown)
+                        shown = AlertDialog.Shown.LastOrDefault(d => d.Showing);
+                    var field = Views(shown?.View).OfType<EditText>().FirstOrDefault();
+                    if (field == null)
+                        return "no text field";
+                    Host.RunOnMainAndWait(() => field.Text = rest);
+                    return "ok";
+                case "background":
+                    Host.Background(Activity);
+                    return "ok";
+                case "front":
+                    Host.Launch();
+                    return "ok";
+                case "link":
+                    Host.StartActivity(new Intent(Intent.ActionView, Android.Net.Uri.Parse(rest)));
+                    return "ok";
+                case "clip":
+                    var clipboard = (ClipboardManager)Application.Context.GetSystemService(Context.ClipboardService);
+                    clipboard.PrimaryClip = ClipData.NewPlainText("text", rest);
+                    return "ok";
+                case "navigate":
+                    Host.RunOnMainAndWait(() => Activity.webview.Navigate(rest));
+                    return "ok";
+                case "window":
+                    string[] link = rest.Split(' ', 2);
+                    var hit = new WebView.HitTestResult { Type = link.Length > 1 ? HitTestResult.SrcImageAnchorType : HitTestResult.SrcAnchorType, Extra = link[0], Href = link.Length > 1 ? link[1] : null };
+                    Host.RunOnMainAndWait(() => Activity.webview.OpenWindow(hit));
+                    return "ok";
+                case "download":
+                    Activity.webview.StartDownload(rest);
+                    return "ok";
+                case "file":
+                    bool chooser = false;
+                    Host.RunOnMainAndWait(() => chooser = Activity.webview.ShowFileChooser(new Chosen()));
+                    return chooser ? "ok" : "no chooser";
+                case "pick":
+                    var picked = rest == "" ? null : new Intent().SetData(Android.Net.Uri.Parse(rest));
+                    return Host.AnswerActivityResult(picked == null ? Result.Canceled : Result.Ok, picked) ? "ok" : "nothing asked for a result";
+                case "capture":
+                    Activity.webview.RequestPermission(rest.Split(' ').Select(r => "android.webkit.resource." + r.ToUpperInvariant() + "_CAPTURE").ToArray());
+                    return "ok";
+                case "token":
+                    Push.NewToken(rest).Wait();
+                    return "ok";
+                case "bluetooth":
+                    var audio = (AudioManager)Activity.GetSystemService(Context.AudioService);
+                    lock (audio.Devices)
+                    {
+                        audio.Devices.RemoveAll(d => d.Type == AudioDeviceType.BluetoothSco);
+                        if (rest == "on")
+                            audio.Devices.Add(new AudioDeviceInfo { Type = AudioDeviceType.BluetoothSco });
+                    }
+                    return "ok";
+                case "proximity":
+                    var sensors = (SensorManager)Activity.GetSystemService(Context.SensorService);
+                    sensors.Report(sensors.Proximity, float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture));
+                    return "ok";
+                case "touch":
+                    var touched = rest == "" ? Activity.ContentView : Host.Ids.TryGetValue(rest, out int touchId) ? Activity.FindViewById(touchId) : null;
+                    if (!Shown(touched))
+                        return "not on screen";
+                    Host.RunOnMainAndWait(() =>
+                    {
+                        touched.DispatchTouchEvent(new MotionEvent { Action = MotionEventActions.Down });
+                        touched.DispatchTouchEvent(new MotionEvent { Action = MotionEventActions.Up });
+                    });
+                    return "ok";
+                case "drag":
+                    float[] at = rest.Split(' ').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    if (Activity.ContentView != Activity.videoViewWebRtc)
+                        return "no self view on screen";
+                    LayOut();
+                    var self = Activity.videoViewWebRtc.GetChildAt(1);
+                    Host.RunOnMainAndWait(() =>
+                    {
+                        self.DispatchTouchEvent(new MotionEvent { Action = MotionEventActions.Down, RawX = at[0], RawY = at[1] });
+                        self.DispatchTouchEvent(new MotionEvent { Action = MotionEventActions.Move, RawX = at[2], RawY = at[3] });
+                        self.DispatchTouchEvent(new MotionEvent { Action = MotionEventActions.Up, RawX = at[2], RawY = at[3] });
+                    });
+                    return "self view at " + self.GetX() + " " + self.GetY();
+                case "rotate":
+                    landscape = !landscape;
+                    Host.RunOnMainAndWait(() => Activity.OnConfigurationChanged(new Configuration { Orientation = landscape ? Android.Content.Res.Orientation.Landscape : Android.Content.Res.Orientation.Portrait }));
+                    LayOut();
+                    return landscape ? "landscape" : "portrait";
                 default:
                     return "unknown command";
             }
@@ -107,7 +209,7 @@ namespace Launcher
             if (Host.Ids.TryGetValue(target, out int id))
             {
                 bool tapped = false;
-                Host.RunOnMainAndWait(() => tapped = Activity.FindViewById(id)?.PerformClick() ?? false);
+                Host.RunOnMainAndWait(() => tapped = Shown(Activity.FindViewById(id)) && Activity.FindViewById(id).PerformClick());
                 return tapped ? "ok" : "not on screen";
             }
             AlertDialog dialog;
@@ -131,6 +233,55 @@ namespace Launcher
                 return "ok";
             }
             return "nothing to tap: " + target;
+        }
+
+        /// <summary>
+        /// The view and all that hold it are visible.
+        /// </summary>
+        private static bool Shown(View view)
+        {
+            for (; view != null; view = view.Parent as View)
+            {
+                if (view.Visibility != ViewStates.Visible)
+                    return false;
+            }
+            return true;
+        }
+
+        private static IEnumerable<View> Views(View view)
+        {
+            if (view == null)
+                yield break;
+            yield return view;
+            for (int i = 0; i < ((view as ViewGroup)?.ChildCount ?? 0); i++)
+            {
+                foreach (var child in Views(((ViewGroup)view).GetChildAt(i)))
+                    yield return child;
+            }
+        }
+
+        /// <summary>
+        /// The window lays out its content at the screen's size; a second pass takes what the
+        /// first one changed.
+        /// </summary>
+        private static void LayOut()
+        {
+            Host.RunOnMainAndWait(() =>
+            {
+                Activity.ContentFrame.Layout(0, 0, landscape ? 1920 : 1080, landscape ? 1080 : 1920);
+                Activity.ContentFrame.Layout(0, 0, landscape ? 1920 : 1080, landscape ? 1080 : 1920);
+            });
+        }
+
+        /// <summary>
+        /// The page's file input: prints the files it gets.
+        /// </summary>
+        private class Chosen : Java.Lang.Object, IValueCallback
+        {
+            public void OnReceiveValue(Java.Lang.Object value)
+            {
+                Console.WriteLine("page gets files: " + (value == null ? "none" : string.Join(" ", ((Java.Lang.ObjectArray)value).Items)));
+            }
         }
 
         /// <summary>

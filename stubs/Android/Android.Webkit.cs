@@ -128,11 +128,13 @@ namespace Android.Webkit
         public void Grant(string[] resources)
         {
             Granted = resources;
+            Console.WriteLine("page gets capture: " + string.Join(", ", resources));
         }
 
         public void Deny()
         {
             Denied = true;
+            Console.WriteLine("page gets no capture: " + string.Join(", ", this.resources));
         }
     }
 

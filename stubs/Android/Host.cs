@@ -179,6 +179,7 @@ namespace Stubs
             {
                 lock (OtherApps)
                     OtherApps.Add(intent);
+                Console.WriteLine("another app opens: " + intent.Action + " " + intent.DataString);
                 return;
             }
             RunOnMain(() =>
@@ -328,8 +329,14 @@ namespace Stubs
             lock (AlertDialog.Shown)
             {
                 foreach (var dialog in AlertDialog.Shown.Where(d => d.Showing))
+                {
                     text.Append("dialog: ").Append(dialog.Title).Append(": ").Append(dialog.Message).Append(" [").Append(string.Join("] [", dialog.Buttons.Keys)).Append("]\n");
+                    if (dialog.View != null)
+                        Describe(dialog.View, 1);
+                }
             }
+            if (PopupMenu.Showing != null)
+                text.Append("menu: [").Append(string.Join("] [", PopupMenu.Showing.Items.Select(i => i.Title))).Append("]\n");
             if (PendingPrompt != null)
                 text.Append("permission prompt: ").Append(string.Join(", ", PendingPrompt.Value.Permissions)).Append('\n');
             var tray = (NotificationManager)activity.GetSystemService(Context.NotificationService);

@@ -29,9 +29,7 @@ namespace TallaLio.Android.Tests
             Environment.SetEnvironmentVariable("TALLALIO_PROVISIONING_URL", Servers.BaseUrl + "/ma/ca_provisioning.php");
             Environment.SetEnvironmentVariable("TALLALIO_SENTRY_DSN", "http://publickey@127.0.0.1:" + port + "/1");
             // A first launch from the install referrer's link: the clipboard holds its parameters.
-            var clipboard = (global::Android.Content.ClipboardManager)global::Android.App.Application.Context.GetSystemService(global::Android.Content.Context.ClipboardService);
-            clipboard.PrimaryClip = global::Android.Content.ClipData.NewPlainText("referrer", "install_referrer=sys1&invite_h=firstlaunch");
-            Launcher.Program.Start(Path.Combine(Path.GetTempPath(), "tallalio-tests-" + Guid.NewGuid().ToString("N")));
+            Launcher.Program.Start(Path.Combine(Path.GetTempPath(), "tallalio-tests-" + Guid.NewGuid().ToString("N")), "clip install_referrer=sys1&invite_h=firstlaunch");
             Eventually(() => Activity.webviewloaded);
             StartUrl = Activity.webview.Url;
         }

@@ -71,7 +71,7 @@ namespace TallaLio.Android.Tests
             Launcher.Program.Execute("js CallHasVideo() true");
             try
             {
-                Host.Background(activity);
+                Launcher.Program.Execute("background");
                 AppFixture.Eventually(() => app.SipPageGot("Unregister()") && partial.IsHeld && !Xam.WebRtc.Android.CameraCapturer.Last.Capturing);
             }
             finally
@@ -82,7 +82,7 @@ namespace TallaLio.Android.Tests
 
             app.Tray.Notify(7, new Notification());
             int registers = app.SipPageCount("Register()");
-            Host.Launch();
+            Launcher.Program.Execute("front");
             AppFixture.Eventually(() => app.SipPageCount("Register()") > registers && !partial.IsHeld);
             lock (app.Tray.Posted)
                 Assert.Empty(app.Tray.Posted);
@@ -94,7 +94,7 @@ namespace TallaLio.Android.Tests
             global::Android.Provider.Settings.System.Values["vibrate_when_ringing"] = 1;
             var vibrator = (Vibrator)activity.GetSystemService(Context.VibratorService);
             int vibrations = vibrator.Vibrations;
-            Host.Background(activity);
+            Launcher.Program.Execute("background");
             AppFixture.Eventually(() => !activity.IsResumed);
 
             Launcher.Program.Execute("js CallActive() true");
@@ -149,6 +149,7 @@ namespace TallaLio.Android.Tests
             app.Sip("JsSIPEventCall outgoing");
             AppFixture.Eventually(() => View<TextView>(Resource.Id.callStatus).Text == "Startar samtal..." && View<LinearLayout>(Resource.Id.CallBar).Visibility == ViewStates.Visible);
             Assert.Equal(ViewStates.Gone, View<LinearLayout>(Resource.Id.callScreen).Visibility);
+            Assert.Equal("not on screen", Launcher.Program.Execute("tap hangupButton"));
 
             int calls = AppFixture.Scripts(activity.jsSIPwebview).Count(s => s.StartsWith("StartCall("));
             app.Page("Dial 0707654321");
@@ -189,19 +190,16 @@ namespace TallaLio.Android.Tests
             Launcher.Program.Execute("tap outputButton");
             Assert.True(Audio.SpeakerphoneOn);
 
-            var sensors = (SensorManager)activity.GetSystemService(Context.SensorService);
-            sensors.Report(sensors.Proximity, 0f);
+            Launcher.Program.Execute("proximity 0");
             AppFixture.Eventually(() => !Audio.SpeakerphoneOn && !activity.Window.Flags.HasFlag(WindowManagerFlags.KeepScreenOn));
-            sensors.Report(sensors.Proximity, sensors.Proximity.MaximumRange);
+            Launcher.Program.Execute("proximity 5");
             AppFixture.Eventually(() => Audio.SpeakerphoneOn && activity.Window.Flags.HasFlag(WindowManagerFlags.KeepScreenOn));
         }
 
         [Fact]
         public void BluetoothHeadsetTakesTheCallAndTheDeviceButtonToggles()
         {
-            var headset = new AudioDeviceInfo { Type = AudioDeviceType.BluetoothSco };
-            lock (Audio.Devices)
-                Audio.Devices.Add(headset);
+            Launcher.Program.Execute("bluetooth on");
             try
             {
                 Established();
@@ -221,8 +219,7 @@ namespace TallaLio.Android.Tests
             }
             finally
             {
-                lock (Audio.Devices)
-                    Audio.Devices.Remove(headset);
+                Launcher.Program.Execute("bluetooth off");
             }
         }
 

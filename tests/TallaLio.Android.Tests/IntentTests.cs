@@ -1,3 +1,5 @@
+using System.Linq;
+using System.Threading;
 using Android.Content;
 using Stubs;
 using Xunit;
@@ -16,7 +18,7 @@ namespace TallaLio.Android.Tests
 
         private static void OpenLink(string link)
         {
-            Host.StartActivity(new Intent(Intent.ActionView, global::Android.Net.Uri.Parse(link)));
+            Launcher.Program.Execute("link " + link);
         }
 
         [Fact]
@@ -24,6 +26,25 @@ namespace TallaLio.Android.Tests
         {
             OpenLink("tallalio://join?invite_h=abc+1");
             AppFixture.Eventually(() => app.Activity.webview.Url == app.Servers.BaseUrl + "/webapp/?app=tallalio&ih=abc%201");
+        }
+
+        [Fact]
+        public void LinkWithAnotherSystemSavesItAndProvisionsAgain()
+        {
+            int Loads() => AppFixture.Scripts(app.Activity.webview).Count(s => s == "naSetApiKey(\"YOUR_API_KEY\")");
+            int loads = Loads();
+            OpenLink("tallalio://join?system=%20sys3%20");
+            AppFixture.Eventually(() => app.Page("GetNativeValue systemChooserKey") == "sys3" && Loads() > loads);
+            AppFixture.Eventually(() => app.Activity.webview.Url == app.Servers.BaseUrl + "/webapp/?app=tallalio");
+
+            // The saved system again changes nothing.
+            loads = Loads();
+            OpenLink("tallalio://join?system=sys3");
+            Thread.Sleep(500);
+            Assert.Equal(loads, Loads());
+
+            OpenLink("tallalio://join?system=sys1");
+            AppFixture.Eventually(() => app.Page("GetNativeValue systemChooserKey") == "sys1" && Loads() > loads);
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Threading;
-using Android.Content.Res;
 using Orientation = Android.Widget.Orientation;
 using Android.Views;
 using Android.Widget;
@@ -34,9 +33,9 @@ namespace TallaLio.Android.Tests
             activity = app.Activity;
         }
 
-        private void Execute(string command)
+        private string Execute(string command)
         {
-            Launcher.Program.Execute(command);
+            return Launcher.Program.Execute(command);
         }
 
         private void VideoCall(string offer)
@@ -50,17 +49,16 @@ namespace TallaLio.Android.Tests
             AppFixture.Eventually(() => activity.ContentView == activity.videoViewWebRtc);
         }
 
-        private void Layout(int width, int height)
+        /// <summary>
+        /// The device turns to that orientation (the launcher's rotate), the self view's video
+        /// 640x480.
+        /// </summary>
+        private void Turn(string orientation)
         {
-            var surface = activity.videoViewWebRtc;
-            surface.localView.MeasuredWidth = 640;
-            surface.localView.MeasuredHeight = 480;
-            activity.OnConfigurationChanged(new Configuration { Orientation = width > height ? global::Android.Content.Res.Orientation.Landscape : global::Android.Content.Res.Orientation.Portrait });
-            Host.RunOnMainAndWait(() =>
-            {
-                surface.Layout(0, 0, width, height);
-                surface.Layout(0, 0, width, height);
-            });
+            activity.videoViewWebRtc.localView.MeasuredWidth = 640;
+            activity.videoViewWebRtc.localView.MeasuredHeight = 480;
+            if (Execute("rotate") != orientation)
+                Turn(orientation);
         }
 
         /// <summary>
@@ -188,24 +186,21 @@ namespace TallaLio.Android.Tests
         public void SelfViewSnapsToItsCornerAndRotationRelaysTheControls()
         {
             VideoCall(CallTests.Offer);
-            Layout(1080, 1920);
+            Turn("portrait");
             var surface = activity.videoViewWebRtc;
             var self = surface.GetChildAt(1);
             Assert.Equal((830f, 10f), (self.GetX(), self.GetY()));
 
-            self.DispatchTouchEvent(new MotionEvent { Action = MotionEventActions.Down, RawX = 900, RawY = 100 });
-            self.DispatchTouchEvent(new MotionEvent { Action = MotionEventActions.Move, RawX = 100, RawY = 1800 });
-            self.DispatchTouchEvent(new MotionEvent { Action = MotionEventActions.Up, RawX = 100, RawY = 1800 });
-            Assert.Equal((10f, 1590f), (self.GetX(), self.GetY()));
+            Assert.Equal("self view at 10 1590", Execute("drag 900 100 100 1800"));
 
-            Layout(1920, 1080);
+            Turn("landscape");
             Assert.Equal((10f, 830f), (self.GetX(), self.GetY()));
             Assert.Equal(Orientation.Horizontal, ((LinearLayout)surface.GetChildAt(0)).Orientation);
             Assert.Equal(Orientation.Vertical, surface.videoViewControlsV2.videoControls.Orientation);
             Assert.IsType<ScrollView>(surface.remoteMiniView.Parent);
             Assert.Equal(new[] { 0, 0, 0, 0 }, surface.videoViewControlsV2.videoControls.GetChildAt(0).Padding);
 
-            Layout(1080, 1920);
+            Turn("portrait");
             Assert.Equal(Orientation.Vertical, ((LinearLayout)surface.GetChildAt(0)).Orientation);
             Assert.Equal(Orientation.Horizontal, surface.videoViewControlsV2.videoControls.Orientation);
             Assert.IsType<HorizontalScrollView>(surface.remoteMiniView.Parent);
@@ -217,7 +212,7 @@ namespace TallaLio.Android.Tests
         public void ConferenceTilesFollowTheBridge()
         {
             VideoCall(Conference);
-            Layout(1080, 1920);
+            Turn("portrait");
             var grid = activity.videoViewWebRtc.remoteVideoView;
             var mini = activity.videoViewWebRtc.remoteMiniView;
             AppFixture.Eventually(() => grid.ChildCount == 1);

@@ -34,7 +34,7 @@ namespace TallaLio.Android.Tests
                 new[] { registration["sip_user"], registration["sip_domain"], registration["sip_password"], registration["platform"], registration["variant"] });
 
             int enabled = AppFixture.Scripts(activity.webview).Count(s => s == "naSetPushStatus(true)");
-            Push.NewToken("token-new").Wait();
+            Launcher.Program.Execute("token token-new");
             AppFixture.Eventually(() => app.Servers.Registrations[Uuid]["token"] == "token-new");
             AppFixture.Eventually(() => AppFixture.Scripts(activity.webview).Count(s => s == "naSetPushStatus(true)") > enabled);
             Push.RefreshToken("token-refreshed").Wait();
@@ -80,7 +80,7 @@ namespace TallaLio.Android.Tests
                 // Woken by push, the app keeps its registration when it goes to the background.
                 Launcher.Program.Execute("js Registered() true");
                 int unregisters = app.SipPageCount("Unregister()");
-                Host.Background(activity);
+                Launcher.Program.Execute("background");
                 AppFixture.Eventually(() => !full.IsHeld);
                 Assert.Equal(unregisters, app.SipPageCount("Unregister()"));
                 Launcher.Program.Execute("js Registered() false");

@@ -75,10 +75,10 @@ namespace TallaLio.Android.Tests
         }
 
         [Fact]
-        public void AfterARestartErrorReportsNameTheStoredAccount()
+        public void RestartFromALinkLoadsItsInviteAndErrorReportsNameTheStoredAccount()
         {
             app.ConfigureSoftphone();
-            // The launcher starts the app again on a copy of its data folder.
+            // The launcher starts the app again from a link, on a copy of its data folder.
             string data = Path.Combine(Path.GetTempPath(), "tallalio-tests-" + Guid.NewGuid().ToString("N"));
             foreach (string file in Directory.GetFiles(Host.DataDir, "*", SearchOption.AllDirectories))
             {
@@ -86,14 +86,16 @@ namespace TallaLio.Android.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
-            var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Launcher.dll"), data }) { RedirectStandardInput = true, RedirectStandardOutput = true };
+            var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Launcher.dll"), data, "link tallalio://join?invite_h=restart" }) { RedirectStandardInput = true, RedirectStandardOutput = true };
             using (var launcher = Process.Start(start))
             {
                 int errors = 0;
+                bool invited = false;
                 launcher.OutputDataReceived += (sender, e) =>
                 {
                     if (e.Data?.StartsWith("error:") == true)
                         Interlocked.Increment(ref errors);
+                    invited |= e.Data?.StartsWith("finished loading url:" + app.Servers.BaseUrl + "/webapp/?app=tallalio&ih=restart") == true;
                 };
                 launcher.BeginOutputReadLine();
                 // Again until the web app page has loaded and takes the call.
@@ -111,6 +113,7 @@ namespace TallaLio.Android.Tests
                     lock (app.Servers.SentryEvents)
                         return app.Servers.SentryEvents.Any(e => e.Contains("Exception in RelayConfBridgeInfo") && e.Contains("\"100@pbx.example:8089 (WebRTC)\""));
                 });
+                AppFixture.Eventually(() => invited);
                 launcher.StandardInput.WriteLine("quit");
                 Assert.True(launcher.WaitForExit(10000));
             }

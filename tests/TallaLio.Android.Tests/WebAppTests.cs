@@ -100,6 +100,36 @@ namespace TallaLio.Android.Tests
         }
 
         [Fact]
+        public void SystemChooserSavesANameAndProvisionsAgain()
+        {
+            int Loads() => AppFixture.Scripts(app.Activity.webview).Count(s => s == "naSetApiKey(\"YOUR_API_KEY\")");
+            string Shown() => Host.Screen(app.Activity).Split('\n').FirstOrDefault(l => l.StartsWith("dialog: Välj system"));
+            app.Page("TriggerSystemChooser");
+            AppFixture.Eventually(() => Shown() != null);
+            Launcher.Program.Execute("tap Avbryt");
+            Assert.Null(Shown());
+            Assert.Equal("sys1", app.Page("GetNativeValue systemChooserKey"));
+
+            // An empty name is asked for again.
+            app.Page("TriggerSystemChooser");
+            AppFixture.Eventually(() => Shown() != null);
+            Launcher.Program.Execute("type  ");
+            Launcher.Program.Execute("tap OK");
+            AppFixture.Eventually(() => Shown() != null);
+            int loads = Loads();
+            foreach (string name in new[] { "sys2", "sys1" })
+            {
+                Assert.Equal("ok", Launcher.Program.Execute("type " + name));
+                Launcher.Program.Execute("tap OK");
+                AppFixture.Eventually(() => app.Page("GetNativeValue systemChooserKey") == name && Loads() > loads);
+                loads = Loads();
+                app.Page("TriggerSystemChooser");
+                AppFixture.Eventually(() => Shown() != null);
+            }
+            Launcher.Program.Execute("tap Avbryt");
+        }
+
+        [Fact]
         public void LogExceptionsAreReplacedByValidJsonOnly()
         {
             var activity = app.Activity;

@@ -341,6 +341,7 @@ namespace TallaLio.Android
         {
             try
             {
+                webviewActivity.TriggerSystemChooser();
             }
             catch (Exception e)
             {

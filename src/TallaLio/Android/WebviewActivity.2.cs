@@ -423,7 +423,12 @@ namespace TallaLio.Android
                     newsystem = data.GetQueryParameter("system");
             }
             if (newsystem != null)
-                newsystem.Trim();
+                newsystem = newsystem.Trim();
+            if (!String.IsNullOrEmpty(newsystem) && newsystem != SystemChooser.ReadChosenSystemString())
+            {
+                SystemChooser.SaveChosenSystemString(newsystem);
+                return true;
+            }
             return false;
         }
 
