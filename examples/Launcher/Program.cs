@@ -122,10 +122,10 @@ namespace Launcher
                     Host.RunOnMainAndWait(() => field.Text = rest);
                     return "ok";
                 case "background":
-                    Host.Background(Activity);
+                    Host.RunOnMainAndWait(() => Host.Background(Activity));
                     return "ok";
                 case "front":
-                    Host.Launch();
+                    Host.RunOnMainAndWait(Host.Launch);
                     return "ok";
                 case "link":
                     Host.StartActivity(new Intent(Intent.ActionView, Android.Net.Uri.Parse(rest)));

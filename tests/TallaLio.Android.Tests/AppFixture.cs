@@ -98,9 +98,9 @@ namespace TallaLio.Android.Tests
                 Sip("JsSIPEventCall closed");
             Eventually(() => Activity.callHandler.GetCurrentCallState() == SoftphoneCallState.Terminated);
             // The last call's peer connection is gone before the next call's offer.
-            Activity.webRtcClient.Disconnect();
             Eventually(() =>
             {
+                Activity.webRtcClient.Disconnect();
                 string stats = null;
                 Activity.webRtcClient.GetStats(s => stats = s);
                 return stats == "";

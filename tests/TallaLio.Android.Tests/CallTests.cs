@@ -169,8 +169,9 @@ namespace TallaLio.Android.Tests
             var watch = Stopwatch.StartNew();
             while (watch.ElapsedMilliseconds < 3500)
             {
-                if (View<TextView>(Resource.Id.duration).Text != seen.Last())
-                    seen.Add(View<TextView>(Resource.Id.duration).Text);
+                string text = View<TextView>(Resource.Id.duration).Text;
+                if (text != seen.Last())
+                    seen.Add(text);
                 Thread.Sleep(100);
             }
             int[] seconds = seen.Select(t => int.Parse(t.Substring(0, 2)) * 60 + int.Parse(t.Substring(3))).ToArray();
@@ -229,7 +230,7 @@ namespace TallaLio.Android.Tests
             app.Page("SetNativeValue {\"key\":\"sendCallStats\",\"value\":\"YES\"}");
             Established();
             var sensors = (SensorManager)activity.GetSystemService(Context.SensorService);
-            Assert.NotEmpty(sensors.Listeners);
+            AppFixture.Eventually(() => sensors.Listeners.Count > 0);
             Thread.Sleep(1100);
 
             Launcher.Program.Execute("js CallActive() false");

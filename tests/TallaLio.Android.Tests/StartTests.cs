@@ -89,23 +89,12 @@ namespace TallaLio.Android.Tests
             var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Launcher.dll"), data, "link tallalio://join?invite_h=restart" }) { RedirectStandardInput = true, RedirectStandardOutput = true };
             using (var launcher = Process.Start(start))
             {
-                int errors = 0;
                 bool invited = false;
-                launcher.OutputDataReceived += (sender, e) =>
-                {
-                    if (e.Data?.StartsWith("error:") == true)
-                        Interlocked.Increment(ref errors);
-                    invited |= e.Data?.StartsWith("finished loading url:" + app.Servers.BaseUrl + "/webapp/?app=tallalio&ih=restart") == true;
-                };
+                launcher.OutputDataReceived += (sender, e) => invited |= e.Data?.StartsWith("finished loading url:" + app.Servers.BaseUrl + "/webapp/?app=tallalio&ih=restart") == true;
                 launcher.BeginOutputReadLine();
-                // Again until the web app page has loaded and takes the call.
-                AppFixture.Eventually(() =>
-                {
-                    int before = errors;
-                    launcher.StandardInput.WriteLine("page SetPreferredSoftphoneType webrtc");
-                    Thread.Sleep(300);
-                    return errors == before;
-                });
+                AppFixture.Eventually(() => invited);
+                launcher.StandardInput.WriteLine("page SetPreferredSoftphoneType webrtc");
+                // Again until the JsSIP page is there to take the call.
                 AppFixture.Eventually(() =>
                 {
                     launcher.StandardInput.WriteLine("sip RelayConfBridgeInfo \"{bad\" []");
@@ -113,7 +102,6 @@ namespace TallaLio.Android.Tests
                     lock (app.Servers.SentryEvents)
                         return app.Servers.SentryEvents.Any(e => e.Contains("Exception in RelayConfBridgeInfo") && e.Contains("\"100@pbx.example:8089 (WebRTC)\""));
                 });
-                AppFixture.Eventually(() => invited);
                 launcher.StandardInput.WriteLine("quit");
                 Assert.True(launcher.WaitForExit(10000));
             }
