@@ -129,6 +129,14 @@ namespace TallaLio.Android.Tests
                 return view.Scripts.ToList();
         }
 
+        /// <summary>
+        /// How often the web app page has loaded (each load sets the API key).
+        /// </summary>
+        public int PageLoads
+        {
+            get { return Scripts(Activity.webview).Count(s => s == "naSetApiKey(\"YOUR_API_KEY\")"); }
+        }
+
         public bool PageGot(string script)
         {
             lock (Activity.webview.Scripts)

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Threading;
 using Android.Content;
 using Stubs;
@@ -31,20 +30,19 @@ namespace TallaLio.Android.Tests
         [Fact]
         public void LinkWithAnotherSystemSavesItAndProvisionsAgain()
         {
-            int Loads() => AppFixture.Scripts(app.Activity.webview).Count(s => s == "naSetApiKey(\"YOUR_API_KEY\")");
-            int loads = Loads();
+            int loads = app.PageLoads;
             OpenLink("tallalio://join?system=%20sys3%20");
-            AppFixture.Eventually(() => app.Page("GetNativeValue systemChooserKey") == "sys3" && Loads() > loads);
+            AppFixture.Eventually(() => app.Page("GetNativeValue systemChooserKey") == "sys3" && app.PageLoads > loads);
             AppFixture.Eventually(() => app.Activity.webview.Url == app.Servers.BaseUrl + "/webapp/?app=tallalio");
 
             // The saved system again changes nothing.
-            loads = Loads();
+            loads = app.PageLoads;
             OpenLink("tallalio://join?system=sys3");
             Thread.Sleep(500);
-            Assert.Equal(loads, Loads());
+            Assert.Equal(loads, app.PageLoads);
 
             OpenLink("tallalio://join?system=sys1");
-            AppFixture.Eventually(() => app.Page("GetNativeValue systemChooserKey") == "sys1" && Loads() > loads);
+            AppFixture.Eventually(() => app.Page("GetNativeValue systemChooserKey") == "sys1" && app.PageLoads > loads);
         }
 
         [Fact]

@@ -102,7 +102,6 @@ namespace TallaLio.Android.Tests
         [Fact]
         public void SystemChooserSavesANameAndProvisionsAgain()
         {
-            int Loads() => AppFixture.Scripts(app.Activity.webview).Count(s => s == "naSetApiKey(\"YOUR_API_KEY\")");
             string Shown() => Host.Screen(app.Activity).Split('\n').FirstOrDefault(l => l.StartsWith("dialog: Välj system"));
             app.Page("TriggerSystemChooser");
             AppFixture.Eventually(() => Shown() != null);
@@ -116,13 +115,13 @@ namespace TallaLio.Android.Tests
             Launcher.Program.Execute("type  ");
             Launcher.Program.Execute("tap OK");
             AppFixture.Eventually(() => Shown() != null);
-            int loads = Loads();
+            int loads = app.PageLoads;
             foreach (string name in new[] { "sys2", "sys1" })
             {
                 Assert.Equal("ok", Launcher.Program.Execute("type " + name));
                 Launcher.Program.Execute("tap OK");
-                AppFixture.Eventually(() => app.Page("GetNativeValue systemChooserKey") == name && Loads() > loads);
-                loads = Loads();
+                AppFixture.Eventually(() => app.Page("GetNativeValue systemChooserKey") == name && app.PageLoads > loads);
+                loads = app.PageLoads;
                 app.Page("TriggerSystemChooser");
                 AppFixture.Eventually(() => Shown() != null);
             }
