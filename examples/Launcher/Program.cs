@@ -236,10 +236,12 @@ namespace Launcher
         }
 
         /// <summary>
-        /// The view and all that hold it are visible.
+        /// The view is in the layout, and it and all that hold it are visible.
         /// </summary>
         private static bool Shown(View view)
         {
+            if (view == null)
+                return false;
             for (; view != null; view = view.Parent as View)
             {
                 if (view.Visibility != ViewStates.Visible)

@@ -143,6 +143,7 @@ namespace TallaLio.Android.Tests
             TouchVideo();
             AppFixture.Eventually(() => activity.FindViewById(Resource.Id.videoview) != null);
             AppFixture.Eventually(() => activity.FindViewById(Resource.Id.videoview) == null, 10);
+            Assert.Equal("not on screen", Execute("tap close_video_view"));
             TouchVideo();
             AppFixture.Eventually(() => activity.FindViewById(Resource.Id.videoview) != null);
             Execute("tap close_video_view");
