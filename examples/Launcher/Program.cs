@@ -209,7 +209,11 @@ namespace Launcher
             if (Host.Ids.TryGetValue(target, out int id))
             {
                 bool tapped = false;
-                Host.RunOnMainAndWait(() => tapped = Shown(Activity.FindViewById(id)) && Activity.FindViewById(id).PerformClick());
+                Host.RunOnMainAndWait(() =>
+                {
+                    var view = Activity.FindViewById(id);
+                    tapped = Shown(view) && view.PerformClick();
+                });
                 return tapped ? "ok" : "not on screen";
             }
             AlertDialog dialog;

@@ -101,11 +101,11 @@ namespace Stubs
             App = app;
             AppDir = appDir;
             DataDir = dataDir;
-            Directory.CreateDirectory(dataDir);
-            Directory.CreateDirectory(Path.Combine(dataDir, "files"));
-            Environment.SetEnvironmentVariable("HOME", Path.Combine(dataDir, "files"));
+            string files = Path.Combine(dataDir, "files");
+            Directory.CreateDirectory(files);
+            Environment.SetEnvironmentVariable("HOME", files);
             // The app's Personal folder is its files folder, as on a device.
-            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.GetFullPath(Path.Combine(dataDir, "files")));
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.GetFullPath(files));
             XNamespace a = "http://schemas.android.com/apk/res/android";
             var manifest = XDocument.Load(Path.Combine(appDir, "Properties", "AndroidManifest.xml")).Root;
             foreach (var type in app.GetTypes())
