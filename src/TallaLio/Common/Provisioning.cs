@@ -149,13 +149,13 @@ namespace TallaLio.Common
         private void Pdone(string message, bool passed)
         {
             Provisioned = passed;
+            // Cleared before the handlers run, so a new request that a handler starts keeps its
+            // Running flag while it is in flight.
+            Running = false;
             if (ProvisioningDone != null)
             {
                 ProvisioningDone(message);
             }
-            // Cleared after the handlers run, so a handler that calls Reset or GetProvis still
-            // sees Running as true.
-            Running = false;
         }
     }
 }

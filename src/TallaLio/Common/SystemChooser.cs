@@ -33,9 +33,12 @@ namespace TallaLio.Common
             lock(writeLock) {
                 string basePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "..", "Library");
                 string filename = basePath + chosensystemfile;
-                // The folder may not exist yet; File.Delete then throws
-                // DirectoryNotFoundException.
-                File.Delete(filename);
+                // The folder may not exist yet, and File.Delete throws DirectoryNotFoundException
+                // there; with no folder there is nothing to clear.
+                if (Directory.Exists(basePath))
+                {
+                    File.Delete(filename);
+                }
             }
         }
 
