@@ -124,9 +124,9 @@ namespace CysaVio
             postnvc.Add("sip_user", sip_user);
             postnvc.Add("sip_password", sip_password);
             result = DoPushRequest(postnvc);
-            // Inverted against the reply: a "status OK" reply sets this to false, and any other
-            // reply, empty included, sets it to true.
-            active = !result.Contains("status OK");
+            // Only a "status OK" reply reads as active; an empty reply from a failed request reads
+            // as inactive.
+            active = result.Contains("status OK");
             return active;
 
              
@@ -164,10 +164,11 @@ namespace CysaVio
                 }
                 catch (WebException we)
                 {
-                    HttpWebResponse errorResponse = we.Response as HttpWebResponse;
+                    using HttpWebResponse errorResponse = we.Response as HttpWebResponse;
                     if (errorResponse != null)
                     {
-                        string body = new StreamReader(errorResponse.GetResponseStream()).ReadToEnd();
+                        using StreamReader reader = new StreamReader(errorResponse.GetResponseStream());
+                        string body = reader.ReadToEnd();
                         string message = string.Format("{0}: {1}", errorResponse.StatusDescription, body);
                         Console.WriteLine(message);
                         responseText = message;

@@ -54,10 +54,10 @@ namespace TallaLio.Android.Tests
             var push = activity.pushapi;
             Assert.True(push.Ping());
             Assert.True(push.ActivatePush());
-            Assert.False(push.PushStatus());
+            Assert.True(push.PushStatus());
             Assert.False(push.DeactivatePush());
             Assert.False(app.Servers.Registrations.ContainsKey(Uuid));
-            Assert.True(push.PushStatus());
+            Assert.False(push.PushStatus());
             Assert.True(push.DeactivatePush());
             Assert.True(push.ActivatePush());
         }
