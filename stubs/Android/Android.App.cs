@@ -406,10 +406,24 @@ namespace Android.App
         public Intent Intent { get; private set; }
         public PendingIntentFlags Flags { get; private set; }
         private bool sent;
+        private static readonly Dictionary<string, PendingIntent> Slots = new Dictionary<string, PendingIntent>();
 
+        /// <summary>
+        /// As on Android: the same request code and flags with an equal intent (action, data,
+        /// component) give the same pending intent until it is used up (a one-shot one, once
+        /// sent); UpdateCurrent hands it the new intent's extras.
+        /// </summary>
         public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
         {
-            return new PendingIntent { Intent = intent, Flags = flags };
+            string key = requestCode + " " + (flags & ~PendingIntentFlags.UpdateCurrent) + " " + intent.Action + " " + intent.Data + " " + intent.Component;
+            lock (Slots)
+            {
+                if (!Slots.TryGetValue(key, out var pending) || pending.sent && flags.HasFlag(PendingIntentFlags.OneShot))
+                    Slots[key] = pending = new PendingIntent { Intent = intent, Flags = flags };
+                else if (flags.HasFlag(PendingIntentFlags.UpdateCurrent))
+                    pending.Intent = intent;
+                return pending;
+            }
         }
 
         public void Send()

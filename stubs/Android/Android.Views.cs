@@ -32,7 +32,8 @@ namespace Android.Views
     {
         Down = 0,
         Up = 1,
-        Move = 2
+        Move = 2,
+        Cancel = 3
     }
 
     [Flags]

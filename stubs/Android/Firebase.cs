@@ -26,26 +26,14 @@ namespace Firebase.Messaging
     {
         public RemoteMessage(IDictionary<string, string> data)
         {
-            Data = new JavaMap(data);
+            Data = new Dictionary<string, string>(data);
         }
-
-        public IDictionary<string, string> Data { get; }
 
         /// <summary>
-        /// The data map as a Java map: a missing key reads as null.
+        /// The data map: reading a missing key throws KeyNotFoundException, as Mono.Android's
+        /// JavaDictionary does.
         /// </summary>
-        private sealed class JavaMap : Dictionary<string, string>, IDictionary<string, string>
-        {
-            public JavaMap(IDictionary<string, string> data) : base(data)
-            {
-            }
-
-            string IDictionary<string, string>.this[string key]
-            {
-                get { return TryGetValue(key, out var value) ? value : null; }
-                set { this[key] = value; }
-            }
-        }
+        public IDictionary<string, string> Data { get; }
     }
 
     public class FirebaseMessagingService : Service

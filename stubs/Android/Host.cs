@@ -261,6 +261,19 @@ namespace Stubs
         }
 
         /// <summary>
+        /// The pending prompt is dismissed without an answer: the activity gets empty arrays.
+        /// </summary>
+        public static bool DismissPrompt()
+        {
+            if (PendingPrompt == null)
+                return false;
+            var (activity, _, code) = PendingPrompt.Value;
+            PendingPrompt = null;
+            RunOnMain(() => activity.OnRequestPermissionsResult(code, new string[0], new Permission[0]));
+            return true;
+        }
+
+        /// <summary>
         /// An app's permission request: a prompt for the user, or at once when every permission
         /// is granted or denied for good.
         /// </summary>

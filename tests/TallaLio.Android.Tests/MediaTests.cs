@@ -263,6 +263,15 @@ namespace TallaLio.Android.Tests
             string without = Conference.Replace("m=video 4002 UDP/TLS/RTP/SAVPF 96\r\na=mid:1\r\na=msid:s1 t1\r\n", "");
             app.Sip("RelaySdp offer " + JsonConvert.SerializeObject(without));
             AppFixture.Eventually(() => grid.ChildCount == 1 && Label((RelativeLayout)grid.GetChildAt(0)).Text == "202");
+
+            // Sixteen tiles fill three columns and six rows.
+            Host.RunOnMainAndWait(() =>
+            {
+                for (int i = 1; i < 16; i++)
+                    grid.AddRemoteView(new RelativeLayout(activity) { LayoutParameters = new GridLayout.LayoutParams(GridLayout.InvokeSpec(0), GridLayout.InvokeSpec(0)) });
+                grid.SetGrid();
+            });
+            Assert.Equal((3, 6), (grid.ColumnCount, grid.RowCount));
             app.Sip("JsSIPEventCall closed");
         }
     }

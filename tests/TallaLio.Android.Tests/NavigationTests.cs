@@ -81,6 +81,11 @@ namespace TallaLio.Android.Tests
             Assert.Equal("https://example.org/b", Host.OtherApps.Last().DataString);
             Assert.Equal(Intent.ActionView, Host.OtherApps.Last().Action);
             Assert.True(Host.OtherApps.Last().Flags.HasFlag(ActivityFlags.NewTask));
+
+            // A window that a script opens has no link: nothing opens.
+            int opened = Host.OtherApps.Count;
+            Host.RunOnMainAndWait(() => webview.OpenWindow(new WebView.HitTestResult { Type = HitTestResult.UnknownType }));
+            Assert.Equal(opened, Host.OtherApps.Count);
         }
 
         [Fact]

@@ -97,6 +97,10 @@ namespace TallaLio.Android.Tests
             Assert.Equal(102, Host.PendingPrompt.Value.RequestCode);
             Launcher.Program.Execute("deny");
             AppFixture.Eventually(() => app.PageGot("handlePromise(\"p2\",{\"permission\":\"video\",\"granted\":\"false\"},\"\")"));
+            // A prompt dismissed without an answer gives empty results: not granted.
+            app.Page("RequestPermission {\"promiseId\":\"p5\",\"permission\":\"video\"}");
+            Assert.True(Host.DismissPrompt());
+            AppFixture.Eventually(() => app.PageGot("handlePromise(\"p5\",{\"permission\":\"video\",\"granted\":\"false\"},\"\")"));
 
             app.Page("RequestPermission {\"promiseId\":\"p3\",\"permission\":\"notifications\"}");
             Assert.Equal(103, Host.PendingPrompt.Value.RequestCode);

@@ -75,6 +75,8 @@ namespace TallaLio.Android.Tests
 
                 Launcher.Program.Execute("tap :" + CallHandler.IncomingCallServiceNotificationId);
                 AppFixture.Eventually(() => WebviewActivity.pushWakeup && full.IsHeld);
+                // A second set of locks (a new device handler) shares the held one, which is still released.
+                new WakeLocks();
                 AppFixture.Eventually(() => app.Posted(null, CallHandler.IncomingCallServiceNotificationId) == null);
 
                 // Woken by push, the app keeps its registration when it goes to the background.
@@ -127,9 +129,15 @@ namespace TallaLio.Android.Tests
             Launcher.Program.Execute("push c-alert-type=new_message c-alert-tag=t2");
             Assert.Null(app.Posted("t2", 2222));
 
+            // In a call the other notifications stay, and each still opens the page.
+            Launcher.Program.Execute("js CallActive() true");
             Launcher.Program.Execute("tap t1:2222");
             AppFixture.Eventually(() => activity.Intent.Action == "OPEN_PAGE_Messages" && activity.IsResumed);
             Assert.Null(app.Posted("t1", 2222));
+            Launcher.Program.Execute("front");
+            Launcher.Program.Execute("tap tag:2222");
+            AppFixture.Eventually(() => activity.Intent.Action == "OPEN_PAGE_Messages");
+            Launcher.Program.Execute("js CallActive() false");
         }
     }
 }

@@ -198,8 +198,8 @@ namespace TallaLio.Android
                 deviceHandler.ToggleBTAndSpeaker();
 
 
-                // The icon follows whether a headset is connected, not which route was just
-                // chosen.
+                // The icon follows the route just chosen: ToggleBTAndSpeaker clears
+                // getBluetoothConnected when audio leaves Bluetooth.
                 if (deviceHandler.getBluetoothConnected())
                 {
                     _deviceButton.SetImageResource(Resource.Drawable.ic_headset_mic_white_48dp);

@@ -30,7 +30,8 @@ namespace TallaLio.Android
         public AudioManager audioManager;
 
         private Vibrator vibrator;
-        private bool vibratorRunning;
+        private volatile bool vibratorRunning;
+        private int ringerLoop;
         private bool TurnOnSpeakerOnProximityFar;
         private static Ringtone ringtone;
         /// <summary>
@@ -269,13 +270,15 @@ namespace TallaLio.Android
             if (vibrator != null && vibrator.HasVibrator && DetectVibrate())
             {
                 vibratorRunning = true;
-                // Each pass vibrates 1 s and then sleeps 4 s. After StopRinger the loop exits at
-                // the end of its current sleep, so up to 4 s later.
+                int loop = ++ringerLoop;
+                // Each pass vibrates 1 s and then sleeps 4 s. After StopRinger, or once a newer
+                // StartRinger has begun its own loop, the loop exits at the end of its current
+                // sleep, so up to 4 s later.
                 System.Threading.ThreadPool.QueueUserWorkItem(
                     new WaitCallback(
                         delegate (object o)
                         {
-                            while (vibratorRunning)
+                            while (vibratorRunning && loop == ringerLoop)
                             {
                                 int duration = 1000;
 

@@ -35,8 +35,7 @@ namespace TallaLio.Android
 
         public static void SetUser(string user)
         {
-            SentryUser = new Sentry.Protocol.User();
-            SentryUser.Username = user;
+            SentryUser = new Sentry.Protocol.User { Username = user };
         }
 
         private static SentryEvent CreateEvent(string message, SentryLevel level, string data)
@@ -106,12 +105,15 @@ namespace TallaLio.Android
             return sentryEvent;
         }
 
+        // One client, with its background worker and HTTP connection, sends every event.
+        private static readonly Lazy<SentryClient> Client = new Lazy<SentryClient>(() => new SentryClient(new SentryOptions()
+        {
+            Dsn = new Dsn(SentryProject)
+        }));
+
         private static SentryClient CreateClient()
         {
-            return new SentryClient(new SentryOptions()
-            {
-                Dsn = new Dsn(SentryProject)
-            });
+            return Client.Value;
         }
 
         public static void Info(string message)

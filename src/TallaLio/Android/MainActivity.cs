@@ -217,7 +217,7 @@ namespace TallaLio.Android
                     // "c-alert-tag", all of them share "tag" and only the latest is shown.
                     var notificationId = 2222;
                     var tag = "tag";
-                    string message = remoteMessage.Data["c-alert-body"];
+                    string message = remoteMessage.Data.ContainsKey("c-alert-body") ? remoteMessage.Data["c-alert-body"] : null;
                     if (message != null)
                     {
                         if(remoteMessage.Data.ContainsKey("c-alert-tag")) {
@@ -274,9 +274,9 @@ namespace TallaLio.Android
                 pendingIntentFlags |= PendingIntentFlags.Immutable;
             }
 
-            // Request code 0 with an equal intent reuses the same pending intent slot for every
-            // message notification.
-            var pendingIntent = PendingIntent.GetActivity(this, 0, intent, pendingIntentFlags);
+            // The tag is the request code, so each message notification has a pending intent of its
+            // own, and a tap on one leaves the others usable.
+            var pendingIntent = PendingIntent.GetActivity(this, tag.GetHashCode(), intent, pendingIntentFlags);
             var notificationManager = (NotificationManager)this.GetSystemService(Context.NotificationService);
 
             if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26) 

@@ -27,7 +27,7 @@ namespace TallaLio.Android
         }
 
         /// <summary>
-        /// Credentials are sent only once; later auth requests get no answer, which keeps a wrong
+        /// Credentials are sent only once; later auth requests are cancelled, which keeps a wrong
         /// password from being retried in a loop.
         /// </summary>
         public override void OnReceivedHttpAuthRequest(WebView view, HttpAuthHandler handler, string host, string realm)
@@ -39,6 +39,10 @@ namespace TallaLio.Android
                 // cancel(), proceed(), useHttpAuthUsernamePassword()  
                 handler.Proceed(this.user, this.password);
                 triedlogin = true;
+            }
+            else
+            {
+                handler.Cancel();
             }
         }
 

@@ -159,7 +159,7 @@ namespace TallaLio.Android
 
             // VideoMutedOverlay
             RelativeLayout.LayoutParams videoMutedOverlayLayoutParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
-            // These sizes are raw pixels, not dp, so the muted-mic image has a different physical
+            // These sizes are raw pixels, not dp, so the overlay's image has a different physical
             // size on each screen density.
             RelativeLayout.LayoutParams videoMutedAvatarLayoutParams = new RelativeLayout.LayoutParams(100,100);
             videoMutedOverlay.LayoutParameters = videoMutedOverlayLayoutParams;
@@ -167,8 +167,8 @@ namespace TallaLio.Android
             videoMutedOverlay.Visibility = ViewStates.Gone;
             videoMutedOverlay.SetGravity(GravityFlags.Center);
             ImageView videoMutedAvatar = new ImageView(context);
-            micMutedImage.LayoutParameters = videoMutedAvatarLayoutParams;
-            micMutedImage.SetImageResource(Resource.Drawable.mute_micview);
+            videoMutedAvatar.LayoutParameters = videoMutedAvatarLayoutParams;
+            videoMutedAvatar.SetImageResource(Resource.Drawable.mute_micview);
             videoMutedOverlay.AddView(videoMutedAvatar);
 
             RelativeLayout.LayoutParams borderLayoutParams = new RelativeLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);

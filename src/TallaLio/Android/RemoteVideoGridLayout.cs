@@ -254,7 +254,7 @@ namespace TallaLio.Android
             // True means landscape: the view is wider than it is tall.
             bool orientation = Width > Height;
 
-            // Beyond 15 children no branch matches, so the counts set by earlier calls are kept.
+            // From 13 children on, three columns and as many rows as the children fill.
             if (ChildCount <= 3)
             {
                 ColumnCount = 1;
@@ -282,10 +282,10 @@ namespace TallaLio.Android
                 ColumnCount = 3;
                 RowCount = 4;
             }
-            else if (ChildCount <= 15)
+            else
             {
                 ColumnCount = 3;
-                RowCount = 5;
+                RowCount = (ChildCount + 2) / 3;
             }
 
             // In landscape the row and column counts are swapped, so 3 rows by 1 column becomes 1

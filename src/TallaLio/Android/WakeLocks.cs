@@ -6,7 +6,8 @@ using System;
 namespace TallaLio.Android
 {
     /// <summary>
-    /// The locks are static, so each new instance replaces the locks held in the shared fields.
+    /// The locks are static: the first instance makes them and later instances share them, so a
+    /// held lock can still be released.
     /// </summary>
     public class WakeLocks
     {
@@ -19,11 +20,11 @@ namespace TallaLio.Android
             pm = (PowerManager)global::Android.App.Application.Context.ApplicationContext.GetSystemService(Context.PowerService);
             // AcquireCausesWakeup turns the screen on when the lock is taken, not only keeps it
             // on.
-            fullWakeLock = pm.NewWakeLock(WakeLockFlags.Full | WakeLockFlags.AcquireCausesWakeup, "full wake lock");
-            partialWakeLock = pm.NewWakeLock(WakeLockFlags.Partial, "partial wake lock");
+            fullWakeLock ??= pm.NewWakeLock(WakeLockFlags.Full | WakeLockFlags.AcquireCausesWakeup, "full wake lock");
+            partialWakeLock ??= pm.NewWakeLock(WakeLockFlags.Partial, "partial wake lock");
             // Turns the screen off while the proximity sensor is covered, as during a call held to
             // the ear.
-            proximityWakeLock = pm.NewWakeLock(WakeLockFlags.ProximityScreenOff, "proximity screen off");
+            proximityWakeLock ??= pm.NewWakeLock(WakeLockFlags.ProximityScreenOff, "proximity screen off");
         }
 
         public void FullWakeLockAcquire()

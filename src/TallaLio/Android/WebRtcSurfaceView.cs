@@ -394,6 +394,7 @@ namespace TallaLio.Android
                         return true;
 
                     case MotionEventActions.Up:
+                    case MotionEventActions.Cancel:
 
                         float localX = _localViewContainer.GetX();
                         float localY = _localViewContainer.GetY();

@@ -908,7 +908,7 @@ namespace TallaLio.Android
                 if (matched < chanCount)
                 {
                     Wx3Channel myChannel = GetMyConfbridgeChannel();
-                    if (channels.Contains(myChannel.id))
+                    if (myChannel != null && channels.Contains(myChannel.id))
                     {
                         if ((MicrophoneIsEnabled() && muted) || (!MicrophoneIsEnabled() && !muted))
                         {
@@ -1137,7 +1137,7 @@ namespace TallaLio.Android
                         System.Console.WriteLine(keyValuePair.Key);
                         System.Console.WriteLine(keyValuePair.Value);
                     }
-                    else if (keyValuePair.Key.StartsWith("RTCInboundRTPVideoStream") || keyValuePair.Key.StartsWith("RTCOutboundRTPAudioStream"))
+                    else if (keyValuePair.Key.StartsWith("RTCInboundRTPVideoStream") || keyValuePair.Key.StartsWith("RTCInboundRTPAudioStream"))
                     {
                         System.Console.WriteLine(keyValuePair.Key);
                         System.Console.WriteLine(keyValuePair.Value);
@@ -1328,10 +1328,9 @@ namespace TallaLio.Android
                 // Run in new thread to avoid blocking the main thread
                 Task.Run(() =>
                 {
-                    // The lock is taken on the connection object itself, not on _connectionLock.
-                    // The inner null check covers a second Disconnect queued before the first one
-                    // ran.
-                    lock (_peerConnection)
+                    // The lock is _connectionLock, the one the getter builds under. The inner null
+                    // check covers a second Disconnect queued before the first one ran.
+                    lock (_connectionLock)
                     {
                         if (_peerConnection != null)
                         {

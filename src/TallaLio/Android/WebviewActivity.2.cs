@@ -229,18 +229,18 @@ namespace TallaLio.Android
                     break;
                 case 102: // Video
                     prefEditor.PutBoolean("askedForVideoPermission", true);
-                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"video\",\"granted\":\"" + (grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
+                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"video\",\"granted\":\"" + (grantResults.Length > 0 && grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
                     break;
                 case 101: // Audio
                     prefEditor.PutBoolean("askedForAudioPermission", true);
-                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"audio\",\"granted\":\"" + (grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
+                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"audio\",\"granted\":\"" + (grantResults.Length > 0 && grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
                     break;
                 case 2: // Microphone and camera
                     prefEditor.PutBoolean("askedForVideoPermission", true);
                     prefEditor.PutBoolean("askedForAudioPermission", true);
                     break;
                 case 103: // Notifications
-                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"notifications\",\"granted\":\"" + (grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
+                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"notifications\",\"granted\":\"" + (grantResults.Length > 0 && grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
                     prefEditor.PutBoolean("askedForNotificationPermission", true);
                     break;
                 default:
@@ -401,7 +401,7 @@ namespace TallaLio.Android
                         inviteh = data.GetQueryParameter("invite_h");
                 }
                 if (inviteh != null)
-                    inviteh.Trim();
+                    inviteh = inviteh.Trim();
                 return inviteh;
             }
             catch (Exception e)
@@ -477,19 +477,19 @@ namespace TallaLio.Android
 
         private void GetProvisMain()
         {
-            bool useConfigChooser = false;
+            bool devel = false;
             if (this.useConfigChooser)
             {
                 if (DoConfigChooser())
                 {
                     RestartWebviewLoadTimer();
-                    provis.GetProvis(appidentifier, apikey, useConfigChooser, chosensystem);
+                    provis.GetProvis(appidentifier, apikey, devel, chosensystem);
                 }
             }
             else
             {
                 RestartWebviewLoadTimer();
-                provis.GetProvis(appidentifier, apikey, useConfigChooser);
+                provis.GetProvis(appidentifier, apikey, devel);
             }
         }
 
@@ -699,7 +699,9 @@ namespace TallaLio.Android
 
                 webview.Download += downloadFile;
                
+#if DEBUG
                 WebView.SetWebContentsDebuggingEnabled(true);
+#endif
                 // Enable Multiple Windows (eg. [target="_blank"])
                 webview.Settings.SetSupportMultipleWindows(true);
                 webview.SetWebChromeClient(new MyWebChromeClient()); // File uploads etc..

@@ -21,6 +21,11 @@ namespace TallaLio.Android
                 view.RequestFocusNodeHref(resultMsg);
                 mUrl = (string)resultMsg.Data.Get("url");
             };
+            // A window that a script opens has no link to hand on.
+            if (mUrl == null)
+            {
+                return false;
+            }
       
             var i = new Intent(Intent.ActionView);
             i.AddFlags(ActivityFlags.NewTask);
@@ -132,6 +137,10 @@ namespace TallaLio.Android
                 else if (permissionArrGranted.Count > 0)
                 {
                     request.Grant(permissionArrGranted.ToArray());
+                }
+                else
+                {
+                    request.Deny();
                 }
                 
             }

@@ -33,6 +33,8 @@ namespace TallaLio.Android
 
         public void ShowTopbar(SoftphoneCall call)
         {
+            if (this.call != null)
+                this.call.InvalidateEvent -= CallUpdate;
             this.call = call;
             call.InvalidateEvent += CallUpdate;
 
@@ -43,6 +45,8 @@ namespace TallaLio.Android
         public void HideTopbar()
         {
             activity.RunOnUiThread(() => View.Visibility = ViewStates.Gone);
+            if (call != null)
+                call.InvalidateEvent -= CallUpdate;
             call = null;
         }
 
