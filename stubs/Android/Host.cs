@@ -269,7 +269,7 @@ namespace Stubs
                 return false;
             var (activity, _, code) = PendingPrompt.Value;
             PendingPrompt = null;
-            RunOnMain(() => activity.OnRequestPermissionsResult(code, new string[0], new Permission[0]));
+            Answer(activity, new string[0], code);
             return true;
         }
 
