@@ -9,9 +9,12 @@ namespace Android.OS
 {
     public enum BuildVersionCodes
     {
+        Gingerbread = 9,
         Kitkat = 19,
         Lollipop = 21,
+        M = 23,
         O = 26,
+        OMr1 = 27,
         P = 28,
         Tiramisu = 33
     }
@@ -98,6 +101,7 @@ namespace Android.OS
 
     public class VibrationEffect : Java.Lang.Object
     {
+        public const int DefaultAmplitude = -1;
         public long Milliseconds { get; private set; }
 
         public static VibrationEffect CreateOneShot(long milliseconds, int amplitude)

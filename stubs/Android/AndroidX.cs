@@ -10,6 +10,8 @@ namespace AndroidX.Core.App
 {
     public static class NotificationCompat
     {
+        public const int PriorityMax = 2;
+
         public class Builder
         {
             private readonly Notification notification = new Notification();

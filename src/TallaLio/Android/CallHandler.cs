@@ -43,7 +43,7 @@ namespace TallaLio.Android
             this.activity = activity;
             this.deviceHandler = deviceHandler;
 
-            if ((int)Build.VERSION.SdkInt >= 26)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 var notificationManager = (NotificationManager)activity.GetSystemService(Context.NotificationService);
                 var groupId = "softphone_group";
@@ -348,14 +348,12 @@ namespace TallaLio.Android
                     notificationIntent.SetAction("SOFTPHONE_OPEN_CALL");
                     var flags = PendingIntentFlags.UpdateCurrent;
 
-                    if ((int)global::Android.OS.Build.VERSION.SdkInt >= 23)
+                    if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.M)
                     {
                         flags |= PendingIntentFlags.Immutable;
                     }
 
                     var pendingIntent = PendingIntent.GetActivity(activity, 0, notificationIntent, flags);
-
-                    var priority = 2; //android.support.v4.app.NotificationCompat.PRIORITY_MAX
 
                     var builder = new NotificationCompat.Builder(activity, "call")
                         .SetAutoCancel(false)
@@ -363,7 +361,7 @@ namespace TallaLio.Android
                         .SetSmallIcon(TallaLio.Android.Resource.Drawable.outline_phone_24)
                         .SetContentText(CurrentCall.DisplayName) // the message to display.
                         .SetOngoing(true)
-                        .SetPriority(priority);
+                        .SetPriority(NotificationCompat.PriorityMax);
                     var state = CurrentCall.GetState();
                     var hangupIntent = new Intent(activity, activity.Class);
                     hangupIntent.SetAction("SOFTPHONE_CALL_HANGUP");

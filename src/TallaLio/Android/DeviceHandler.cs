@@ -282,10 +282,9 @@ namespace TallaLio.Android
                             {
                                 int duration = 1000;
 
-                                if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26 /*BuildVersionCodes*/)
+                                if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.O)
                                 {
-                                    // -1 is VibrationEffect's default amplitude.
-                                    vibrator.Vibrate(VibrationEffect.CreateOneShot(duration, -1));
+                                    vibrator.Vibrate(VibrationEffect.CreateOneShot(duration, VibrationEffect.DefaultAmplitude));
                                 }
                                 else {
                                     vibrator.Vibrate(duration);

@@ -43,7 +43,7 @@ namespace TallaLio.Android
                 .SetSmallIcon(Resource.Drawable.outline_phone_24)
                 .SetContentTitle(GetString(Resource.String.incoming_call))
                 .SetContentText(GetString(Resource.String.appname))
-                .SetPriority(2)
+                .SetPriority(NotificationCompat.PriorityMax)
                 .SetContentIntent(openPendingIntent)
                 .SetFullScreenIntent(openPendingIntent, true)
                 .AddAction(Resource.Drawable.outline_phone_24, GetString(Resource.String.notif_answer), answerPendingIntent)

@@ -187,7 +187,7 @@ namespace TallaLio.Android
                     // On API levels above 28, a foreground service is started instead of the
                     // activity. From Android 10, apps in the background cannot start activities
                     // directly.
-                    if ((int)global::Android.OS.Build.VERSION.SdkInt > 28) 
+                    if (global::Android.OS.Build.VERSION.SdkInt > BuildVersionCodes.P) 
                     {
                         Intent service = new Intent(this, typeof(IncomingCallService));
                         this.StartForegroundService(service);
@@ -269,7 +269,7 @@ namespace TallaLio.Android
             // The OneShot intent can fire only once. Immutable exists from API 23 and is required
             // from API 31 on.
             var pendingIntentFlags = PendingIntentFlags.OneShot;
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 23)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 pendingIntentFlags |= PendingIntentFlags.Immutable;
             }
@@ -279,7 +279,7 @@ namespace TallaLio.Android
             var pendingIntent = PendingIntent.GetActivity(this, tag.GetHashCode(), intent, pendingIntentFlags);
             var notificationManager = (NotificationManager)this.GetSystemService(Context.NotificationService);
 
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26) 
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.O) 
             {
                 Java.Lang.ICharSequence name = new Java.Lang.String(channelname);
                 // Importance applicable to all the notifications in this Channel

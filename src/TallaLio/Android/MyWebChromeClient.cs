@@ -61,7 +61,7 @@ namespace TallaLio.Android
 
             try
             {
-                WebviewActivity.GetInstance().StartActivityForResult(intent, 1);
+                WebviewActivity.GetInstance().StartActivityForResult(intent, WebviewActivity.REQUEST_FILEUPLOAD);
             }
             catch (ActivityNotFoundException e)
             {

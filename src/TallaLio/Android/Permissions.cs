@@ -46,7 +46,7 @@ namespace TallaLio.Android
         public static void CheckPermissions()
         {
             WebviewActivity activity = WebviewActivity.GetInstance();
-            if ((int)Build.VERSION.SdkInt < 23)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             {
                 return;
             }
@@ -93,7 +93,7 @@ namespace TallaLio.Android
             IDictionary<string, string> result = new Dictionary<string, string>();
 
             //all are granted in earlier versions
-            if ((int)Build.VERSION.SdkInt < 23)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             {
                 result.Add("notifications", "Authorized");
                 result.Add("video", "Authorized");
@@ -155,7 +155,7 @@ namespace TallaLio.Android
 
                 //check notifications, use NotificationManagerCompat.From() technique since this check is not about as simple as checking for a permission anymore. We also store a preference variable for requests...
                
-                if ((int)Build.VERSION.SdkInt >= 33)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
                 {
                     if (activity.CheckSelfPermission(Manifest.Permission.PostNotifications) != (int)global::Android.Content.PM.Permission.Granted)
                     {
@@ -209,7 +209,7 @@ namespace TallaLio.Android
             // Writes didAskForPermissions, not the askedFor... keys that GetPermissionsStatusJson
             // reads.
             prefEditor.PutBoolean("didAskForPermissions", true);
-            if ((int)Build.VERSION.SdkInt >= 9)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Gingerbread)
             {
                 prefEditor.Apply();
             }
@@ -232,7 +232,7 @@ namespace TallaLio.Android
 
             if (permission.ToLower().Equals("notifications")) //post notifications
             {
-                if ((int)Build.VERSION.SdkInt >= 33)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
                 {
                     arr[0] = "android.permission.POST_NOTIFICATIONS";
                     activity.RequestPermissions(arr, JS_REQUEST_NOTIFICATION_PERMISSION);
@@ -285,7 +285,7 @@ namespace TallaLio.Android
         {
  
             WebviewActivity activity = WebviewActivity.GetInstance();
-            if ((int)Build.VERSION.SdkInt < 23)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.M)
             {
                 return false;
             }

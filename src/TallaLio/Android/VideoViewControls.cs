@@ -263,7 +263,7 @@ namespace TallaLio.Android
             }
 
             activity.RunOnUiThread(() => {
-                activity.AddContentView(videoControls, new global::Android.App.ActionBar.LayoutParams(-1, -1));
+                activity.AddContentView(videoControls, new global::Android.App.ActionBar.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent));
             });
             Console.WriteLine("createmenuview end");
         }
@@ -278,7 +278,7 @@ namespace TallaLio.Android
                 // activity.
                 if (activity.FindViewById(Resource.Id.videoview) == null)
                 {
-                    activity.AddContentView(controls, new global::Android.App.ActionBar.LayoutParams(-1, -1));
+                    activity.AddContentView(controls, new global::Android.App.ActionBar.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent));
                 }
 
                 controls.Animate().Alpha(1.0f).SetListener(new CustomAnimatorListener(() => {

@@ -159,7 +159,7 @@ namespace TallaLio.Android
             {
                 // SetStatusBarColor exists from API 21. Below that this returns true without
                 // changing anything.
-                if ((int)global::Android.OS.Build.VERSION.SdkInt >= 21)
+                if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                 {
                     // True is returned before this runs, so a colour ParseColor rejects (it
                     // accepts forms like "#RRGGBB" or "#AARRGGBB") is only logged.
@@ -221,7 +221,7 @@ namespace TallaLio.Android
                 // Unknown tasks are ignored. A null task throws inside the try and is only logged.
                 if (task.Equals("openAppSettings"))
                 {
-                    if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26 /*Build.VERSION_CODES.O*/)
+                    if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.O)
                     {
                         Intent intent = new Intent(global::Android.Provider.Settings.ActionApplicationDetailsSettings, global::Android.Net.Uri.Parse("package:" + global::Android.App.Application.Context.PackageName));
                         WebviewActivity.GetInstance().StartActivity(intent);
@@ -240,7 +240,7 @@ namespace TallaLio.Android
                     editor.PutBoolean("didShowPermissions", true);
                     // Apply writes asynchronously and exists from API 9. Commit is the blocking
                     // fallback. GetNativeValue reads this same key back.
-                    if ((int)global::Android.OS.Build.VERSION.SdkInt >= 9 /*global::Android.OS.Build.VERSION_CODES.Gingerbread*/)
+                    if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Gingerbread)
                     {
                         editor.Apply();
                     }
@@ -426,7 +426,7 @@ namespace TallaLio.Android
 
             // EvaluateJavascript exists from API 19. Older versions run the script through a
             // javascript: URL.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 19)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Kitkat)
             {
                 webview.EvaluateJavascript(script, null); // Returns a result if you pass and evaluate a valueCallback
             }

@@ -121,14 +121,14 @@ namespace TallaLio.Android
 
             Window.AddFlags(WindowManagerFlags.DismissKeyguard); // Dismisses the keyguard
 
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 27) {
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.OMr1) {
                 SetShowWhenLocked(true);
                 SetTurnScreenOn(true);
             } else {
                 // Allows app to launch when locked
                 Window.AddFlags(WindowManagerFlags.ShowWhenLocked);
             }
-            if((int)global::Android.OS.Build.VERSION.SdkInt >= 21) {
+            if(global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop) {
                 // Allows to change status bar color
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
             }
@@ -137,7 +137,7 @@ namespace TallaLio.Android
 
             Logging.Init();
 
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 NotificationChannel channel = new NotificationChannel("status", "status", NotificationImportance.Default);
                 channel.SetSound(null, null);
@@ -220,26 +220,26 @@ namespace TallaLio.Android
             var prefEditor = PreferenceManager.GetDefaultSharedPreferences(GetInstance()).Edit();
 
             switch (requestCode) {
-                case 5: // File upload
+                case Permissions.REQUEST_EXTERNAL_STORAGE_PERMISSION: // File upload
                         try {
-                            StartActivityForResult(FileChooserIntent, 1);
+                            StartActivityForResult(FileChooserIntent, REQUEST_FILEUPLOAD);
                         } catch (global::Android.Content.ActivityNotFoundException) {
                             app.uploadMessage = null;
                         }
                     break;
-                case 102: // Video
+                case Permissions.JS_REQUEST_CAMERA_PERMISSION: // Video
                     prefEditor.PutBoolean("askedForVideoPermission", true);
                     jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"video\",\"granted\":\"" + (grantResults.Length > 0 && grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
                     break;
-                case 101: // Audio
+                case Permissions.JS_REQUEST_MIC_PERMISSION: // Audio
                     prefEditor.PutBoolean("askedForAudioPermission", true);
                     jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"audio\",\"granted\":\"" + (grantResults.Length > 0 && grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
                     break;
-                case 2: // Microphone and camera
+                case Permissions.REQUEST_MIC_CAMERA_PERMISSIONS: // Microphone and camera
                     prefEditor.PutBoolean("askedForVideoPermission", true);
                     prefEditor.PutBoolean("askedForAudioPermission", true);
                     break;
-                case 103: // Notifications
+                case Permissions.JS_REQUEST_NOTIFICATION_PERMISSION: // Notifications
                     jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"notifications\",\"granted\":\"" + (grantResults.Length > 0 && grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
                     prefEditor.PutBoolean("askedForNotificationPermission", true);
                     break;
@@ -249,7 +249,7 @@ namespace TallaLio.Android
             }
             Permissions.ConsumeWaitingResult(requestCode, permissions, grantResults);
 
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 9)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Gingerbread)
                 prefEditor.Apply();
             else
                 prefEditor.Commit();
@@ -806,7 +806,7 @@ namespace TallaLio.Android
 
         public bool HasWebRtcCapability()
         {
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 21)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                 return true;
             return false;
         }
@@ -994,7 +994,7 @@ namespace TallaLio.Android
             {
                 color = statusBarColor;
             }
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 21)
+            if (global::Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 RunOnUiThread(() =>
                 {
