@@ -158,9 +158,8 @@ namespace CysaVio
                 try
                 {
                     byte[] responseBytes = client.UploadValues(push_url, "POST", reqparm);
-                    string strVal = Encoding.UTF8.GetString(responseBytes);
-                    Console.WriteLine(strVal);
-                    responseText = strVal;
+                    responseText = Encoding.UTF8.GetString(responseBytes);
+                    Console.WriteLine(responseText);
                 }
                 catch (WebException we)
                 {

@@ -49,11 +49,6 @@ namespace TallaLio.Android
          
         public bool HeadsetConnected()
         {
-            var devices = audioManager.GetDevices(GetDevicesTargets.All);
-            foreach (var device in devices)
-            {
-                var type = device.Type;
-            }
             // A Bluetooth headset counts only when it is an SCO device.
             return WiredHeadsetConnected() || BluetoothHeadsetConnected();
         }

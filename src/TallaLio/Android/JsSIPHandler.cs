@@ -709,7 +709,7 @@ namespace TallaLio.Android
             // Only the exact text "true" counts as true, so a string result such as "\"true\"" or
             // "null" gives false. A null value throws.
             if (this.callbackBool != null)
-                this.callbackBool(value.ToString().Equals("true") ? true : false);
+                this.callbackBool(value.ToString().Equals("true"));
             else
                 this.callbackStr(value.ToString());
         }

@@ -153,12 +153,11 @@ namespace TallaLio.Android
 
         // Newer token callback. Any failure, including a missing activity instance, is logged and
         // swallowed so the messaging service keeps running.
-        public override void OnNewToken(String p0)
+        public override void OnNewToken(String token)
         {
-            base.OnNewToken(p0);
+            base.OnNewToken(token);
             try 
             {
-            var token = (String)p0;
             if(token != null && !token.Equals("")) {
                 WebviewActivity.GetInstance().UpdatePushToken(token);
             }

@@ -54,12 +54,12 @@ namespace TallaLio.Android
             string cameraPermission = Manifest.Permission.Camera;
             string micPermission = Manifest.Permission.RecordAudio;
 
-            if (activity.CheckSelfPermission(cameraPermission) != (int)global::Android.Content.PM.Permission.Granted)
+            if (activity.CheckSelfPermission(cameraPermission) != global::Android.Content.PM.Permission.Granted)
             {
                 needPermissions.Add(cameraPermission);
             }
 
-            if (activity.CheckSelfPermission(micPermission) != (int)global::Android.Content.PM.Permission.Granted)
+            if (activity.CheckSelfPermission(micPermission) != global::Android.Content.PM.Permission.Granted)
             {
                 needPermissions.Add(micPermission);
             }
@@ -105,7 +105,7 @@ namespace TallaLio.Android
                 var micPermission = Manifest.Permission.RecordAudio;
                 // Each key is added once per branch, so the dictionary never sees a duplicate and
                 // Add never throws here.
-                if (activity.CheckSelfPermission(micPermission) != (int)global::Android.Content.PM.Permission.Granted)
+                if (activity.CheckSelfPermission(micPermission) != global::Android.Content.PM.Permission.Granted)
                 {
                     if (!ActivityCompat.ShouldShowRequestPermissionRationale(activity, micPermission))
                     {
@@ -130,7 +130,7 @@ namespace TallaLio.Android
 
                 //check video
                 var cameraPermission = Manifest.Permission.Camera;
-                if (activity.CheckSelfPermission(cameraPermission) != (int)global::Android.Content.PM.Permission.Granted)
+                if (activity.CheckSelfPermission(cameraPermission) != global::Android.Content.PM.Permission.Granted)
                 {
                     if (!ActivityCompat.ShouldShowRequestPermissionRationale(activity, cameraPermission))
                     {
@@ -157,7 +157,7 @@ namespace TallaLio.Android
                
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
                 {
-                    if (activity.CheckSelfPermission(Manifest.Permission.PostNotifications) != (int)global::Android.Content.PM.Permission.Granted)
+                    if (activity.CheckSelfPermission(Manifest.Permission.PostNotifications) != global::Android.Content.PM.Permission.Granted)
                     {
                         if (!ActivityCompat.ShouldShowRequestPermissionRationale(activity, Manifest.Permission.PostNotifications))
                         {
@@ -293,7 +293,7 @@ namespace TallaLio.Android
             ArrayList needPermissions = new ArrayList();
             var writePermission = Manifest.Permission.ReadExternalStorage;  
 
-            if (activity.CheckSelfPermission(writePermission) != (int)global::Android.Content.PM.Permission.Granted)
+            if (activity.CheckSelfPermission(writePermission) != global::Android.Content.PM.Permission.Granted)
             {
                 needPermissions.Add(writePermission);
             }

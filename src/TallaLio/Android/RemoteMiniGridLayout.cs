@@ -232,16 +232,14 @@ namespace TallaLio.Android
                 }
                 // Fixed 85 dp square per tile, whatever the grid's own size.
                 int sizePx = WebviewActivity.DpToPx(85);
-                double viewWidth = sizePx;
-                double viewHeight = sizePx;
                 int column = 0;
                 int row = 0;
                 for (int i = 1; i <= this.ChildCount; i++) {
                     GridLayout.LayoutParams layoutParams = (GridLayout.LayoutParams) GetChildAt(i-1).LayoutParameters;
                     layoutParams.ColumnSpec = GridLayout.InvokeSpec(column);
                     layoutParams.RowSpec = GridLayout.InvokeSpec(row);
-                    layoutParams.Width = Convert.ToInt32(viewWidth);
-                    layoutParams.Height =  Convert.ToInt32(viewHeight);
+                    layoutParams.Width = sizePx;
+                    layoutParams.Height = sizePx;
 
                     // The index i is 1-based, so i divisible by ColumnCount marks the last cell of
                     // a row. With ColumnCount 1, every tile starts a new row.
@@ -278,8 +276,8 @@ namespace TallaLio.Android
                 // assigns its real place and size.
                 layoutParams.ColumnSpec = GridLayout.InvokeSpec(0, 1, 1f);
                 layoutParams.RowSpec = GridLayout.InvokeSpec(0, 1, 1f);
-                layoutParams.Width = Convert.ToInt32(0);
-                layoutParams.Height =  Convert.ToInt32(0);
+                layoutParams.Width = 0;
+                layoutParams.Height = 0;
 
             }
         }

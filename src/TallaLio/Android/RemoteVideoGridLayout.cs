@@ -85,12 +85,6 @@ namespace TallaLio.Android
                 return null;
             }
 
-            var textContainer = new RelativeLayout(context);
-            textContainer.SetBackgroundColor(new global::Android.Graphics.Color(0, 100, 0));
-            var t = new RelativeLayout.LayoutParams(LayoutParams.MatchParent, LayoutParams.WrapContent);
-            textContainer.LayoutParameters = t;
-
-
             var labelContainer = new LinearLayout(context);
             labelContainer.Visibility = ViewStates.Gone;
 
@@ -104,9 +98,6 @@ namespace TallaLio.Android
             textView.SetHorizontallyScrolling(true);
             textView.HorizontalFadingEdgeEnabled = true;
             textView.SetFadingEdgeLength(20);
-            var horizontalPadding = WebviewActivity.DpToPx(4);
-            var verticalPadding = WebviewActivity.DpToPx(2);
-            
 
             textView.SetTextSize(ComplexUnitType.Dip, 9f);
 
@@ -115,9 +106,6 @@ namespace TallaLio.Android
             // after it.
             nameLayout.Weight = 1;
             textView.LayoutParameters = nameLayout;
-            
-            var unmutedContainer = new RelativeLayout(context);
-            var p = new RelativeLayout.LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
             
             mutedImage.SetImageResource(Resource.Drawable.ic_mic_off_white_24dp);
             mutedImage.Visibility = ViewStates.Gone;
@@ -332,8 +320,8 @@ namespace TallaLio.Android
                 layout.ColumnSpec = GridLayout.InvokeSpec(currCol);
                 layout.RowSpec = GridLayout.InvokeSpec(currRow);
 
-                layout.Width = Convert.ToInt32(width);
-                layout.Height = Convert.ToInt32(height);
+                layout.Width = width;
+                layout.Height = height;
 
 
                 if ((i) % ColumnCount == 0)
@@ -358,8 +346,8 @@ namespace TallaLio.Android
 
                 layout.ColumnSpec = GridLayout.InvokeSpec(0);
                 layout.RowSpec = GridLayout.InvokeSpec(0);
-                layout.Width = Convert.ToInt32(0);
-                layout.Height = Convert.ToInt32(0);
+                layout.Width = 0;
+                layout.Height = 0;
             }
         }
 

@@ -163,7 +163,7 @@ namespace TallaLio.Android
                 {
                     // True is returned before this runs, so a colour ParseColor rejects (it
                     // accepts forms like "#RRGGBB" or "#AARRGGBB") is only logged.
-                    webviewActivity.RunOnUiThread((Action)(() =>
+                    webviewActivity.RunOnUiThread(() =>
                     {
                         try
                         {
@@ -181,7 +181,7 @@ namespace TallaLio.Android
                         {
                             Console.WriteLine("e: " + e);
                         }
-                    }));
+                    });
                 }
 
                 return true;
@@ -385,10 +385,10 @@ namespace TallaLio.Android
         {
             // The SIP client is driven from the UI thread, while this method is called on the
             // WebView's thread.
-            webviewActivity.RunOnUiThread((Action)(() =>
+            webviewActivity.RunOnUiThread(() =>
             {
                 webviewActivity.sipClientHandler.Dial(number);
-            }));
+            });
         }
 
         /// <summary>

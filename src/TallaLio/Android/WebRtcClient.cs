@@ -1619,8 +1619,7 @@ namespace TallaLio.Android
                     {
                         return;
                     }
-                    var entry2 = entry.FirstOrDefault();
-                    var vPart = entry2.Value;
+                    var vPart = entry.FirstOrDefault().Value;
 
                     if (vPart != null)
                     {

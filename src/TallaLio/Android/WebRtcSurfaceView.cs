@@ -281,7 +281,7 @@ namespace TallaLio.Android
             {
 
                 // The ratio is always at least 1, so for example a 640x480 video gives 1.333.
-                float videoAspectRatio = lW > lH ? (float)lW / (float)lH : (float)lH / (float)lW;
+                float videoAspectRatio = lW > lH ? (float)lW / lH : (float)lH / lW;
                 bool landscapeOrientation = lastW > lastH;
 
 

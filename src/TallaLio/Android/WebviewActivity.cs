@@ -292,7 +292,7 @@ namespace TallaLio.Android
 
         public static int DpToPx(int dp)
         {
-            return (int)(((float)dp * instance.Resources.DisplayMetrics.Density) + 0.5f);
+            return (int)((dp * instance.Resources.DisplayMetrics.Density) + 0.5f);
         }
 
         public bool OrientationIsLandscape() {
@@ -392,7 +392,6 @@ namespace TallaLio.Android
         {
             try
             {
-                string queryString = intent.DataString;
                 string inviteh = intent.GetStringExtra("invite_h");
                 if (inviteh == null)
                 {
@@ -414,7 +413,6 @@ namespace TallaLio.Android
         private bool UpdateChosenSystem(Intent intent)
         {
             // use intent data
-            string queryString = intent.DataString;
             string newsystem = intent.GetStringExtra("system");
             if (newsystem == null)
             {
@@ -569,7 +567,7 @@ namespace TallaLio.Android
             if (provis.Provisioned)
             {
                 System.Console.WriteLine("got url from provis: " + provis.Url);
-                if (provis.Url.ToString().Trim().Equals(""))
+                if (provis.Url.Trim().Equals(""))
                 {
                     System.Console.WriteLine("empty url from provis,, somethings wrong..");
                     StopWebviewLoadTimer();
@@ -672,8 +670,7 @@ namespace TallaLio.Android
                 BaseView = (ViewGroup)LayoutInflater.Inflate(Resource.Layout.activity_main, null);
 
                 MainView = BaseView.FindViewById<LinearLayout>(Resource.Id.webviewwrapper);
-                var topBar = BaseView.FindViewById<LinearLayout>(Resource.Id.CallBar);
-                this.topBar = new TopBar(this, topBar);
+                this.topBar = new TopBar(this, BaseView.FindViewById<LinearLayout>(Resource.Id.CallBar));
                 this.topBar.Click += (sender, e) =>
                 {
                     SipClientHandler.CallHasVideo(hasVideo =>
