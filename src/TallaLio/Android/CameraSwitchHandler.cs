@@ -36,9 +36,9 @@ namespace TallaLio.Android
             webRtcClient.isSwitichingCamera = false;
         }
 
-        public void OnCameraSwitchError(string p0)
+        public void OnCameraSwitchError(string errorDescription)
         {
-            Console.WriteLine("OnCameraSwitchError " + p0);
+            Console.WriteLine("OnCameraSwitchError " + errorDescription);
             webRtcClient.isSwitichingCamera = false;
         }
     }

@@ -52,12 +52,12 @@ namespace TallaLio.Android
 
                         String tmpUsername = "";
 
-                        map.TryGetValue("sip_user", out string val0);
-                        map.TryGetValue("extension", out string val1);
-                        map.TryGetValue("port", out string val2);
+                        map.TryGetValue("sip_user", out string sipUser);
+                        map.TryGetValue("extension", out string extension);
+                        map.TryGetValue("port", out string port);
 
-                        tmpUsername += !String.IsNullOrEmpty(val0) ? val0 : "";
-                        tmpUsername += !String.IsNullOrEmpty(val1) && !String.IsNullOrEmpty(val2) ? "@" + val1 + ":" + val2 : ":unknownhost";
+                        tmpUsername += !String.IsNullOrEmpty(sipUser) ? sipUser : "";
+                        tmpUsername += !String.IsNullOrEmpty(extension) && !String.IsNullOrEmpty(port) ? "@" + extension + ":" + port : ":unknownhost";
 
                         if (!String.IsNullOrEmpty(tmpUsername))
                         {

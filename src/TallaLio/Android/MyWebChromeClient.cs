@@ -14,22 +14,22 @@ namespace TallaLio.Android
         public override bool OnCreateWindow(WebView view, bool isDialog, bool isUserGesture, Message resultMsg)
         {
             var result = view.GetHitTestResult();
-            string mUrl = result.Extra;
+            string url = result.Extra;
            
             if (result.Type == HitTestResult.SrcImageAnchorType)
             {
                 view.RequestFocusNodeHref(resultMsg);
-                mUrl = (string)resultMsg.Data.Get("url");
-            };
+                url = (string)resultMsg.Data.Get("url");
+            }
             // A window that a script opens has no link to hand on.
-            if (mUrl == null)
+            if (url == null)
             {
                 return false;
             }
       
             var i = new Intent(Intent.ActionView);
             i.AddFlags(ActivityFlags.NewTask);
-            i.SetData(global::Android.Net.Uri.Parse(mUrl));
+            i.SetData(global::Android.Net.Uri.Parse(url));
             global::Android.App.Application.Context.StartActivity(i);
             
             view.Settings.MediaPlaybackRequiresUserGesture = false;

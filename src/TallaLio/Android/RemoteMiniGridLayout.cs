@@ -68,16 +68,16 @@ namespace TallaLio.Android
 
         public RelativeLayout AddRemoteView(TextView textView, RelativeLayout border, ImageView micMutedImage) 
         {
-            RelativeLayout testLayout = new RelativeLayout(context);
-            testLayout.SetBackgroundColor(Color.Blue);
+            RelativeLayout tile = new RelativeLayout(context);
+            tile.SetBackgroundColor(Color.Blue);
 
             // Cell 0,0 is only a starting value; SetGrid assigns the real row and column right
             // after AddView.
-            GridLayout.LayoutParams testParams = new GridLayout.LayoutParams(GridLayout.InvokeSpec(0), GridLayout.InvokeSpec(0));
+            GridLayout.LayoutParams tileParams = new GridLayout.LayoutParams(GridLayout.InvokeSpec(0), GridLayout.InvokeSpec(0));
 
-            testLayout.LayoutParameters = testParams;
+            tile.LayoutParameters = tileParams;
 
-            testLayout.SetBackgroundColor(new Color(30, 30, 30));
+            tile.SetBackgroundColor(new Color(30, 30, 30));
 
 
 
@@ -106,8 +106,8 @@ namespace TallaLio.Android
             avatar.SetImageResource(Resource.Drawable.default_avatar);
             avatar.SetColorFilter(new Color(70, 70, 70));
             RelativeLayout.LayoutParams avatarParams = new RelativeLayout.LayoutParams(WebviewActivity.DpToPx(40), WebviewActivity.DpToPx(40));
-            var marginPx2 = WebviewActivity.DpToPx(8);
-            avatarParams.SetMargins(0, marginPx2, 0, 0);
+            var avatarMarginPx = WebviewActivity.DpToPx(8);
+            avatarParams.SetMargins(0, avatarMarginPx, 0, 0);
             avatarParams.AddRule(LayoutRules.CenterHorizontal);                       
             avatar.LayoutParameters = avatarParams;      
             
@@ -116,15 +116,15 @@ namespace TallaLio.Android
             // The name and mic views come from the WebRtc view and are stacked on top of the
             // avatar and the border.
             remoteView.AddView(webrtcView.InitNameView(textView, micMutedImage, false));
-            testLayout.AddView(remoteView);
-            this.AddView(testLayout);
+            tile.AddView(remoteView);
+            this.AddView(tile);
             // Runs after AddView, so ChildCount already includes the new tile.
             SetGrid();
             
 
-            return testLayout;
+            return tile;
         }
-        public void AddRemoteView2(RelativeLayout view) 
+        public void AddRemoteView(RelativeLayout view) 
         {
             try {
                 // The counts are raised before adding, so specs set on the incoming view stay
@@ -133,10 +133,10 @@ namespace TallaLio.Android
                 ColumnCount = 60;
                 this.AddView(view);
             } catch (Exception e) {
-                System.Console.WriteLine("Error in AddRemoteView2 " + e);
+                System.Console.WriteLine("Error in AddRemoteView " + e);
             }
         }
-        public RelativeLayout AddRemoteView3(SurfaceViewRenderer viewRenderer, TextView textView, RelativeLayout border, RelativeLayout videoMutedOverlay, ImageView micMutedImage) 
+        public RelativeLayout AddRemoteVideoView(SurfaceViewRenderer viewRenderer, TextView textView, RelativeLayout border, RelativeLayout videoMutedOverlay, ImageView micMutedImage) 
         {
             RelativeLayout remoterow = new RelativeLayout(context);
             remoterow.SetBackgroundColor(new Color(20, 20, 30, 150));

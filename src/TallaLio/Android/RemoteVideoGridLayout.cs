@@ -240,7 +240,7 @@ namespace TallaLio.Android
             ResetGridLayoutSpecs();
 
             // True means landscape: the view is wider than it is tall.
-            bool orientation = Width > Height;
+            bool landscape = Width > Height;
 
             // From 13 children on, three columns and as many rows as the children fill.
             if (ChildCount <= 3)
@@ -278,7 +278,7 @@ namespace TallaLio.Android
 
             // In landscape the row and column counts are swapped, so 3 rows by 1 column becomes 1
             // row by 3 columns.
-            if (orientation)
+            if (landscape)
             {
                 LayoutParameters.Width = LayoutParams.WrapContent;
                 LayoutParameters.Height = LayoutParams.MatchParent;

@@ -23,9 +23,9 @@ namespace TallaLio.Android
             return new SdpObserver { onCreate = onCreate, onFailure = onFailure };
         }
 
-        public void OnCreateSuccess(SessionDescription p0)
+        public void OnCreateSuccess(SessionDescription sdp)
         {
-            this.onCreate?.Invoke(p0);
+            this.onCreate?.Invoke(sdp);
         }
 
         public void OnSetSuccess()
@@ -33,14 +33,14 @@ namespace TallaLio.Android
             this.onSet?.Invoke();
         }
 
-        public void OnCreateFailure(string p0)
+        public void OnCreateFailure(string error)
         {
-            this.onFailure?.Invoke(p0);
+            this.onFailure?.Invoke(error);
         }
 
-        public void OnSetFailure(string p0)
+        public void OnSetFailure(string error)
         {
-            this.onFailure?.Invoke(p0);
+            this.onFailure?.Invoke(error);
         }
     }
 }

@@ -22,10 +22,10 @@ namespace TallaLio.Android
             this.onStatsDelivered = onStatsDelivered;
         }
         
-        public void OnStatsDelivered(RTCStatsReport p0)
+        public void OnStatsDelivered(RTCStatsReport report)
         {
             // With no delegate set, delivered reports are dropped.
-            this.onStatsDelivered?.Invoke(p0);
+            this.onStatsDelivered?.Invoke(report);
         }
         
     }

@@ -22,10 +22,10 @@ namespace TallaLio.Android
         }
 
 
-        public void OnComplete(StatsReport[] p0)
+        public void OnComplete(StatsReport[] reports)
         {
             // With no delegate set, the reports are dropped.
-            this.onComplete?.Invoke(p0);
+            this.onComplete?.Invoke(reports);
         }
 
     }

@@ -26,7 +26,7 @@ namespace TallaLio.Android
         private bool menuViewIsShown = false;
 
         // to handle touch with delay as in android native app
-        Thread t;
+        Thread touchWorker;
         private bool active;
         public bool shouldToggleControls;
 
@@ -351,17 +351,17 @@ namespace TallaLio.Android
         {
             active = true;
             shouldToggleControls = false;
-            t = new Thread(() => TouchThread());
-            t.Start();
+            touchWorker = new Thread(() => TouchThread());
+            touchWorker.Start();
         }
 
         public void TouchStop()
         {
             active = false;
-            if (t != null)
+            if (touchWorker != null)
             {
-                t.Interrupt();
-                t = null;
+                touchWorker.Interrupt();
+                touchWorker = null;
             }
             HideMenuView();
 

@@ -44,8 +44,8 @@ namespace TallaLio.Android
             {
                 // Returns true only when both parsing and InitSIPClient succeed. Any exception is
                 // logged and turns into false.
-                var mySipClientInit = JsonConvert.DeserializeObject<PelteRo.Common.SIP.SipAccount>(json);
-                webviewActivity.InitSIPClient(mySipClientInit);
+                var account = JsonConvert.DeserializeObject<PelteRo.Common.SIP.SipAccount>(json);
+                webviewActivity.InitSIPClient(account);
                 return true;
             }
             catch (Exception e)
@@ -407,11 +407,11 @@ namespace TallaLio.Android
             ExecuteJS(js);
         }
 
-        public void SendConfbridgeCommand(string confbridge, string command, string params1)
+        public void SendConfbridgeCommand(string confbridge, string command, string commandParams)
         {
             // SerializeObject yields quoted, escaped literals, so a"b becomes "a\"b". Null
             // arguments are sent as "".
-            var js = "naSendConfbridgeCommand(" + JsonConvert.SerializeObject(confbridge ?? "") + "," + JsonConvert.SerializeObject(command ?? "") + "," + JsonConvert.SerializeObject(params1 ?? "") + ")";
+            var js = "naSendConfbridgeCommand(" + JsonConvert.SerializeObject(confbridge ?? "") + "," + JsonConvert.SerializeObject(command ?? "") + "," + JsonConvert.SerializeObject(commandParams ?? "") + ")";
             ExecuteJS(js);
         }
 

@@ -131,9 +131,9 @@ namespace TallaLio.Android
             var videoSource = _peerConnectionFactory.CreateVideoSource(false);
             // The surface texture helper takes the current thread's name. The capturer delivers
             // frames into videoSource.
-            var hack = SurfaceTextureHelper.Create(Java.Lang.Thread.CurrentThread().Name, _eglBase.EglBaseContext);
+            var surfaceTextureHelper = SurfaceTextureHelper.Create(Java.Lang.Thread.CurrentThread().Name, _eglBase.EglBaseContext);
             _cameraVideoCapturer.Initialize(
-                        hack,
+                        surfaceTextureHelper,
                         _webviewActivity,
                         videoSource.CapturerObserver);
 
@@ -244,12 +244,12 @@ namespace TallaLio.Android
                         {
                             if (!string.IsNullOrEmpty(screenShareIncomingChannelId))
                             {
-                                VideoPart meet = null;
+                                VideoPart screenSharePart = null;
                                 // The channel id and the initial-track flag together select which
                                 // SDP part, and so which track, is the shared screen. No match
                                 // leaves the layout untouched apart from the SetGrid calls.
-                                var meetTrackId = _sdpParts.Where((Wx3ConfBridgeSdpPart part) => part.channel_id == screenShareIncomingChannelId && part.is_initial_track == screenShareIncomingShareInitialTrack)?.FirstOrDefault()?.track_id;
-                                if(!string.IsNullOrEmpty(meetTrackId))
+                                var screenShareTrackId = _sdpParts.Where((Wx3ConfBridgeSdpPart part) => part.channel_id == screenShareIncomingChannelId && part.is_initial_track == screenShareIncomingShareInitialTrack)?.FirstOrDefault()?.track_id;
+                                if(!string.IsNullOrEmpty(screenShareTrackId))
                                 {
                                     // Two dictionaries hold parts under different keys.
                                     // _videoParts is keyed by channel id, and parts there are
@@ -258,18 +258,18 @@ namespace TallaLio.Android
                                     // lookup key has to match the dictionary.
                                     if (screenShareIncomingShareInitialTrack)
                                     {
-                                        _videoParts.TryGetValue(screenShareIncomingChannelId,out meet);
+                                        _videoParts.TryGetValue(screenShareIncomingChannelId,out screenSharePart);
                                     } else
                                     {
-                                        _newVideoParts.TryGetValue(meetTrackId,out meet);
+                                        _newVideoParts.TryGetValue(screenShareTrackId,out screenSharePart);
                                     }
 
 
-                                    if (meet == null) return;
+                                    if (screenSharePart == null) return;
                                     foreach (KeyValuePair<string, VideoPart> part in _videoParts)
                                     {
                                         // Don't remove the screenshare
-                                        if (part.Value.trackId == meetTrackId)
+                                        if (part.Value.trackId == screenShareTrackId)
                                         {
                                             continue;
                                         }
@@ -278,7 +278,7 @@ namespace TallaLio.Android
                                         // Add to GridLayout
                                         if (part.Value.videoPartContainer.Parent == null)
                                         {
-                                            _remoteMiniView.AddRemoteView2(part.Value.videoPartContainer);
+                                            _remoteMiniView.AddRemoteView(part.Value.videoPartContainer);
                                         }
 
                                         // Change the textview, this is workaround to render the textview properly on top
@@ -293,8 +293,8 @@ namespace TallaLio.Android
                                     // added here with aspect-fit scaling.
                                     if (!screenShareIncomingShareInitialTrack)
                                     {
-                                        meet.mainStreamRenderer.SetScalingType(RendererCommon.ScalingType.ScaleAspectFit);
-                                        _remoteVideoView.AddView(meet.videoPartContainer);
+                                        screenSharePart.mainStreamRenderer.SetScalingType(RendererCommon.ScalingType.ScaleAspectFit);
+                                        _remoteVideoView.AddView(screenSharePart.videoPartContainer);
                                     }
                                    
                                 }
@@ -302,13 +302,13 @@ namespace TallaLio.Android
                             }
                             else if (_newVideoParts.Count > 1)
                             {
-                                var meet = _newVideoParts?.Last().Value;
-                                if (meet == null) return;
+                                var screenSharePart = _newVideoParts?.Last().Value;
+                                if (screenSharePart == null) return;
                                 // Move the other VideoParts to the right
                                 foreach (KeyValuePair<string, VideoPart> part in _newVideoParts)
                                 {
                                     // Don't remove the screenshare
-                                    if (part.Value.trackId == meet.trackId)
+                                    if (part.Value.trackId == screenSharePart.trackId)
                                     {
                                         continue;
                                     }
@@ -318,12 +318,12 @@ namespace TallaLio.Android
                                     // Add to GridLayout
                                     if (part.Value.videoPartContainer.Parent == null)
                                     {
-                                        _remoteMiniView.AddRemoteView2(part.Value.videoPartContainer);
+                                        _remoteMiniView.AddRemoteView(part.Value.videoPartContainer);
                                     }
                                 }
 
-                                meet.mainStreamRenderer.SetScalingType(RendererCommon.ScalingType.ScaleAspectFit);
-                                _remoteVideoView.AddView(meet.videoPartContainer);
+                                screenSharePart.mainStreamRenderer.SetScalingType(RendererCommon.ScalingType.ScaleAspectFit);
+                                _remoteVideoView.AddView(screenSharePart.videoPartContainer);
                             }
                         }
                         else
@@ -1346,20 +1346,20 @@ namespace TallaLio.Android
         }
 
         // IOBSERVER METHODS
-        public void OnAddStream(MediaStream p0)
+        public void OnAddStream(MediaStream stream)
         {
             try
             {
                 Console.WriteLine("WebRtcClient PeerConnection.OnAddStream");
                 Console.WriteLine("WEBRTC_DEBUG OnAddStream");
 
-                if (_videoParts.ContainsKey(p0.Id))
+                if (_videoParts.ContainsKey(stream.Id))
                 {
                     Console.WriteLine("New Stream already in videoParts!");
                 }
 
                 // Check for audio tracks
-                var audioTracks = p0?.AudioTracks?.OfType<AudioTrack>();
+                var audioTracks = stream?.AudioTracks?.OfType<AudioTrack>();
                 // A stream with any audio track is treated as audio only, and its video is not
                 // looked at. Video tiles are made only for streams without audio tracks.
                 if (audioTracks.ToList().Count > 0)
@@ -1372,7 +1372,7 @@ namespace TallaLio.Android
                     Console.WriteLine("WEBRTC_DEBUG OnAddStream Video");
 
                     // Handling video tracks
-                    var videoTracks = p0?.VideoTracks?.OfType<VideoTrack>();
+                    var videoTracks = stream?.VideoTracks?.OfType<VideoTrack>();
                     var videoTrack = videoTracks?.FirstOrDefault();
                     if (videoTrack != null)
                     {
@@ -1406,7 +1406,7 @@ namespace TallaLio.Android
                                     ImageView micMutedImg = new ImageView(Application.Context);
                                     RelativeLayout vPartContainer = _remoteVideoView.CreateRemoteView(renderer, txtView, border, localContainerMicIcon, micMutedImg);
 
-                                    VideoPart vPart = new VideoPart(p0, trackId, renderer, vPartContainer, txtView, border, localContainerMicIcon, micMutedImg);
+                                    VideoPart vPart = new VideoPart(stream, trackId, renderer, vPartContainer, txtView, border, localContainerMicIcon, micMutedImg);
                                     _newVideoParts.Add(trackId, vPart);
 
                                     // When the main grid is empty, the first tile is shown right
@@ -1462,11 +1462,11 @@ namespace TallaLio.Android
             System.Console.WriteLine("WebRtcClient PeerConnection.OnDataChannel");
         }
 
-        public void OnIceCandidate(IceCandidate p0)
+        public void OnIceCandidate(IceCandidate candidate)
         {
             System.Console.WriteLine("WebRtcClient PeerConnection.OnIceCandidate");
-            System.Console.WriteLine(p0.SdpMLineIndex + " : " + p0.SdpMid + " : " + p0.ServerUrl);
-            System.Console.WriteLine(p0.Sdp);
+            System.Console.WriteLine(candidate.SdpMLineIndex + " : " + candidate.SdpMid + " : " + candidate.ServerUrl);
+            System.Console.WriteLine(candidate.Sdp);
         }
 
         public void OnIceCandidatesRemoved(IceCandidate[] p0)
@@ -1474,14 +1474,14 @@ namespace TallaLio.Android
             System.Console.WriteLine("WebRtcClient PeerConnection.OnIceCandidatesRemoved");
         }
 
-        public void OnIceConnectionChange(PeerConnection.IceConnectionState p0)
+        public void OnIceConnectionChange(PeerConnection.IceConnectionState newState)
         {
-            System.Console.WriteLine("WebRtcClient PeerConnection.OnIceConnectionChange " + p0);
+            System.Console.WriteLine("WebRtcClient PeerConnection.OnIceConnectionChange " + newState);
             try
             {
                 // Connected and Completed both count as up. _isConnected makes the setup run once
                 // per connection.
-                if (p0 == PeerConnection.IceConnectionState.Connected || p0 == PeerConnection.IceConnectionState.Completed)
+                if (newState == PeerConnection.IceConnectionState.Connected || newState == PeerConnection.IceConnectionState.Completed)
                 {
                     if (!_isConnected)
                     {
@@ -1558,9 +1558,9 @@ namespace TallaLio.Android
             System.Console.WriteLine("WebRtcClient PeerConnection.OnIceConnectionReceivingChange");
         }
 
-        public void OnIceGatheringChange(PeerConnection.IceGatheringState p0)
+        public void OnIceGatheringChange(PeerConnection.IceGatheringState newState)
         {
-            System.Console.WriteLine("WebRtcClient PeerConnection.OnIceGatheringChange " + p0);
+            System.Console.WriteLine("WebRtcClient PeerConnection.OnIceGatheringChange " + newState);
             try
             {
                 ThreadPool.QueueUserWorkItem((object o) =>
@@ -1568,10 +1568,10 @@ namespace TallaLio.Android
                     // Sending callback
                     _webviewActivity.RunOnUiThread(() =>
                     {
-                        _webviewActivity.jsSIPjsinterface.SendIceGatheringState(p0.ToString().ToLower());
+                        _webviewActivity.jsSIPjsinterface.SendIceGatheringState(newState.ToString().ToLower());
                     });
 
-                    if (p0 == PeerConnection.IceGatheringState.Complete)
+                    if (newState == PeerConnection.IceGatheringState.Complete)
                     {
                         System.Console.WriteLine("OnIceGatheringChange Complete - SendSessionDescription");
                         // This reads the current local description when gathering completes. It is
@@ -1587,7 +1587,7 @@ namespace TallaLio.Android
 
                 // The state is stored after the callback is queued. A ReceiveOffer that completes
                 // in between still sees the older state and relies on the queued callback to send.
-                _currentIceGatheringState = p0;
+                _currentIceGatheringState = newState;
             }
             catch (Exception ex)
             {
@@ -1595,7 +1595,7 @@ namespace TallaLio.Android
             }
         }
 
-        public void OnRemoveStream(MediaStream p0)
+        public void OnRemoveStream(MediaStream stream)
         {
             System.Console.WriteLine("WebRtcClient PeerConnection.OnRemoveStream");
             Console.WriteLine("WEBRTC_DEBUG CurrentThread: " + Java.Lang.Thread.CurrentThread().Name);
@@ -1609,7 +1609,7 @@ namespace TallaLio.Android
                     {
                         return false;
                     }
-                    return part.Value?.mainStream?.Id == p0.Id;
+                    return part.Value?.mainStream?.Id == stream.Id;
                 });
 
                 if (entry != null)
@@ -1672,9 +1672,9 @@ namespace TallaLio.Android
             System.Console.WriteLine("WebRtcClient PeerConnection.OnSelectedCandidatePairChanged");
         }
 
-        public void OnSignalingChange(PeerConnection.SignalingState p0)
+        public void OnSignalingChange(PeerConnection.SignalingState newState)
         {
-            System.Console.WriteLine("WebRtcClient PeerConnection.OnSignalingChange " + p0);
+            System.Console.WriteLine("WebRtcClient PeerConnection.OnSignalingChange " + newState);
         }
 
         public void OnTrack(RtpTransceiver transceiver)

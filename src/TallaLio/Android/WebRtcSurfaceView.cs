@@ -121,8 +121,8 @@ namespace TallaLio.Android
 
             localViewParams = new RelativeLayout.LayoutParams(
                 ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
-            int p = WebviewActivity.DpToPx(2);
-            localViewParams.SetMargins(p, p, p, p);
+            int margin = WebviewActivity.DpToPx(2);
+            localViewParams.SetMargins(margin, margin, margin, margin);
             localView.LayoutParameters = localViewParams;
 
             _localViewContainer = new RelativeLayout(context);
@@ -534,24 +534,24 @@ namespace TallaLio.Android
     public class TextWatcher : Java.Lang.Object, ITextWatcher
     {
 
-        LinearLayout LinearLayout;
-        TextView TextView;
+        LinearLayout container;
+        TextView textView;
 
         public TextWatcher(LinearLayout linearLayout, TextView textView)
         {
-            this.LinearLayout = linearLayout;
-            this.TextView = textView;
+            this.container = linearLayout;
+            this.textView = textView;
         }
 
         public void AfterTextChanged(IEditable s)
         {
             if (String.IsNullOrEmpty(s.ToString()))
             {
-                LinearLayout.Visibility = ViewStates.Gone;
+                container.Visibility = ViewStates.Gone;
             }
             else
             {
-                LinearLayout.Visibility = ViewStates.Visible;
+                container.Visibility = ViewStates.Visible;
             }
         }
 

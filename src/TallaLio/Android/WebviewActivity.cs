@@ -513,19 +513,19 @@ namespace TallaLio.Android
                     container.SetPadding(margin, margin, margin, 0);
 
                     if (systemSelectorDialog != null) systemSelectorDialog.Dismiss();
-                    AlertDialog.Builder noSoftphoneDialog = new AlertDialog.Builder(this);
-                    noSoftphoneDialog.SetTitle(systemSelectorHeader);
-                    noSoftphoneDialog.SetMessage(systemSelectorDescription);
-                    noSoftphoneDialog.SetView(container);
-                    noSoftphoneDialog.SetCancelable(forced);
+                    AlertDialog.Builder systemSelectorBuilder = new AlertDialog.Builder(this);
+                    systemSelectorBuilder.SetTitle(systemSelectorHeader);
+                    systemSelectorBuilder.SetMessage(systemSelectorDescription);
+                    systemSelectorBuilder.SetView(container);
+                    systemSelectorBuilder.SetCancelable(forced);
                     if (forced)
                     {
-                        noSoftphoneDialog.SetNegativeButton(Resources.GetString(Resource.String.cancel), delegate
+                        systemSelectorBuilder.SetNegativeButton(Resources.GetString(Resource.String.cancel), delegate
                         {
                             return;
                         });
                     }
-                    noSoftphoneDialog.SetPositiveButton(Resources.GetString(Resource.String.ok), delegate
+                    systemSelectorBuilder.SetPositiveButton(Resources.GetString(Resource.String.ok), delegate
                     {
                         Console.WriteLine("'" + et.Text + "'");
                         String newsysstring = et.Text.Trim();
@@ -546,7 +546,7 @@ namespace TallaLio.Android
                         // Nothing changed, provisioning still runs.. if was provisioned probably already got webview..
                     });
                     usedConfigChooser = true;
-                    systemSelectorDialog = noSoftphoneDialog.Show();
+                    systemSelectorDialog = systemSelectorBuilder.Show();
                 });
 
                 return false;
@@ -657,11 +657,11 @@ namespace TallaLio.Android
                 });
                 app.RunOnUiThread(() =>
                 {
-                    a = alert.Show();
+                    loadTimeoutAlert = alert.Show();
                 });
             }
         }
-        static AlertDialog a = null;
+        static AlertDialog loadTimeoutAlert = null;
 
         public void InitWebView()
         {
