@@ -50,18 +50,18 @@ namespace TallaLio.Android
                     {
                         Dictionary<string, string> map = JsonConvert.DeserializeObject<Dictionary<string, string>>(info);
 
-                        String tmpUsername = "";
+                        String username = "";
 
                         map.TryGetValue("sip_user", out string sipUser);
                         map.TryGetValue("extension", out string extension);
                         map.TryGetValue("port", out string port);
 
-                        tmpUsername += !String.IsNullOrEmpty(sipUser) ? sipUser : "";
-                        tmpUsername += !String.IsNullOrEmpty(extension) && !String.IsNullOrEmpty(port) ? "@" + extension + ":" + port : ":unknownhost";
+                        username += !String.IsNullOrEmpty(sipUser) ? sipUser : "";
+                        username += !String.IsNullOrEmpty(extension) && !String.IsNullOrEmpty(port) ? "@" + extension + ":" + port : ":unknownhost";
 
-                        if (!String.IsNullOrEmpty(tmpUsername))
+                        if (!String.IsNullOrEmpty(username))
                         {
-                            SetUser(tmpUsername + " (WebRTC)");
+                            SetUser(username + " (WebRTC)");
                         }
                     }
                 }
@@ -111,7 +111,7 @@ namespace TallaLio.Android
             Dsn = new Dsn(SentryProject)
         }));
 
-        private static SentryClient CreateClient()
+        private static SentryClient GetClient()
         {
             return Client.Value;
         }
@@ -131,7 +131,7 @@ namespace TallaLio.Android
 
             ThreadPool.QueueUserWorkItem(o =>
             {
-                SentryClient sentryClient = CreateClient();
+                SentryClient sentryClient = GetClient();
                 var sentryEvent = CreateEvent(message, SentryLevel.Info, data);
                 sentryClient.CaptureEvent(sentryEvent);
             });
@@ -156,7 +156,7 @@ namespace TallaLio.Android
 
             ThreadPool.QueueUserWorkItem(o =>
             {
-                SentryClient sentryClient = CreateClient();
+                SentryClient sentryClient = GetClient();
                 var sentryEvent = CreateEvent(message, SentryLevel.Warning, data);
                 sentryClient.CaptureEvent(sentryEvent);
             });
@@ -175,7 +175,7 @@ namespace TallaLio.Android
 
             ThreadPool.QueueUserWorkItem(o =>
             {
-                SentryClient sentryClient = CreateClient();
+                SentryClient sentryClient = GetClient();
                 var sentryEvent = CreateEvent(message, SentryLevel.Debug, data);
                 sentryClient.CaptureEvent(sentryEvent);
             });
@@ -194,7 +194,7 @@ namespace TallaLio.Android
 
             ThreadPool.QueueUserWorkItem(o =>
             {
-                SentryClient sentryClient = CreateClient();
+                SentryClient sentryClient = GetClient();
                 var sentryEvent = CreateEvent(message, SentryLevel.Error, data);
                 sentryClient.CaptureEvent(sentryEvent);
             });
@@ -213,7 +213,7 @@ namespace TallaLio.Android
 
             ThreadPool.QueueUserWorkItem(o =>
             {
-                SentryClient sentryClient = CreateClient();
+                SentryClient sentryClient = GetClient();
                 var sentryEvent = CreateEvent(message, SentryLevel.Fatal, data);
                 sentryClient.CaptureEvent(sentryEvent);
             });
@@ -229,7 +229,7 @@ namespace TallaLio.Android
 
             ThreadPool.QueueUserWorkItem(o =>
             {
-                CreateClient().CaptureException(ex);
+                GetClient().CaptureException(ex);
             });
 
         }

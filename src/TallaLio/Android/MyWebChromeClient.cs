@@ -27,10 +27,10 @@ namespace TallaLio.Android
                 return false;
             }
       
-            var i = new Intent(Intent.ActionView);
-            i.AddFlags(ActivityFlags.NewTask);
-            i.SetData(global::Android.Net.Uri.Parse(url));
-            global::Android.App.Application.Context.StartActivity(i);
+            var intent = new Intent(Intent.ActionView);
+            intent.AddFlags(ActivityFlags.NewTask);
+            intent.SetData(global::Android.Net.Uri.Parse(url));
+            global::Android.App.Application.Context.StartActivity(intent);
             
             view.Settings.MediaPlaybackRequiresUserGesture = false;
             

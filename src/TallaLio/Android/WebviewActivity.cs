@@ -508,8 +508,8 @@ namespace TallaLio.Android
                     FrameLayout container = new FrameLayout(this);
                     container.AddView(et);
 
-                    float d = Resources.DisplayMetrics.Density;
-                    int margin = (int)(20.0f * d);
+                    float density = Resources.DisplayMetrics.Density;
+                    int margin = (int)(20.0f * density);
                     container.SetPadding(margin, margin, margin, 0);
 
                     if (systemSelectorDialog != null) systemSelectorDialog.Dismiss();
@@ -757,11 +757,11 @@ namespace TallaLio.Android
             String downloadUrl = e.Url;
             String url = downloadUrl.Trim();
             System.Console.WriteLine("URL IS: " + downloadUrl);
-            DownloadManager.Request r = new DownloadManager.Request(global::Android.Net.Uri.Parse(url));
-            r.AllowScanningByMediaScanner();
-            r.SetNotificationVisibility(DownloadVisibility.VisibleNotifyCompleted); 
-            var dm = (DownloadManager) global::Android.App.Application.Context.GetSystemService(Context.DownloadService);
-            dm.Enqueue(r);
+            DownloadManager.Request request = new DownloadManager.Request(global::Android.Net.Uri.Parse(url));
+            request.AllowScanningByMediaScanner();
+            request.SetNotificationVisibility(DownloadVisibility.VisibleNotifyCompleted); 
+            var downloadManager = (DownloadManager) global::Android.App.Application.Context.GetSystemService(Context.DownloadService);
+            downloadManager.Enqueue(request);
             Toast.MakeText(this, "Downloading File", ToastLength.Long).Show();
         }
 
@@ -935,9 +935,9 @@ namespace TallaLio.Android
 
         private void BringAppToForeground()
         {
-            Intent it = ApplicationContext.PackageManager.GetLaunchIntentForPackage(global::Android.App.Application.Context.PackageName);
-            it.AddFlags(ActivityFlags.NewTask | ActivityFlags.SingleTop);
-            global::Android.App.Application.Context.StartActivity(it);       
+            Intent intent = ApplicationContext.PackageManager.GetLaunchIntentForPackage(global::Android.App.Application.Context.PackageName);
+            intent.AddFlags(ActivityFlags.NewTask | ActivityFlags.SingleTop);
+            global::Android.App.Application.Context.StartActivity(intent);       
         }
 
         protected override void OnPause()
