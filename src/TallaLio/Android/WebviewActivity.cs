@@ -218,6 +218,8 @@ namespace TallaLio.Android
         {
             WebviewActivity app = GetInstance();
             var prefEditor = PreferenceManager.GetDefaultSharedPreferences(GetInstance()).Edit();
+            // An empty result (a dismissed prompt) counts as not granted.
+            string granted = grantResults.Length > 0 && grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false";
 
             switch (requestCode) {
                 case Permissions.REQUEST_EXTERNAL_STORAGE_PERMISSION: // File upload
@@ -229,18 +231,18 @@ namespace TallaLio.Android
                     break;
                 case Permissions.JS_REQUEST_CAMERA_PERMISSION: // Video
                     prefEditor.PutBoolean("askedForVideoPermission", true);
-                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"video\",\"granted\":\"" + (grantResults.Length > 0 && grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
+                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"video\",\"granted\":\"" + granted + "\"},\"\")");
                     break;
                 case Permissions.JS_REQUEST_MIC_PERMISSION: // Audio
                     prefEditor.PutBoolean("askedForAudioPermission", true);
-                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"audio\",\"granted\":\"" + (grantResults.Length > 0 && grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
+                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"audio\",\"granted\":\"" + granted + "\"},\"\")");
                     break;
                 case Permissions.REQUEST_MIC_CAMERA_PERMISSIONS: // Microphone and camera
                     prefEditor.PutBoolean("askedForVideoPermission", true);
                     prefEditor.PutBoolean("askedForAudioPermission", true);
                     break;
                 case Permissions.JS_REQUEST_NOTIFICATION_PERMISSION: // Notifications
-                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"notifications\",\"granted\":\"" + (grantResults.Length > 0 && grantResults[0] == global::Android.Content.PM.Permission.Granted ? "true" : "false") + "\"},\"\")");
+                    jsinterface?.ExecuteJS("handlePromise(\"" + Permissions.jsPromiseId + "\",{\"permission\":\"notifications\",\"granted\":\"" + granted + "\"},\"\")");
                     prefEditor.PutBoolean("askedForNotificationPermission", true);
                     break;
                 default:
